@@ -1,0 +1,3 @@
+namespace KidTimeGuard.Win.UI;
+
+internal sealed record ExtraTimePresentation(bool CanGrant, bool CanCancel, string HoldMessage);

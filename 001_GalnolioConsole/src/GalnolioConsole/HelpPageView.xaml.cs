@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace KidTimeGuard.Win.UI;
+public partial class HelpPageView : UserControl { public HelpPageView() => InitializeComponent(); }

@@ -1,0 +1,8 @@
+namespace KidTimeGuard.Win.UI;
+
+internal enum ScheduleEntryKind
+{
+    Whitelist,
+    Blacklist,
+    DailyLimit
+}

@@ -1,0 +1,21 @@
+using System.Globalization;
+using System.Windows.Data;
+
+using KidTimeGuard.Win.Models;
+
+namespace KidTimeGuard.Win.UI;
+
+public sealed class ScheduleTimeLabelConverter : IMultiValueConverter
+{
+    public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+    {
+        return values.Length == 3 && values[0] is string mode && values[1] is string start && values[2] is string end
+            ? ScheduleRule.DescribeTime(mode, start, end)
+            : "";
+    }
+
+    public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+    {
+        throw new NotSupportedException();
+    }
+}

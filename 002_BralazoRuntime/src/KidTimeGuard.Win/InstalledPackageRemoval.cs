@@ -1,0 +1,4 @@
+namespace Bralazo.Runtime;
+
+public sealed record InstalledPackageRemoval(
+    bool PendingRestart, bool RetainedUnknownFiles);

@@ -1,0 +1,3 @@
+namespace Galnolio.Shared;
+
+public sealed record ChildTimeWindow(DateTimeOffset StartUtc, DateTimeOffset EndUtc, string StartLabel, string EndLabel);

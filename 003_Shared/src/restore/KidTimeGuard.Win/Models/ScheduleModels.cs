@@ -1,0 +1,20 @@
+using System.Text.Json.Serialization;
+
+namespace KidTimeGuard.Win.Models;
+
+[JsonConverter(typeof(JsonStringEnumConverter<ScheduleMode>))]
+public enum ScheduleMode { Whitelist, Blacklist }
+
+[Flags]
+public enum ScheduleDays
+{
+    None = 0,
+    Monday = 1,
+    Tuesday = 2,
+    Wednesday = 4,
+    Thursday = 8,
+    Friday = 16,
+    Saturday = 32,
+    Sunday = 64,
+    EveryDay = Monday | Tuesday | Wednesday | Thursday | Friday | Saturday | Sunday
+}
