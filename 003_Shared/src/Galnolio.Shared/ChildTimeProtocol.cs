@@ -69,6 +69,17 @@ internal sealed class ConditionalPayload {
 
     internal void Clear() => _key = _hash = _payload = null;
 
+    internal IReadOnlyDictionary<string, string>? Hints(string key, string? hash, string? contentHash, long revision) =>
+        hash is null || Known(key) != hash ? null : new Dictionary<string, string> {
+            ["X-Galnolio-Policy-Known"] = hash,
+            ["X-Galnolio-Policy-Content-Known"] = contentHash ?? "",
+            ["X-Galnolio-Policy-Revision"] = revision.ToString(System.Globalization.CultureInfo.InvariantCulture) };
+
+    internal RemoteSchedule? Resolve(string key, RemoteSchedule? policy, string? hash, string? contentHash, string? revision, bool unchanged, bool profileUnchanged) {
+        var payload = Resolve(key, policy is null ? null : JsonSerializer.Serialize(policy, WebSchedule.TransportJson), hash, unchanged || profileUnchanged);
+        return payload is null ? null : JsonSerializer.Deserialize<RemoteSchedule>(payload, WebSchedule.Json);
+    }
+
     internal string? Resolve(string key, string? payload, string? hash, bool unchanged) {
         if (unchanged) {
             if (payload is not null || key != _key || hash is null || hash != _hash || _payload is null) {

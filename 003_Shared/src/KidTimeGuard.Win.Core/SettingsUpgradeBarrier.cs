@@ -42,6 +42,17 @@ public static partial class SettingsUpgradeBarrier
             candidateSchema) : null;
     }
 
+    private static IDisposable AcquireForStore(string root, string lockPath, int previousSchema, int candidateSchema)
+    {
+        RejectLinks(root);
+        RejectLinks(lockPath);
+        try { return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+        catch (IOException error) when (error is not FileNotFoundException and not DirectoryNotFoundException)
+        {
+            throw new SettingsUpgradePendingException(error);
+        }
+    }
+
     private static bool TryText(JsonElement root, string name, out string? value)
     {
         value = null;

@@ -242,6 +242,12 @@ public sealed class RuntimeReply
     public string? RecoveryCode { get; set; }
 
     /// <summary>
+    /// 인증 창에 보여 줄 오류 또는 새 복구 코드입니다.
+    /// </summary>
+    [JsonIgnore]
+    public string? Message => Ok ? RecoveryCode : Error;
+
+    /// <summary>
     /// 현재 시간표 본문입니다.
     /// </summary>
     public SettingsDraft? Draft { get; set; }

@@ -246,7 +246,7 @@ public sealed class ServerConnector
         {
             var key = ConditionalPayload.Key(connection);
             var hints = _policies.Hints(key, _profileHash, _profileContentHash, _profileRevision);
-            using var response = await PostAsync(ValidateAddress(connection.ServerUrl), "schedule-sync", new { agent_version = "1.11.1", state = snapshot.State }, connection.DeviceToken, cancellation, hints).ConfigureAwait(false);
+            using var response = await PostAsync(ValidateAddress(connection.ServerUrl), "schedule-sync", new { agent_version = "1.11.1", state = snapshot.Report }, connection.DeviceToken, cancellation, hints).ConfigureAwait(false);
             var root = response.RootElement;
             ReplyIdentity(root, connection);
             var result = root.Deserialize<ScheduleSyncResponse>(WebSchedule.Json)
@@ -255,6 +255,7 @@ public sealed class ServerConnector
             var policy = _policies.Resolve(key, result.Policy, OptionalString(root, "policyHash"),
                 OptionalString(root, "policyContentHash"), OptionalString(root, "policyRevision"),
                 Flag(root, "policyUnchanged"), Flag(root, "policyProfileUnchanged"));
+            (_profileHash, _profileContentHash, _profileRevision) = policy is null ? (null, null, 0) : (_policies.Known(key), policy.Profile.Hash(), policy.BaseRevision);
             return result with { Policy = policy };
         }
         catch (Exception error) when (error is JsonException or InvalidOperationException or ArgumentException or KeyNotFoundException or FormatException)

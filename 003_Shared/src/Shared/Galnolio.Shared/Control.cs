@@ -13,7 +13,20 @@ public enum ShutdownDeliveryState
     [JsonStringEnumMemberName("delivery_rejected_final")] DeliveryRejectedFinal,
     [JsonStringEnumMemberName("delivery_unknown")] DeliveryUnknown,
     [JsonStringEnumMemberName("harvested")] Harvested,
-    [JsonStringEnumMemberName("closed")] Closed
+    [JsonStringEnumMemberName("closed")] Closed,
+    [JsonStringEnumMemberName("delivery_attempted_final")] Confirmed = DeliveryAttemptedFinal,
+    [JsonStringEnumMemberName("delivery_attempted_final")] Sent = Confirmed,
+    [JsonStringEnumMemberName("delivery_attempted_final")] RequestDelivered = Confirmed,
+    [JsonStringEnumMemberName("delivery_attempted_final")] DeliveredCannotCancel = Confirmed,
+    [JsonStringEnumMemberName("delivery_attempted_final")] ShutdownAccepted = Confirmed,
+    [JsonStringEnumMemberName("delivery_attempted_final")] RequestedMachineStateUnknown = Confirmed,
+    [JsonStringEnumMemberName("delivery_attempted_final")] ConfirmedShutdownMayBeSuspended = Confirmed,
+    [JsonStringEnumMemberName("delivery_unknown")] Uncertain = DeliveryUnknown,
+    [JsonStringEnumMemberName("delivery_unknown")] InDoubt = Uncertain,
+    [JsonStringEnumMemberName("delivery_unknown")] Unknown = Uncertain,
+    [JsonStringEnumMemberName("delivery_unknown")] RequestedNotConfirmedByConsole = Uncertain,
+    [JsonStringEnumMemberName("delivery_unknown")] CancellationRequested = Uncertain,
+    [JsonStringEnumMemberName("delivery_rejected_final")] Failed = DeliveryRejectedFinal
 }
 
 public sealed record ControlReadinessSnapshot(

@@ -3,11 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace Galnolio.Shared;
 
-public enum ShutdownDeliveryState
-{
-    None, Uncertain, Failed, Confirmed
-}
-
 public sealed record WebSyncStatus(
     bool Enabled,
     string State,

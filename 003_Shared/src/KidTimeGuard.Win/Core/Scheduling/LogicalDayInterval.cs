@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using KidTimeGuard.Win.Models;
 
 namespace KidTimeGuard.Win.Core.Scheduling;
 

@@ -3,7 +3,13 @@ using System.Text.Json.Serialization;
 namespace KidTimeGuard.Win.Models;
 
 [JsonConverter(typeof(JsonStringEnumConverter<ScheduleMode>))]
-public enum ScheduleMode { Whitelist, Blacklist }
+public enum ScheduleMode
+{
+    Whitelist, Blacklist,
+    [JsonStringEnumMemberName("Whitelist")] Allow = Whitelist,
+    [JsonStringEnumMemberName("Whitelist")] AllowOnly = Whitelist,
+    [JsonStringEnumMemberName("Blacklist")] Block = Blacklist
+}
 
 [Flags]
 public enum ScheduleDays
@@ -16,5 +22,9 @@ public enum ScheduleDays
     Friday = 16,
     Saturday = 32,
     Sunday = 64,
-    EveryDay = Monday | Tuesday | Wednesday | Thursday | Friday | Saturday | Sunday
+    EveryDay = Monday | Tuesday | Wednesday | Thursday | Friday | Saturday | Sunday,
+    Mon = Monday, Tue = Tuesday, Wed = Wednesday, Thu = Thursday, Fri = Friday, Sat = Saturday, Sun = Sunday,
+    All = EveryDay, Weekdays = Monday | Tuesday | Wednesday | Thursday | Friday, Weekend = Saturday | Sunday
 }
+
+public sealed record ActivityEvent(DateTimeOffset OccurredAt, string EventName);

@@ -3,4 +3,8 @@ using KidTimeGuard.Win.Models;
 
 namespace KidTimeGuard.Win.Core.Scheduling;
 
-public enum ScheduleState { Disabled, NeedsSetup, Invalid, Allowed, Blocked }
+public enum ScheduleState
+{
+    Disabled, NeedsSetup, Invalid, Allowed, Blocked,
+    Active = Allowed, ShutdownDue = Blocked, Unconfigured = NeedsSetup, Empty = NeedsSetup, Unlimited = Disabled, Unrestricted = Disabled
+}
