@@ -51,11 +51,11 @@ public sealed class MaintenanceAuthorization {
             // The service starts after the parent is trusted. Validate only
             // enough to read auth.json and inspect preview execution state.
             FileProtection.Validate(
-                ServiceLayout.DataParent, requireInheritance: false, createMissing: true);
+                ServiceLayout.DataParent, allowUsers: false, inherit: false, createMissing: true);
             FileProtection.Validate(
-                root, requireInheritance: false, createMissing: true);
+                root, allowUsers: false, inherit: false, createMissing: true);
             FileProtection.Validate(
-                Path.Combine(root, "auth.json"), requireInheritance: false, createMissing: false);
+                Path.Combine(root, "auth.json"), allowUsers: false, inherit: false, createMissing: false);
         }
         var service = ServiceControl.Query();
         var serviceRunning = protectedStore ? service.Running : PreviewRunning(root);

@@ -38,6 +38,17 @@ internal static class Native
     internal static extern bool ChangeServiceConfigW(ServiceHandle service, uint type, uint start, uint error,
         string? binary, string? group, IntPtr tag, string? dependencies, string? account, string? password, string? display);
 
+    [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    internal static extern bool ConvertStringSecurityDescriptorToSecurityDescriptorW(string sddl, uint revision, out IntPtr descriptor, IntPtr size);
+    [DllImport("kernel32.dll")]
+    internal static extern IntPtr LocalFree(IntPtr memory);
+    [DllImport("advapi32.dll", SetLastError = true)]
+    internal static extern bool SetKernelObjectSecurity(IntPtr handle, uint information, IntPtr descriptor);
+    [DllImport("kernel32.dll")]
+    internal static extern IntPtr GetCurrentProcess();
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern bool GetNamedPipeServerProcessId(SafeHandle pipe, out uint processId);
+
     internal static void Check(bool value) { if (!value) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); }
     internal static void CheckHandle(SafeHandle value) { if (value.IsInvalid) Check(false); }
 

@@ -24,6 +24,8 @@ public static class ServiceControl
 {
     public static ServiceSnapshot Query()
     {
+        // Without the Windows service manager (the standalone preview elsewhere) no service is installed.
+        if (!OperatingSystem.IsWindows()) return new ServiceSnapshot(false, 0, 0, null);
         using var manager = Native.OpenSCManagerW(null, null, 0x0001);
         Native.CheckHandle(manager);
         using var service = Native.OpenServiceW(manager, "GalnolioRuntime", 0x0001 | 0x0004);
