@@ -14,7 +14,7 @@ public static class PcUpdatePackage
 {
     public const string Product = "Galnolio.Windows";
     public const int Format = 1;
-    public const long MaximumArchive = 268_435_456;
+    private const long MaximumArchive = 268_435_456;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     /// <summary>requireNewer: the package must replace the current version (on apply); otherwise the same version reads as up to date.</summary>

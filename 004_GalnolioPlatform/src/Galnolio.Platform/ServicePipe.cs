@@ -9,7 +9,7 @@ namespace Galnolio.Platform;
 /// <summary>The protected service's pipe: SYSTEM serves it, signed-in users may only talk to it.</summary>
 public static class ServicePipe
 {
-    public const string Name = "Galnolio.Service.v1";
+    private const string Name = "Galnolio.Service.v1";
 
     /// <summary>One server instance; the first one fails if anyone else already owns the name.</summary>
     public static NamedPipeServerStream Create(string name, bool first)
