@@ -19,9 +19,9 @@ public static class NoticeProgram
         RuntimeClient client;
         if (args is ["--service", ..]) client = ServicePipe.Client();
         else if (args is ["--data-dir", { Length: > 0 } root]) client = new RuntimeClient(root);
-        else { Console.Error.WriteLine("usage: Bralazo.Notice --service [--shutdown-ticket TICKET] | --data-dir PATH"); return 64; }
+        else { Console.Error.WriteLine("usage: Bralazo.Notice --service [--shutdown-ticket TICKET [--force]] | --data-dir PATH"); return 64; }
         // 서비스가 이 프로세스에 발급한 일회용 티켓: 확인받은 뒤에만 Windows 종료를 요청한다.
-        if (args is ["--service", "--shutdown-ticket", { } ticket]) return RedeemShutdown(client, ticket);
+        if (args is ["--service", "--shutdown-ticket", { } ticket, .. var rest]) return RedeemShutdown(client, ticket, rest is ["--force"]);
         string target = client.IsService ? "service" : Path.GetFullPath(client.Root);
         using var instance = new Mutex(true, @"Local\Bralazo.Notice." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(target.ToUpperInvariant())))[..32], out bool first);
         if (!first) return 0;
@@ -41,11 +41,11 @@ public static class NoticeProgram
         return app.Run();
     }
 
-    private static int RedeemShutdown(RuntimeClient client, string ticket)
+    private static int RedeemShutdown(RuntimeClient client, string ticket, bool force)
     {
         var reply = client.SendAsync(new RuntimeRequest { Command = "redeem-shutdown", ShutdownTicket = ticket }).GetAwaiter().GetResult();
         if (!reply.ShutdownApproved) return 1;
-        using var shutdown = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "shutdown.exe"), "/s /hybrid /t 0") { UseShellExecute = false, CreateNoWindow = true });
+        using var shutdown = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "shutdown.exe"), force ? "/s /hybrid /f /t 0" : "/s /hybrid /t 0") { UseShellExecute = false, CreateNoWindow = true });
         return 0;
     }
 }
