@@ -1,0 +1,98 @@
+using Bralazo.Runtime;
+using Galnolio.Shared;
+using KidTimeGuard.Win.Models;
+
+namespace Galnolio.Tests;
+
+/// <summary>The standalone preview run in-process on a temp folder, driven through RuntimeClient as the console does.</summary>
+public sealed class RuntimeServerTests : IAsyncLifetime
+{
+    private const string Password = "parent-pass";
+    private readonly string _root = Directory.CreateTempSubdirectory("galnolio-runtime-").FullName;
+    private readonly CancellationTokenSource _stop = new();
+    private Task<int> _run = Task.FromResult(0);
+    private RuntimeClient _client = null!;
+
+    public async Task InitializeAsync()
+    {
+        _run = Task.Run(() => RuntimeServer.RunAsync(_root, false, _stop.Token));
+        _client = new RuntimeClient(_root);
+        for (int attempt = 0; ; attempt++)
+        {
+            try { if ((await _client.ReadStartupStatusAsync()).RequiresSetup) break; }
+            catch (Exception) when (attempt < 50 && !_run.IsCompleted) { await Task.Delay(100); }
+        }
+        Assert.True((await _client.UpdateAuthAsync(null, Password, false, true)).Ok);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _stop.Cancel();
+        await _run;
+        Directory.Delete(_root, true);
+    }
+
+    private async Task<RuntimeReply> ApprovedAsync(RuntimeRequest request)
+    {
+        var approval = await _client.SendAsync(new RuntimeRequest { Command = "authorize-action", Password = Password, Action = request.Command });
+        _client.Token = approval.Token;
+        _client.ApproveAction(request.Command, approval.ActionApproval!);
+        return await _client.SendAsync(request);
+    }
+
+    private async Task<RuntimeReply> SaveScheduleAsync()
+    {
+        var draft = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;
+        draft.UseSchedule = true;
+        draft.Schedules.Add(new ScheduleRule { Name = "낮", Days = ScheduleDays.All, StartTime = "00:01", EndTime = "23:59", Mode = ScheduleMode.Allow });
+        return await ApprovedAsync(new RuntimeRequest { Command = "save-settings", Draft = draft });
+    }
+
+    [Fact]
+    public async Task RegisteredPasswordSignsInAndAWrongOneIsRefused()
+    {
+        Assert.Equal("AUTH_FAILED", (await _client.LoginAsync("wrong")).Code);
+        var login = await _client.LoginAsync(Password);
+        Assert.True(login.Ok && login.SessionValid);
+        Assert.True((await _client.SendAsync(new RuntimeRequest { Command = "status" })).SessionValid);
+    }
+
+    [Fact]
+    public async Task SaveSettingsNeedsApprovalThenGetSettingsReturnsTheSchedule()
+    {
+        var unapproved = await _client.SendAsync(new RuntimeRequest { Command = "save-settings", Draft = new SettingsDraft() });
+        Assert.Equal("APPROVAL_REQUIRED", unapproved.Code);
+        Assert.True((await SaveScheduleAsync()).Ok);
+        var saved = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;
+        Assert.Equal("00:01", Assert.Single(saved.Schedules).StartTime);
+    }
+
+    [Fact]
+    public async Task TimeInfoShowsTodaysAllowedWindowOfTheSavedSchedule()
+    {
+        await SaveScheduleAsync();
+        var info = (await _client.Anonymous().SendAsync(new RuntimeRequest { Command = "time-info" })).ChildTimeInfo!;
+        Assert.Equal("00:01", Assert.Single(info.TodayWindows).StartLabel);
+    }
+
+    [Fact]
+    public async Task GrantedExtraTimeShowsInStatusUntilCancelled()
+    {
+        var granted = await ApprovedAsync(new RuntimeRequest { Command = "grant-extra-time", ExtraMinutes = 30 });
+        Assert.NotNull(granted.Usage!.ExtraUntilUtc);
+        var cancelled = await ApprovedAsync(new RuntimeRequest
+        {
+            Command = "cancel-extra-time", ExpectedExtraUntilUtc = granted.Usage.ExtraUntilUtc, ExpectedExtraRevision = granted.ExtraTimeRevision
+        });
+        Assert.True(cancelled.Ok);
+        Assert.Null(cancelled.Usage!.ExtraUntilUtc);
+    }
+
+    [Fact]
+    public async Task ApprovedStopRuntimeEndsTheRun()
+    {
+        Assert.Equal(2, await RuntimeServer.RunAsync(_root, false, CancellationToken.None));
+        Assert.True((await ApprovedAsync(new RuntimeRequest { Command = "stop-runtime" })).Ok);
+        Assert.Equal(0, await _run.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+}
