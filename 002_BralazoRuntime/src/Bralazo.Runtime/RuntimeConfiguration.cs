@@ -123,6 +123,37 @@ internal sealed class TimeIntegrityClock
     public bool CalendarProvisional => _provisionalBootCalendar;
     public bool LegacyVerificationPending => _legacyVerificationPending;
     public TimeZoneInfo Zone { get; private set; }
+    public TimeIntegrityClock(TimeProvider clock) : this(clock, null, false) { }
+    /// Resumes from a persisted anchor: within the same boot its monotonic timestamp still runs, after a
+    /// restart the anchored time waits for the boot to be verified (NewBoot) before it moves forward again.
+    public TimeIntegrityClock(TimeProvider clock, TrustedClockAnchor? anchor, bool warning)
+    {
+        _clock = clock;
+        Zone = clock.LocalTimeZone;
+        Warning = _savedWarning = warning;
+        if (anchor is null)
+        {
+            _anchorUtc = _persistedUtc = _restartUtc = _lastVerifiedUtc = clock.GetUtcNow();
+            _anchorTimestamp = clock.GetTimestamp();
+            return;
+        }
+        Validate(anchor);
+        try { Zone = TimeZoneInfo.FromSerializedString(anchor.Zone); }
+        catch (Exception exception) when (exception is ArgumentException or System.Runtime.Serialization.SerializationException)
+        {
+            throw new InvalidDataException("Trusted clock zone is invalid.", exception);
+        }
+        _zoneLoaded = true;
+        _bootId = anchor.BootId;
+        _anchorUtc = _persistedUtc = _restartUtc = anchor.Utc;
+        _lastVerifiedUtc = anchor.LastVerifiedUtc ?? anchor.Utc;
+        NeedsConfirmation = _persistedNeedsConfirmation = anchor.NeedsConfirmation;
+        _provisionalBootCalendar = anchor.ProvisionalBootCalendar;
+        _legacyVerificationPending = anchor.LegacyVerificationPending || anchor.VerificationFormat == 0 && !anchor.LegacyMigrationKnown;
+        var current = clock.GetTimestamp();
+        _awaitingBootVerification = anchor.Frequency != clock.TimestampFrequency || current < anchor.Timestamp;
+        _anchorTimestamp = _awaitingBootVerification ? current : anchor.Timestamp;
+    }
     public static void Validate(TrustedClockAnchor anchor)
     {
         var value = anchor.Utc.UtcTicks;

@@ -83,14 +83,14 @@ public static class ServiceInstaller
             newRoot,
             package,
             file => FileProtection.ProtectFile(file, true),
-            metadata: null,
+            checkpoint: null,
             cancellation);
         step("복사한 패키지 무결성 확인");
         PackageIntegrity.Validate(newRoot);
         step("첫 설치 제어 상태 준비");
         FirstInstallControl.TryInitializeFresh(
             ServiceLayout.DataRoot,
-            installing: false);
+            freshProtectedInstall: false);
         var newRuntime = Path.Combine(newRoot, "Bralazo.Runtime.exe");
         var changedService = false;
         try

@@ -56,6 +56,18 @@ public sealed partial class ShutdownController
         _lastCheckpoint = _time.Now;
         Snapshot = new(false, "control-recovery", null, null);
     }
+    /// Loads the journal; a missing or damaged journal restores the parent's consent record instead.
+    public ShutdownController(string root, TimeProvider clock, IShutdownAction action)
+    {
+        _clock = clock;
+        _action = action;
+        _file = Path.Combine(root, "shutdown-control.json");
+        _state = RecoverableControlJournal.Read(_file, RestoreConsent, Validate, out var recovered, true);
+        JournalRecovered |= recovered;
+        _time = new(clock, _state.TrustedClock, _state.TimeWarning);
+        _lastCheckpoint = _time.Now;
+        Snapshot = new(false, Available ? "off" : "unavailable", null, null);
+    }
     internal static ShutdownController OpenForRuntime(string root, TimeProvider clock, IShutdownAction action)
     {
         try
@@ -230,7 +242,7 @@ public sealed partial class ShutdownController
         {
             _time.NewBoot(bootId);
             var bootIdentityChanged = _state.BootId != bootId;
-            var previousCompatibleBoot = _state.BootId is { Length: 64 }, startupReference = bootId is not null && startupGraceRemaining.HasValue && _state.StartupGraceBootId != bootId;
+            bool previousCompatibleBoot = _state.BootId is { Length: 64 }, startupReference = bootId is not null && startupGraceRemaining.HasValue && _state.StartupGraceBootId != bootId;
             if (!bootIdentityChanged && !startupReference)
             {
                 if (StoragePending) Save(_state);
@@ -306,7 +318,7 @@ public sealed partial class ShutdownController
         var committedClock = _time.Clone();
         var displayNow = _time.Now;
         var outcome = _time.ConfirmServerTime(utc, false);
-        if (outcome == ServerTimeConfirmation.Ignored) return false;
+        if (outcome == ServerTimeConfirmation.Rejected) return false;
         if (outcome == ServerTimeConfirmation.VerificationRenewed)
         {
             try { Save(_state); }

@@ -3,3 +3,4 @@ public sealed record BootJournal(int Version=1,string? Id=null,DateTimeOffset? G
     bool Bypassed=false,DateTimeOffset? FirstObservedUtc=null,
     DateTimeOffset? StartupGraceUntilUtc=null,long? ObservedTimestamp=null,
     long? TimestampFrequency=null,bool PreparationConsumed=false);
+public sealed record BootMarker(string Id,DateTimeOffset StartedAtUtc,string Kind);

@@ -16,7 +16,7 @@ public static class ChildScheduleProjection
         DailyAllowanceForecast quota = new(usage, now, zone, dayBoundary,
             usageLogicalDay, policy);
         TimeOnly boundary = default;
-        ScheduleRule.TryTime(dayBoundary, ref boundary);
+        ScheduleRule.TryTime(dayBoundary, out boundary);
         int boundaryMinutes = boundary.Hour * 60 + boundary.Minute;
         DateTime dayStart = quota.LogicalDay;
         DateTime local(DateTimeOffset instant) =>

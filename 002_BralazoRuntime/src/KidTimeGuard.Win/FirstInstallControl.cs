@@ -82,6 +82,16 @@ internal static partial class FirstInstallControl {
         return true;
     }
 
+    /// One rename makes the prepared folder the protected root: before it the root is absent, after it
+    /// the root holds the complete first-install state, never anything in between.
+    static void PublishPreparedRoot(string parent, string preparing, string root, Action<string>? checkpoint) {
+        ServiceLayout.RejectReparsePoints(parent);
+        ServiceLayout.RejectReparsePoints(preparing);
+        ServiceLayout.RejectReparsePoints(root);
+        checkpoint?.Invoke("publishing");
+        Directory.Move(preparing, root);
+    }
+
     sealed class JournalOnlyAction : IShutdownAction {
         public ShutdownResult Request()
             => throw new InvalidOperationException("Installation only initializes control intent.");

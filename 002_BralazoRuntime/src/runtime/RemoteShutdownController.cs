@@ -332,6 +332,52 @@ public sealed partial class RemoteShutdownController
     public void Tick(string connection, string? bootId, string? credential,
         Func<ShutdownResult> request, bool dispatch)
         => RunAutomatic(() => TickCore(connection, bootId, credential, request, dispatch));
+    /// Waiting turns into a countdown at the scheduled time; at the deadline the native request is made,
+    /// its intent saved first, and an accepted request is retried while this boot keeps running.
+    private void TickCore(string? connection, string? bootId, string? credential,
+        Func<ShutdownResult>? request, bool dispatch)
+    {
+        if (RecoveryRequired || !HasWork || bootId is null) return;
+        ObserveBoot(bootId); _time.Observe();
+        var now = _time.Now;
+        if (!Pending)
+        {
+            if (_state.NativeIssuedBootId != bootId) Save(_state with { Attempts = 3 });
+            else if (dispatch && request is not null
+                && !(_state.LastAttemptUtc is { } last && now < last.AddSeconds(30)))
+                Dispatch(bootId, request, now);
+            return;
+        }
+        if (!IsForBoot(bootId)) { Finish("wrong-boot"); return; }
+        if (CalendarVerificationRequiredForBoot(bootId) || ExpireMissedReservation(now, bootId)
+            || !AuthorizationMatches(connection!, credential!)) return;
+        if (Receipt!.State == "waiting")
+        {
+            if (now < _state.ScheduledAt) return;
+            Save(_state with { Receipt = Receipt with { State = "countdown" }, LastObservedUtc = now });
+        }
+        if (!dispatch || (ReservationDeadline(now, bootId) ?? Receipt!.DeadlineUtc) is not { } deadline
+            || now < deadline) return;
+        if (request is null) Finish("unavailable");
+        else Dispatch(bootId, request, now);
+    }
+    private void Dispatch(string bootId, Func<ShutdownResult> request, DateTimeOffset now)
+    {
+        var before = _state;
+        _beforeNativeWrite = before;
+        Save(_state with
+        {
+            Receipt = Receipt! with { State = "requesting", ErrorCode = null }, LastObservedUtc = now,
+            Attempts = Math.Min(3, _state.Attempts + 1), LastAttemptUtc = now, NativeIssuedBootId = bootId
+        });
+        _beforeNativeWrite = null;
+        ShutdownResult result;
+        try { result = request(); }
+        catch (NativeDispatchDeferredException) { Save(before); return; }
+        _nativeOutcomeKnown = true;
+        ObserveNativeResult(bootId, result);
+        Finish(result.Accepted ? "requested" : result.ErrorCode == 258 ? "uncertain" : "failed", result.ErrorCode);
+    }
     private string? _observedNativeBootId;
     private ShutdownResult? _observedNativeResult;
     private void ObserveNativeResult(string bootId, ShutdownResult result)
@@ -375,7 +421,7 @@ public sealed partial class RemoteShutdownController
         var originalTime = _time.Capture(); var originalWarning = _time.Warning; var originalNewBootNeedsTime = _newBootNeedsTime;
         try
         {
-            _time.ConfirmServerTime(remote, trustPreviousBoot: true);
+            _time.ConfirmServerTime(remote, approvedAnchor: true);
             _newBootNeedsTime = false;
             var confirmedReceipt = Receipt;
             if (originalNewBootNeedsTime && _state.ScheduledAt is not null)

@@ -219,21 +219,12 @@ public static class LastApprovedFile
                 stream.Write(bytes);
                 stream.Flush(true);
             }
-            for (var attempt = 0; ; attempt++)
-            {
-                try { RejectLinks(path); File.Move(temp, path, overwrite); break; }
-                catch (Exception error) when (attempt < 3 && RetryableReplace(error, path))
-                {
-                    // Only transient sharing, lock and access-denied races may
-                    // retry. Directories and read-only targets fail at once.
-                    Thread.Sleep(25);
-                }
-            }
+            AtomicJournalFile.Replace(temp, path, overwrite);
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
-    private static bool RetryableReplace(Exception error, string path)
+    internal static bool RetryableReplace(Exception error, string path)
     {
         // Windows can report a destination briefly held by another process as a
         // sharing or lock violation. Anything else, including directories and
@@ -262,7 +253,7 @@ public static class LastApprovedFile
 
     }
 
-    private static void RejectLinks(string path)
+    internal static void RejectLinks(string path)
     {
         var full = Path.GetFullPath(path);
         for (string? current = full; current is not null; current = Path.GetDirectoryName(current))
@@ -295,5 +286,23 @@ public static class LastApprovedFile
                 : (null, null);
         }
         catch (Exception error) when (error is JsonException or InvalidDataException or ArgumentException) { return (null, null); }
+    }
+}
+
+/// Moves a fully written staged file over its target in one step.
+public static class AtomicJournalFile
+{
+    public static void Replace(string staged, string path, bool overwrite = true)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try { LastApprovedFile.RejectLinks(path); File.Move(staged, path, overwrite); break; }
+            catch (Exception error) when (attempt < 3 && LastApprovedFile.RetryableReplace(error, path))
+            {
+                // Only transient sharing, lock and access-denied races may
+                // retry. Directories and read-only targets fail at once.
+                Thread.Sleep(25);
+            }
+        }
     }
 }

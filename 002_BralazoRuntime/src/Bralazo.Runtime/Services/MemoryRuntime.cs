@@ -18,7 +18,7 @@ public sealed class ManualUpdateInbox {
     _fence=new AncillaryReplayFence(_file+".recovery-fence");
     try{if(_fence.RecoveryRequired||_fence.ResetPending)throw new InvalidDataException(
         "Manual update recovery fence is unavailable or pending.");
-      _state=LastApprovedFile.Read(_file,8192,Valid,out _)??new(null,null,null,false);
+      _state=LastApprovedFile.Read<ManualUpdateState>(_file,8192,Valid,out _)??new(null,null,null,false);
     }catch(Exception ex)when(isolate&&AncillaryRecoveryRead.StorageError(ex)){
       RecoveryRequired=true;_state=new(null,null,null,false);}
   }

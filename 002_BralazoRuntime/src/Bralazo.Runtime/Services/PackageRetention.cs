@@ -81,6 +81,20 @@ public static partial class PackageRetention {
     Directory.Delete(package);return true;
   }
 
+  /// <summary>Removes owned packages nothing keeps, except the newest <paramref name="retain"/> of them.</summary>
+  public static PackageCleanupResult Collect(string root,IEnumerable<string?> keep,int retain) {
+    static string Normal(string path)=>Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+    var kept=keep.OfType<string>().Select(Normal).ToHashSet(StringComparer.OrdinalIgnoreCase);
+    int removed=0,retained=0,skipped=0;
+    foreach(var package in OwnedPackages(root).OrderByDescending(path=>Version.Parse(Path.GetFileName(path).Split('-')[0]))
+        .ThenByDescending(Directory.GetCreationTimeUtc)){
+      if(kept.Contains(Normal(package))||retain-->0)retained++;
+      else if(RemoveUnreferenced(root,package))removed++;
+      else skipped++;
+    }
+    return new(removed,retained,skipped);
+  }
+
   internal static void CleanupInstalled(string? rollback=null) {
     try{
       var service=ServiceControl.Query();ServiceControl.RequireOwnService(service);

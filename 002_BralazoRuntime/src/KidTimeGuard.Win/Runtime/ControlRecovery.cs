@@ -1,3 +1,4 @@
+global using AncillaryRecoveryRead = Bralazo.Runtime.ControlRecoveryRead;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -15,6 +16,9 @@ internal static class ControlRecoveryRead
         try { return read(); }
         catch (Exception error) when (StorageError(error)) { return unavailable(); }
     }
+
+    /// A LastApprovedFile journal and its approved and configured companions.
+    internal static string[] ApprovedFiles(string file) => [file, file + ".approved", file + ".configured"];
 }
 
 internal sealed class ControlRecoveryCoordinator
@@ -74,8 +78,7 @@ internal sealed class ControlRecoveryCoordinator
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString()))).ToLowerInvariant();
     }
 
-    internal IEnumerable<string> Files =>
-        [_file, _file + ".approved", _file + ".configured"];
+    internal IEnumerable<string> Files => ControlRecoveryRead.ApprovedFiles(_file);
 
     internal void Begin(string[] stores)
     {
@@ -115,5 +118,49 @@ internal static class ControlStorageRetry
             return true;
         }
         catch (Exception storage) when (ControlRecoveryRead.StorageError(storage)) { return false; }
+    }
+}
+
+/// Generation fence of a side journal. A parent-approved repair arms a new generation before it
+/// resets the journal, so a server command issued for the earlier generation can no longer apply.
+internal sealed class AncillaryReplayFence
+{
+    private readonly string _file;
+    private sealed record Journal(int Version = 1, string? Generation = null, bool Pending = false,
+        string? NativeUnknownBootId = null);
+    private Journal _state = new();
+
+    internal AncillaryReplayFence(string file)
+    {
+        _file = file;
+        try
+        {
+            _state = KidTimeGuard.Win.Storage.LastApprovedFile.Read<Journal>(_file, 4096, s => s.Version == 1
+                && (s.Generation is null || Guid.TryParseExact(s.Generation, "D", out _))
+                && s.NativeUnknownBootId is null or { Length: 64 }, out _) ?? new();
+        }
+        catch (Exception error) when (ControlRecoveryRead.StorageError(error)) { RecoveryRequired = true; }
+    }
+
+    internal bool RecoveryRequired { get; private set; }
+    internal bool ResetPending => _state.Pending;
+    internal IEnumerable<string> Files => ControlRecoveryRead.ApprovedFiles(_file);
+    internal string Generation => _state.Generation!;
+
+    /// Commands carry the generation the server last saw; none before the first repair.
+    internal bool Accepts(string? generation) => !RecoveryRequired && !_state.Pending && generation == _state.Generation;
+
+    /// A reset during this boot leaves whether a native request was issued earlier in it unknown.
+    internal bool UnknownNativeForBoot(string? bootId) => bootId is not null && _state.NativeUnknownBootId == bootId;
+
+    internal void Arm(string? bootId = null) => Save(new(1, Guid.NewGuid().ToString("D"), true, bootId));
+
+    internal void CompleteReset() => Save(_state with { Pending = false });
+
+    private void Save(Journal next)
+    {
+        KidTimeGuard.Win.Storage.LastApprovedFile.Write(_file, next);
+        _state = next;
+        RecoveryRequired = false;
     }
 }

@@ -26,7 +26,7 @@ internal sealed class DailyAllowanceForecast
             _selections = Enumerable.Range(0, 7)
                 .Select(i => DailyAllowancePolicy.Resolve(policy, new DateTime(2024, 1, 1).AddDays(i))).ToArray();
         System.TimeOnly parsedBoundary = default;
-        ScheduleRule.TryTime(boundary, ref parsedBoundary);
+        ScheduleRule.TryTime(boundary, out parsedBoundary);
         _boundaryMinutes = parsedBoundary.Hour * 60 + parsedBoundary.Minute;
         DateTime current = Day(now);
         LogicalDay = usageDay is { } last && last.Date > current ? last.Date : current;

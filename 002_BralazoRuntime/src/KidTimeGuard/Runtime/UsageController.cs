@@ -308,7 +308,7 @@ public sealed partial class UsageController
         {
             if (_recoveryFence.RecoveryRequired || _recoveryFence.ResetPending)
                 throw new InvalidDataException("Usage recovery generation is unavailable or pending.");
-            _state = Storage.LastApprovedFile.Read(_file, 16 * 1024, static s => UsageController.ValidCheckpoint(s) && s.Distribution?.Slot is null or >= 0 and <= 1, out var recovered, out _,
+            _state = Storage.LastApprovedFile.Read<UsageJournal>(_file, 16 * 1024, static s => UsageController.ValidCheckpoint(s) && s.Distribution?.Slot is null or >= 0 and <= 1, out var recovered, out _,
                 (value, length) => length <= UsageController.MaximumJournalBytes(value.Version)) ?? new(1, "", 0, null, null, 0, 0, false, null, 0);
             Recovered = recovered;
         }
@@ -700,6 +700,22 @@ public sealed partial class UsageController
     private static bool ValidExactSpans(ObservedUsageSpan[] spans) => spans.Length <= MaximumExactSpans &&
         spans.All(s => s is not null && s.End >= s.Start && double.IsFinite(s.Seconds) && s.Seconds >= 0 && Math.Abs((s.End - s.Start).TotalSeconds - s.Seconds) <= 0.001) &&
         spans.Zip(spans.Skip(1), (a, b) => a.End <= b.Start).All(x => x);
+    private static bool ValidRemoteExtra(RemoteExtraJournal? value) => value is null ||
+        value.Connection is { Length: 64 } && value.Receipt is { } receipt && receipt.Revision is >= 1 and <= 9007199254740991L &&
+        Guid.TryParseExact(receipt.Id, "D", out _) && ExtraStates.Contains(receipt.State) &&
+        (receipt.ActiveGrantId is null || Guid.TryParseExact(receipt.ActiveGrantId, "D", out _)) &&
+        (value.OwnerId is null || Guid.TryParseExact(value.OwnerId, "D", out _));
+    /// The exact spans behind a summary: its memory copy, else the distribution file its reference names and hashes.
+    private ObservedUsageSpan[] ReadDistribution(UsageJournal state)
+    {
+        if (state.MemoryDistribution is { } memory) return memory;
+        if (state.Distribution is not { } reference) return state.CurrentBootUsageSpans ?? [];
+        var payload = Storage.LastApprovedFile.Read<UsageDistributionJournal>(DistributionFile(reference.Slot), MaximumDistributionBytes, ValidDistribution, out _)
+            ?? throw new InvalidDataException("사용 기록 분포 파일을 찾지 못했습니다.");
+        if (payload.Revision != reference.Revision || Hash(payload) != reference.Sha256)
+            throw new InvalidDataException("사용 기록 분포가 요약과 일치하지 않습니다.");
+        return payload.Spans;
+    }
     private void LoadDistribution(bool protectedRuntime = false)
     {
         try { _exactSpans = ReadDistribution(_state); if (_state.Distribution is null) { var migratedBaseline = Math.Max(0, _state.UsedSeconds - _exactSpans.Sum(s => s.Seconds)); _state = _state with { ConfirmedBaselineSeconds = Math.Max(_state.ConfirmedBaselineSeconds, migratedBaseline) }; } }

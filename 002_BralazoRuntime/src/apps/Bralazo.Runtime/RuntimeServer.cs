@@ -36,7 +36,7 @@ public static class RuntimeServer
             using FileStream singleton = new(Path.Combine(paths.Root, "runtime.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             WindowsShutdown? action = service ? new WindowsShutdown() : null;
             BootMarkerReader? boot = service ? new BootMarkerReader() : null;
-            RuntimeEngine engine = new(paths, bootMarkerPath: null, serviceHost: service, action: action, frozenDetector: boot is null ? null : boot.Read, runtimeStopped: service ? DesktopRegistration.DisableForNormalStop : null);
+            RuntimeEngine engine = new(paths, clock: null, service: service, shutdown: action, readBoot: boot is null ? null : boot.Read, normalStop: service ? DesktopRegistration.DisableForNormalStop : null);
             log = new(paths, true);
             using CancellationTokenSource lifetime = CancellationTokenSource.CreateLinkedTokenSource(stop);
             runtimeStop = lifetime.Token;

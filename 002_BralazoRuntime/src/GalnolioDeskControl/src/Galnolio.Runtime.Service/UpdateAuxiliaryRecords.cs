@@ -39,6 +39,22 @@ internal static partial class UpdateAuxiliaryRecords
         value is not null && Regex.IsMatch(value, @"\A[a-f0-9]{8}-(?:[a-f0-9]{4}-){3}[a-f0-9]{12}\z") &&
         value != "00000000-0000-0000-0000-000000000000";
 
+    private static bool ValidFields(UpdateReport report) =>
+        VersionLabel(report.TargetVersion) && VersionLabel(report.SuccessfulVersion) &&
+        (report.RequestId is null || RequestIdLabel(report.RequestId)) &&
+        report.WaitReason is null or "control-recovery" or "shutdown-history-unknown" or "clock-confirmation" or
+            "shutdown-pending" or "parent-settings" or "schedule";
+
+    internal static UpdateJob? ReadJob(string file)
+    {
+        var job = JsonJournal.Read<UpdateJob>(file, maximumBytes: 1048576);
+        if (job is not null && (job.Envelope is null || job.Package is null || job.PreviousRuntime is null ||
+            job.Connection?.Length != 64 || job.TargetVersion is null || !VersionLabel(job.TargetVersion) ||
+            job.Phase is not ("staged" or "handoff" or "applying" or "completed" or "rolled-back" or "recovery-required")))
+            throw new InvalidDataException("업데이트 작업 기록의 내용을 확인할 수 없습니다.");
+        return job;
+    }
+
     internal static string? CheckpointRequestId(UpdateJob job)
     {
         var request = job.ManualRequest;

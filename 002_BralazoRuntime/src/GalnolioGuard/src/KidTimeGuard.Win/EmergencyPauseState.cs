@@ -17,7 +17,7 @@ public sealed class EmergencyPauseController {
  public EmergencyPauseController(string root,TimeProvider clock) {_file=Path.Combine(root,"emergency-pause.json");_clock=clock;Load();}
  void Load() {
   try {
-   var result=LastApprovedFile.Read(_file,4096,Valid,out _);
+   var result=LastApprovedFile.Read<EmergencyPauseJournal>(_file,4096,Valid,out _);
    _state=result??new EmergencyPauseJournal(1,null,false,null,null,false,false,null);
    _pendingWrite=null;_storagePending=_unavailable=false;
   } catch (Exception error) when (StorageError(error)) {

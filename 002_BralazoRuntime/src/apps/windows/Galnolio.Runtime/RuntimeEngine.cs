@@ -849,8 +849,8 @@ public sealed partial class RuntimeEngine
             () => _clock.GetUtcNow());
         _auth = new AuthStore(paths.Root, _clock, CredentialCommitted);
         _store = new DraftStore(paths, _clock,
-            currentKey: null,
-            minimumSchemaVersion: () => _usage.MinimumSettingsSchema);
+            upgradeBarrier: null,
+            compatibilityFloor: () => _usage.MinimumSettingsSchema);
         _log = new LogManager(paths, true);
         if (!_shutdown.RecoveryRequired) _memoryCalendarCorrectionId = _shutdown.PendingCalendarCorrection?.Id;
         _serverStore = new(paths.Root, service);
@@ -1022,6 +1022,15 @@ public sealed partial class RuntimeEngine
         }
 
         return _service ? null : _simulation.Notice;
+    }
+
+    /// Logs the event and queues it for the parent's web event list.
+    private void Record(string category, string name)
+    {
+        try { _log.Info(category, name, name); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        try { _outbox.Add(category, name); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }
 
     public void MarkCleanExit()

@@ -2,9 +2,21 @@ using System.Diagnostics.CodeAnalysis;
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Galnolio.Shared.Activity;
 
 namespace Bralazo.Runtime;
+
+/// ErrorCode 258 (WAIT_TIMEOUT) means the native request's delivery is uncertain.
+public sealed record ShutdownResult(bool Accepted, int? ErrorCode = null);
+
+public interface IShutdownAction
+{
+    ShutdownResult Request();
+}
+
+public interface IConfigurableShutdownAction : IShutdownAction
+{
+    void SetForceShutdown(bool force);
+}
 
 public sealed record CalendarCorrection(
     string Id, DateTimeOffset Before, DateTimeOffset After,
@@ -34,3 +46,19 @@ public sealed record ShutdownJournal(
     bool NativeDeliveryConfirmed = false,
     string? NativeDeliveryBootId = null,
     bool NativeDeliveryEvidenceBound = false);
+
+public sealed record RemoteShutdownJournal(
+    int Format,
+    string? Connection,
+    string? BootId,
+    string? CredentialId,
+    Galnolio.Shared.RemoteShutdownReceipt? Receipt,
+    DateTimeOffset? LastObservedUtc,
+    TrustedClockAnchor? TrustedClock,
+    bool TimeWarning,
+    int Attempts,
+    DateTimeOffset? LastAttemptUtc = null,
+    DateTimeOffset? ScheduledAt = null,
+    string? NativeIssuedBootId = null,
+    string? ConfirmedNativeBootId = null,
+    bool NewBootNeedsTime = false);
