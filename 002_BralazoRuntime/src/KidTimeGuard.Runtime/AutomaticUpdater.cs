@@ -61,6 +61,120 @@ public sealed partial class AutomaticUpdater
         _work=Prepare(snapshot,envelope);
     }
 
+    /// Download → stage → handoff. The package is verified against the offered manifest and staged in a new
+    /// owned package folder; the switch itself runs in a separate SYSTEM process (ApplyPending), because it
+    /// stops and restarts this service. Failures stay in the report; the installed version keeps running.
+    private async Task Prepare(ManagementSnapshot snapshot, string envelope)
+    {
+        string? target = null;
+        try
+        {
+            await _mutex.WaitAsync(stop);
+            try
+            {
+                using var lease = TryLease(_preparationDataParent);
+                if (lease is null) return;
+                UpdateReport current;
+                try { current = ReadPreparationReport(); _auxiliaryFailureReported = false; }
+                catch (Exception ex) when (UpdateAuxiliaryRecords.IsReadFailure(ex))
+                {
+                    if (!_auxiliaryFailureReported) { _auxiliaryFailureReported = true; engine.RequestSynchronization(); }
+                    return;
+                }
+                if (!engine.TryGetUpdateTime(out var now)) { AwaitReadiness(current); return; }
+                var manifest = PcUpdatePackage.Verify(envelope, now, "1.11.1", false);
+                var pending = UpdateAuxiliaryRecords.ReadJob(PreparationJobFile);
+                if (Version.Parse(manifest.Version) == Version.Parse("1.11.1"))
+                {
+                    if (CurrentVersionReport(current, "1.11.1", now, pending is not null && pending.Phase is not ("completed" or "rolled-back")) is { } confirmed)
+                        WritePreparationReport(confirmed);
+                    return;
+                }
+                if (UpdateAuxiliaryRecords.OwnsUnresolvedRecovery(pending)) return;
+                var manual = engine.StartManualUpdate(snapshot.Connection, envelope);
+                if (manual is null && _retry.IsDeferred(current, now, manifest.Version)) return;
+                target = manifest.Version;
+                ClearObsoleteRecoveryTasks(pending, UpdateRecoveryTask.RemoveForMaintenance);
+                var installed = ServiceControl.Query();
+                ServiceControl.RequireOwnService(installed);
+                var previousRuntime = ServiceLayout.RuntimeFromCommand(installed.BinaryPath);
+                var connection = WebSchedule.ConnectionKey(snapshot.Connection);
+                var package = UpdateStaging.TryReuse(pending, envelope, previousRuntime, connection, manifest, ServiceLayout.PackagesRoot);
+                if (package is null)
+                {
+                    WritePreparationReport(current with { State = "downloading", TargetVersion = target, RequestId = manual?.Id,
+                        CheckedAt = now, Error = null, WaitReason = null });
+                    package = await Stage(snapshot.Connection, manual, manifest);
+                }
+                var job = new UpdateJob(envelope, package, previousRuntime, installed.StartType == 2, connection, target, "staged", manual);
+                JsonJournal.Write(PreparationJobFile, job);
+                if (!engine.TryGetUpdateTime(out now) || !engine.IsUpdateContextCurrent(snapshot.Connection) ||
+                    manual is not null && !engine.ManualUpdateAuthorized(manual, snapshot.Connection))
+                {
+                    AwaitReadiness(ReadPreparationReport());
+                    return;
+                }
+                WritePreparationReport(ReadPreparationReport() with { State = "waiting", TargetVersion = target, RequestId = manual?.Id,
+                    CheckedAt = now, Error = null, WaitReason = null });
+                JsonJournal.Write(PreparationJobFile, job with { Phase = "handoff" });
+                lease.Dispose();
+                using var handoff = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(previousRuntime)
+                {
+                    ArgumentList = { "--recover-pending-update", Path.GetFileName(package) }, UseShellExecute = false
+                });
+            }
+            finally { _mutex.Release(); }
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (Exception)
+        {
+            TryReportFailure(() => WritePreparationReport(ReadPreparationReport() with
+            {
+                State = "failed", TargetVersion = target, CheckedAt = engine.TryGetUpdateTime(out var at) ? at : null,
+                Error = "업데이트를 준비하지 못했습니다. 설치된 버전을 유지하며 다음 확인에서 다시 시도합니다.", WaitReason = null
+            }));
+        }
+    }
+
+    private void AwaitReadiness(UpdateReport current)
+    {
+        var waiting = UpdateReportTransitions.AwaitControlReadiness(current);
+        if (waiting != current) WritePreparationReport(waiting with { WaitReason = engine.UpdateWaitReason });
+    }
+
+    /// Downloads the archive while the connection (and any parent request) stays authorized, then writes
+    /// exactly the manifest's files, each checked, into a new owned package folder.
+    private async Task<string> Stage(ServerConnection connection, UpdateRequest? manual, PcUpdateManifest manifest)
+    {
+        var archive = Path.Combine(_preparationRoot, "auto-update-" + Guid.NewGuid().ToString("N") + ".download");
+        try
+        {
+            await DownloadWhileAuthorized(connection, manual, manifest, archive);
+            var payload = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(archive))
+                foreach (var file in manifest.Files)
+                {
+                    var entry = zip.GetEntry(file.Name);
+                    if (entry is null || entry.Length != file.Length)
+                        throw new InvalidDataException("업데이트 파일이 압축 파일에 없거나 크기가 다릅니다: " + file.Name);
+                    var bytes = new byte[file.Length];
+                    using (var input = entry.Open()) input.ReadExactly(bytes);
+                    if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("업데이트 파일이 손상되었습니다: " + file.Name);
+                    payload.Add(file.Name, bytes);
+                }
+            RuntimePayload.Validate(payload);
+            var package = Path.Combine(ServiceLayout.PackagesRoot,
+                manifest.Version + "-" + Guid.NewGuid().ToString("N")[..16].ToUpperInvariant());
+            FileProtection.CreateTrustedDirectory(package, recursive: true);
+            InstalledPackageFiles.Write(package, payload, file => FileProtection.ProtectFile(file, true), null, stop);
+            PcUpdatePackage.ValidateFiles(package, manifest);
+            PackageIntegrity.Validate(package);
+            return package;
+        }
+        finally { if (File.Exists(archive)) File.Delete(archive); }
+    }
+
     public async Task Finish()
     {
         Task? work=_work;
