@@ -1,6 +1,7 @@
 using Bralazo.Runtime;
 using Galnolio.Shared;
 using KidTimeGuard.Win.Models;
+using Xunit;
 
 namespace Galnolio.Tests;
 
@@ -62,7 +63,7 @@ public sealed class RuntimeServerTests : IAsyncLifetime
     {
         var unapproved = await _client.SendAsync(new RuntimeRequest { Command = "save-settings", Draft = new SettingsDraft() });
         Assert.Equal("APPROVAL_REQUIRED", unapproved.Code);
-        Assert.True((await SaveScheduleAsync()).Ok);
+        var r = await SaveScheduleAsync(); Assert.True(r.Ok, r.Code + " " + r.Error);
         var saved = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;
         Assert.Equal("00:01", Assert.Single(saved.Schedules).StartTime);
     }

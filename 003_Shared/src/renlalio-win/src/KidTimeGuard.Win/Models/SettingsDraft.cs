@@ -27,7 +27,7 @@ public sealed class SettingsDraft : INotifyPropertyChanged
     private bool _periodicSync;
     private bool _uploadLogs = true;
     private bool _verboseLogs;
-    private int _editingGraceMinutes = 30;
+    private int _editingGraceMinutes = 10;
     private bool _forceShutdown;
     private bool _dailyLimitEnabled;
     private int _dailyLimitMinutes = 120;
