@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.ServiceProcess;
 using Galnolio.Platform;
 using Galnolio.Shared;
@@ -13,7 +14,7 @@ public static class Program
         return args switch
         {
             ["--data-dir", var data] => await RunPreviewAsync(data),
-            ["--service"] => RunService(),
+            ["--service"] when OperatingSystem.IsWindows() => RunService(),
             ["--recover-pending-update", ..] when args.Length <= 2 => await RecoverPendingUpdateAsync(args.Length == 2 ? args[1] : null),
             _ => Usage(),
         };
@@ -29,6 +30,7 @@ public static class Program
         return await RuntimeServer.RunAsync(data, service: false, stop.Token);
     }
 
+    [SupportedOSPlatform("windows")]
     private static int RunService()
     {
         using RuntimeService service = new();
@@ -51,6 +53,7 @@ public static class Program
 }
 
 /// <summary>Hosts RunAsync as the Windows service GalnolioRuntime: ready → running, stop → the token, its result → the exit code.</summary>
+[SupportedOSPlatform("windows")]
 internal sealed class RuntimeService : ServiceBase
 {
     private readonly CancellationTokenSource _stop = new();

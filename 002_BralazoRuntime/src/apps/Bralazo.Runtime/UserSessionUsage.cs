@@ -27,7 +27,7 @@ internal static class UserSessionUsage
     public static long AwakeTicks() => QueryUnbiasedInterruptTime(out ulong ticks)
         ? (long)ticks : throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
 
-    private struct SessionInfo { public uint Id; public nint Station; public int State; }
+    private readonly record struct SessionInfo(uint Id, nint Station, int State);
     [DllImport("wtsapi32.dll", SetLastError = true)]
     private static extern bool WTSEnumerateSessionsW(nint server, int reserved, int version, out nint sessions, out int count);
     [DllImport("wtsapi32.dll")] private static extern void WTSFreeMemory(nint memory);
