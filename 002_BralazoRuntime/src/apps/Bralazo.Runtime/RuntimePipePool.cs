@@ -18,38 +18,44 @@ internal sealed class RuntimePipePool(Func<bool, NamedPipeServerStream> create, 
     private async Task ListenAsync(Func<NamedPipeServerStream, CancellationToken, Task> serve, CancellationToken token,
         Action<RuntimePipeFailurePhase, Exception> failed)
     {
-        while (!token.IsCancellationRequested)
+        // One instance serves connection after connection: disposing it would drop a client already queued on it.
+        NamedPipeServerStream? pipe = null;
+        try
         {
-            NamedPipeServerStream pipe = Step(RuntimePipeFailurePhase.Create, failed, () =>
+            while (!token.IsCancellationRequested)
             {
-                lock (_open)
+                pipe ??= Step(RuntimePipeFailurePhase.Create, failed, () =>
                 {
-                    ObjectDisposedException.ThrowIf(_disposed, this);
-                    var created = create(!_created);
-                    _created = true;
-                    _open.Add(created);
-                    return created;
-                }
-            });
-            try
-            {
+                    lock (_open)
+                    {
+                        ObjectDisposedException.ThrowIf(_disposed, this);
+                        var created = create(!_created);
+                        _created = true;
+                        _open.Add(created);
+                        return created;
+                    }
+                });
                 try { await pipe.WaitForConnectionAsync(token); }
-                catch (IOException) when (!token.IsCancellationRequested) { continue; }
+                catch (IOException) when (!token.IsCancellationRequested) { Close(ref pipe); continue; }
                 catch (Exception error) when (error is not OperationCanceledException) { failed(RuntimePipeFailurePhase.Connect, error); throw; }
                 try { await serve(pipe, token); }
                 catch (Exception error) when (!token.IsCancellationRequested && ClientFault(error)) { }
                 catch (Exception error) when (error is not OperationCanceledException) { failed(RuntimePipeFailurePhase.Handle, error); throw; }
-                try { if (pipe.IsConnected) pipe.Disconnect(); }
-                catch (IOException) { }
+                try { pipe.Disconnect(); }
+                catch (Exception error) when (error is IOException or InvalidOperationException) { Close(ref pipe); }
                 catch (Exception error) { failed(RuntimePipeFailurePhase.Disconnect, error); throw; }
             }
-            finally
-            {
-                lock (_open) _open.Remove(pipe);
-                pipe.Dispose();
-            }
         }
+        finally { Close(ref pipe); }
         token.ThrowIfCancellationRequested();
+    }
+
+    private void Close(ref NamedPipeServerStream? pipe)
+    {
+        if (pipe is null) return;
+        lock (_open) _open.Remove(pipe);
+        pipe.Dispose();
+        pipe = null;
     }
 
     private static T Step<T>(RuntimePipeFailurePhase phase, Action<RuntimePipeFailurePhase, Exception> failed, Func<T> run)
