@@ -63,7 +63,8 @@ public sealed class RuntimeServerTests : IAsyncLifetime
     {
         var unapproved = await _client.SendAsync(new RuntimeRequest { Command = "save-settings", Draft = new SettingsDraft() });
         Assert.Equal("APPROVAL_REQUIRED", unapproved.Code);
-        var r = await SaveScheduleAsync(); Assert.True(r.Ok, r.Code + " " + r.Error);
+        var saveReply = await SaveScheduleAsync();
+        Assert.True(saveReply.Ok, saveReply.Error);
         var saved = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;
         Assert.Equal("00:01", Assert.Single(saved.Schedules).StartTime);
     }
