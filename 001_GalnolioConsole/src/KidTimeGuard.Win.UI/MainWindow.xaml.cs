@@ -1046,8 +1046,8 @@ public partial class MainWindow
 
     internal void FitToWorkArea(Rect workArea)
     {
-        var availableWidth = Math.Max(1, workArea.Width - 24);
-        var availableHeight = Math.Max(1, workArea.Height - 24);
+        var available = WindowViewport.Available(workArea);
+        var (availableWidth, availableHeight) = (available.Width, available.Height);
         MinWidth = Math.Min(880, availableWidth);
         MinHeight = Math.Min(640, availableHeight);
         Width = Math.Min(1120, availableWidth);

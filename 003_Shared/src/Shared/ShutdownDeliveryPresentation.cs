@@ -55,6 +55,8 @@ public static class ShutdownDeliveryPresentation
         _ => "종료 상태 확인 중",
     };
 
+    public static string OutcomeTitle(ShutdownDeliveryState state) => Summary(state);
+
     public static string ParentMessage(ShutdownDeliveryState state) => state switch
     {
         ShutdownDeliveryState.Confirmed => "Windows에 종료 요청을 전달했습니다. 전달 결과가 확인된 상태이며 전원 꺼짐이 완료됐다는 뜻은 아닙니다. 문서를 지금 저장해 주세요.",

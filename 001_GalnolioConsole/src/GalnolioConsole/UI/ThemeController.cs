@@ -23,7 +23,21 @@ internal sealed class ThemeController : IDisposable
         new("다크", "Dark")
     ];
 
-    public string Selection { get; private set; }
+    public string Selection { get; private set; } = "System";
+
+    public ThemeController(Storage.PathProvider paths)
+    {
+        _preferenceFile = Path.Combine(paths.Root, "ui-preferences.json");
+        try
+        {
+            if (File.Exists(_preferenceFile) && JsonSerializer.Deserialize<Preference>(File.ReadAllText(_preferenceFile))
+                    is { Theme: "System" or "Light" or "Dark" } saved)
+                Selection = saved.Theme;
+            _canSave = true;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { }
+        Apply();
+    }
 
     public bool Select(string selection)
     {

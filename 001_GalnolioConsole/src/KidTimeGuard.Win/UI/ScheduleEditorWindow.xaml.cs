@@ -3,6 +3,7 @@ namespace KidTimeGuard.Win.UI;
 internal enum ScheduleEntryKind
 {
     Whitelist,
+    Allow = Whitelist,
     Blacklist,
     DailyLimit
 }

@@ -36,6 +36,39 @@ internal sealed class MainViewModel : INotifyPropertyChanged
     string _dailyLimitMinutesInput;
     ControlTimeContext? _serviceTimeContext;
     string? _appliedLogicalDay;
+    public MainViewModel(PathProvider paths, LogManager log, ISettingsStore store)
+    {
+        _paths = paths; _log = log; _store = store;
+        _status = ""; LogStatus = ""; _savedDayBoundary = "00:00";
+        _previewDate = DateTime.Now.ToString("yyyy-MM-dd"); _previewTime = DateTime.Now.ToString("HH:mm");
+        Draft = new SettingsDraft();
+        _dailyLimitMinutesInput = Draft.DailyLimitMinutes.ToString(CultureInfo.InvariantCulture);
+        _savedPlan = WeeklySchedulePlan.Create(Draft);
+        Editor = new ScheduleEditor { DayBoundary = Draft.DayBoundary };
+        ExceptionEditor = new DateExceptionEditor(CurrentScheduleDateText);
+        AllowanceEditor = new DailyAllowanceEditor();
+        Logs = [];
+        HistoryRows = [];
+        ScheduleEntryKinds = [new("허용 시간대", ScheduleEntryKind.Allow), new("차단 시간대", ScheduleEntryKind.Blacklist), new("요일별 하루 한도", ScheduleEntryKind.DailyLimit)];
+        ScheduleModes = [new("이 시간에만 허용", ScheduleMode.Allow), new("이 시간에는 차단", ScheduleMode.Blacklist)];
+        ExceptionModes = [new("이 날짜 전체 허용", true), new("이 날짜 전체 차단", false)];
+        BootGraceChoices = [new("15초", 15), new("30초", 30), new("1분", 60), new("5분", 300)];
+        WarningChoices = [new("알림 없음", 0), new("10초 전", 10), new("30초 전", 30), new("1분 전", 60)];
+        ShortcutChoices = ["F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10", "F11", "Insert", "Delete"];
+        FailureChoices = [3, 5, 10, 20];
+        LockoutChoices = [1, 5, 15, 30, 60];
+        EditingGraceChoices = [0, 1, 3, 5, 10];
+        WeeklyCarryoverResetChoices = new[] { "월요일", "화요일", "수요일", "목요일", "금요일", "토요일", "일요일" }
+            .Select((label, day) => new Choice<int>(label, day)).ToArray();
+        Draft.PropertyChanged += DraftPropertyChanged;
+        Draft.Schedules.CollectionChanged += SchedulesChanged;
+        Draft.DateExceptions.CollectionChanged += DateExceptionsChanged;
+        Editor.PropertyChanged += ScheduleEditorChanged;
+        ExceptionEditor.PropertyChanged += ExceptionEditorChanged;
+        InitializeAllowanceEditor();
+        try { ReloadSaved(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException) { }
+    }
     public static string ScheduleSummary(SettingsDraft draft) =>
         $"시간대 일정 {draft.Schedules.Count}개 · 하루 한도 {(draft.DailyLimits?.Count ?? 0) + (draft.DailyLimitEnabled != false ? 1 : 0)}개 · 날짜 예외 {draft.DateExceptions.Count}개";
     public DailyAllowanceEditor AllowanceEditor { get; }

@@ -16,7 +16,7 @@ internal static class ServiceTimePresentation
         };
     }
 
-    internal static string Format(DateTimeOffset? value, ControlTimeContext context, string format)
+    internal static string Format(DateTimeOffset? value, ControlTimeContext context, string format = "MM.dd HH:mm:ss")
     {
         if (value is null) return "시각 확인 필요";
         return TryServiceZone(context, out var zone)
