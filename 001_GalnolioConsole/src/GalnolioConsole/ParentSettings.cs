@@ -73,7 +73,12 @@ public partial class AuthWindow : Window
         ErrorText.Text = ""; _busy = true;
         Galnolio.Shared.RuntimeReply reply;
         try {
-            if (_mode == "login" || _mode == "authorize-action") reply = await _client.LoginAsync(CurrentPassword.Password);
+            if (_mode == "authorize-action")
+            {
+                reply = await _client.SendAsync(new Galnolio.Shared.RuntimeRequest { Command = "authorize-action", Password = CurrentPassword.Password, Action = _action });
+                if (reply.Ok) { if (reply.Token is { } token) _client.Token = token; _client.ApproveAction(_action!, reply.ActionApproval ?? ""); }
+            }
+            else if (_mode == "login") reply = await _client.LoginAsync(CurrentPassword.Password);
             else if (_mode == "recover")
             {
                 if (NewPassword.Password != Confirmation.Password) throw new InvalidOperationException("새 비밀번호 확인이 일치하지 않습니다.");

@@ -9,8 +9,8 @@ public sealed class ScheduleTimeLabelConverter : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        return values.Length == 3 && values[0] is string mode && values[1] is string start && values[2] is string end
-            ? ScheduleRule.DescribeTime(mode, start, end)
+        return values.Length == 3 && values[0] is string start && values[1] is string end && values[2] is string boundary
+            ? ScheduleRule.DescribeTime(start, end, boundary)
             : "";
     }
 
