@@ -110,4 +110,16 @@ public class RuntimeLogicTests
         File.Delete(file + ".lastgood");
         Assert.Throws<InvalidDataException>(() => RecoverableControlJournal.Read(file, () => new Sample(0), _ => { }, out _, true));
     }
+
+    [Fact]
+    public void ShutdownTicketRedeemsOnceAndOnlyForTheProcessItWasIssuedTo()
+    {
+        var hybrid = new HybridShutdown(new ManualClock());
+        hybrid.Expect(Hex('a'), 41);
+        Assert.False(hybrid.Redeem(Hex('a'), 42));
+        Assert.False(hybrid.Redeem(Hex('b'), 41));
+        Assert.True(hybrid.Redeem(Hex('a'), 41));
+        Assert.False(hybrid.Redeem(Hex('a'), 41));
+        Assert.True(hybrid.WaitRedeemed(Hex('a'), TimeSpan.Zero));
+    }
 }
