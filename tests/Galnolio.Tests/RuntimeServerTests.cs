@@ -6,41 +6,8 @@ using Xunit;
 namespace Galnolio.Tests;
 
 /// <summary>The standalone preview run in-process on a temp folder, driven through RuntimeClient as the console does.</summary>
-public sealed class RuntimeServerTests : IAsyncLifetime
+public sealed class RuntimeServerTests : PreviewHarness
 {
-    private const string Password = "parent-pass";
-    private readonly string _root = Directory.CreateTempSubdirectory("galnolio-runtime-").FullName;
-    private readonly CancellationTokenSource _stop = new();
-    private Task<int> _run = Task.FromResult(0);
-    private RuntimeClient _client = null!;
-
-    public async Task InitializeAsync()
-    {
-        _run = Task.Run(() => RuntimeServer.RunAsync(_root, false, _stop.Token));
-        _client = new RuntimeClient(_root);
-        for (int attempt = 0; ; attempt++)
-        {
-            try { if ((await _client.ReadStartupStatusAsync()).RequiresSetup) break; }
-            catch (Exception) when (attempt < 50 && !_run.IsCompleted) { await Task.Delay(100); }
-        }
-        Assert.True((await _client.UpdateAuthAsync(null, Password, false, true)).Ok);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _stop.Cancel();
-        await _run;
-        Directory.Delete(_root, true);
-    }
-
-    private async Task<RuntimeReply> ApprovedAsync(RuntimeRequest request)
-    {
-        var approval = await _client.SendAsync(new RuntimeRequest { Command = "authorize-action", Password = Password, Action = request.Command });
-        _client.Token = approval.Token;
-        _client.ApproveAction(request.Command, approval.ActionApproval!);
-        return await _client.SendAsync(request);
-    }
-
     private async Task<RuntimeReply> SaveScheduleAsync()
     {
         var draft = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;

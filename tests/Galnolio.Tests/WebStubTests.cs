@@ -16,44 +16,12 @@ public sealed class WebStubFactAttribute : FactAttribute
 
 /// <summary>The web connection jobs: the product's ServerConnector against the stand-in, and the preview run
 /// in-process on a temp folder, driven through RuntimeClient as the console does.</summary>
-public sealed class WebStubTests : IAsyncLifetime
+public sealed class WebStubTests : PreviewHarness
 {
     internal static readonly string? Server = Environment.GetEnvironmentVariable("GALNOLIO_WEBSTUB_SERVER");
     private static readonly string Parent = Environment.GetEnvironmentVariable("GALNOLIO_WEBSTUB_PARENT") ?? "";
     private static readonly string Code = Environment.GetEnvironmentVariable("GALNOLIO_WEBSTUB_CODE") ?? "";
-    private const string Password = "parent-pass";
-    private readonly string _root = Directory.CreateTempSubdirectory("galnolio-web-").FullName;
-    private readonly CancellationTokenSource _stop = new();
     private readonly HttpClient _parent = new() { BaseAddress = new Uri(Parent == "" ? "http://127.0.0.1/" : Parent) };
-    private Task<int> _run = Task.FromResult(0);
-    private RuntimeClient _client = null!;
-
-    public async Task InitializeAsync()
-    {
-        _run = Task.Run(() => RuntimeServer.RunAsync(_root, false, _stop.Token));
-        _client = new RuntimeClient(_root);
-        for (int attempt = 0; ; attempt++)
-        {
-            try { if ((await _client.ReadStartupStatusAsync()).RequiresSetup) break; }
-            catch (Exception) when (attempt < 50 && !_run.IsCompleted) { await Task.Delay(100); }
-        }
-        Assert.True((await _client.UpdateAuthAsync(null, Password, false, true)).Ok);
-    }
-
-    public async Task DisposeAsync()
-    {
-        _stop.Cancel();
-        await _run;
-        Directory.Delete(_root, true);
-    }
-
-    private async Task<RuntimeReply> ApprovedAsync(RuntimeRequest request)
-    {
-        var approval = await _client.SendAsync(new RuntimeRequest { Command = "authorize-action", Password = Password, Action = request.Command });
-        _client.Token = approval.Token;
-        _client.ApproveAction(request.Command, approval.ActionApproval!);
-        return await _client.SendAsync(request);
-    }
 
     private async Task<ServerConnection> EnrollAsync()
     {
