@@ -116,7 +116,7 @@ internal static class InstallerWizard
             }
             var application = new App();
             application.InitializeComponent();
-            application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            application.ShutdownMode = ShutdownMode.OnMainWindowClose;
             var theme = new UI.ThemeController(new Storage.PathProvider(sourceDataDirectory));
             try
             {
