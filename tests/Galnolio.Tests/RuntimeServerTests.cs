@@ -45,6 +45,18 @@ public sealed class RuntimeServerTests : PreviewHarness
     }
 
     [Fact]
+    public async Task TimeInfoCarriesTheSavedShortcutKeyAndEmergencyPauseIsRefusedInThePreview()
+    {
+        var draft = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;
+        draft.ShortcutKey = "F5";
+        Assert.True((await ApprovedAsync(new RuntimeRequest { Command = "save-settings", Draft = draft })).Ok);
+        var child = _client.Anonymous();
+        Assert.Equal("F5", (await child.SendAsync(new RuntimeRequest { Command = "time-info" })).ShortcutKey);
+        var pause = (await child.SendAsync(new RuntimeRequest { Command = "emergency-pause" })).EmergencyPause!;
+        Assert.Equal(("service-required", 0), (pause.State, pause.HoldRemainingSeconds));
+    }
+
+    [Fact]
     public async Task GrantedExtraTimeShowsInStatusUntilCancelled()
     {
         var granted = await ApprovedAsync(new RuntimeRequest { Command = "grant-extra-time", ExtraMinutes = 30 });

@@ -70,7 +70,8 @@ public sealed partial class RuntimeEngine
         return new RuntimeReply
         {
             ProtectedService = _service,
-            ChildTimeInfo = ProjectChildTimeInfo()
+            ChildTimeInfo = ProjectChildTimeInfo(),
+            ShortcutKey = _draft.ShortcutKey
         };
     }
 
