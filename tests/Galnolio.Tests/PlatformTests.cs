@@ -17,6 +17,27 @@ public class PlatformTests
     }
 
     [Fact]
+    public void PackageHoldsEveryAssemblyTheServiceHostLoadsOnWindows()
+    {
+        // The installer copies the package from the console's build folder (ServiceInstaller.ReadPackage).
+        var test = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+        var console = Path.Combine(test.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "001_GalnolioConsole", "bin", test.Parent.Name, "net10.0-windows");
+        using var deps = JsonDocument.Parse(File.ReadAllText(Path.Combine(console, "Bralazo.Runtime.deps.json")));
+        foreach (var library in deps.RootElement.GetProperty("targets").EnumerateObject().Single().Value.EnumerateObject())
+        {
+            var windows = library.Value.TryGetProperty("runtimeTargets", out var targets)
+                ? targets.EnumerateObject().Where(asset => asset.Value.GetProperty("rid").GetString() == "win").Select(asset => asset.Name).ToArray() : [];
+            var loaded = windows.Length > 0 ? windows : library.Value.TryGetProperty("runtime", out var runtime)
+                ? runtime.EnumerateObject().Select(asset => Path.GetFileName(asset.Name)).ToArray() : [];
+            foreach (var file in loaded)
+            {
+                Assert.Contains(file, ServiceLayout.PackageFiles);
+                Assert.True(File.Exists(Path.Combine(console, file)), file);
+            }
+        }
+    }
+
+    [Fact]
     public void UpdateManifestIsRefusedWhenExpiredOrItsFilesDiffer()
     {
         var package = Directory.CreateTempSubdirectory().FullName;

@@ -17,8 +17,14 @@ public static class ServiceLayout
         "Bralazo.Notice.exe", "Bralazo.Notice.dll", "Bralazo.Notice.runtimeconfig.json", "Bralazo.Notice.deps.json",
         "Galnolio.Shared.dll", "Galnolio.Platform.dll"
     ];
-    /// <summary>Every file of a package: the product's files, the service host's library and the bundled .NET.</summary>
-    public static readonly string[] PackageFiles = [.. CorePackageFiles, "System.ServiceProcess.ServiceController.dll", .. RuntimePayload.BundledFiles.Keys];
+    /// <summary>Every file of a package: the product's files, the service host's libraries (as Bralazo.Runtime.deps.json
+    /// resolves them on Windows) and the bundled .NET.</summary>
+    public static readonly string[] PackageFiles =
+    [
+        .. CorePackageFiles, "System.ServiceProcess.ServiceController.dll", "runtimes/win/lib/net10.0/System.ServiceProcess.ServiceController.dll",
+        "runtimes/win/lib/net10.0/System.Diagnostics.EventLog.dll", "runtimes/win/lib/net10.0/System.Diagnostics.EventLog.Messages.dll",
+        .. RuntimePayload.BundledFiles.Keys
+    ];
     /// <summary>Files older packages carried (the packed .NET runtime) that cleanup still owns.</summary>
     public static readonly string[] LegacyPackageFiles = ["runtime-index.json", "runtime.pack"];
     /// <summary>Files an older flat installation put directly in the install root.</summary>
