@@ -13,17 +13,26 @@ public abstract class PreviewHarness : IAsyncLifetime
     protected readonly CancellationTokenSource _stop = new();
     protected Task<int> _run = Task.FromResult(0);
     protected RuntimeClient _client = null!;
+    protected string _recoveryCode = null!;
 
     public async Task InitializeAsync()
     {
-        _run = Task.Run(() => RuntimeServer.RunAsync(_root, false, _stop.Token));
         _client = new RuntimeClient(_root);
+        Assert.True((await StartAsync()).RequiresSetup);
+        var registered = await _client.UpdateAuthAsync(null, Password, false, true);
+        Assert.True(registered.Ok);
+        _recoveryCode = registered.RecoveryCode!;
+    }
+
+    /// <summary>Starts the preview on the folder and returns its first status once it answers.</summary>
+    protected async Task<RuntimeReply> StartAsync()
+    {
+        _run = Task.Run(() => RuntimeServer.RunAsync(_root, false, _stop.Token));
         for (int attempt = 0; ; attempt++)
         {
-            try { if ((await _client.ReadStartupStatusAsync()).RequiresSetup) break; }
+            try { return await _client.ReadStartupStatusAsync(); }
             catch (Exception) when (attempt < 50 && !_run.IsCompleted) { await Task.Delay(100); }
         }
-        Assert.True((await _client.UpdateAuthAsync(null, Password, false, true)).Ok);
     }
 
     public async Task DisposeAsync()

@@ -26,6 +26,17 @@ public sealed class RuntimeServerTests : PreviewHarness
     }
 
     [Fact]
+    public async Task RecoveryCodeFromRegistrationResetsThePasswordAndAChangeNeedsTheCurrentOne()
+    {
+        Assert.Equal("RECOVERY_CODE", (await _client.RecoverPasswordAsync("AAAAA-AAAAA-AAAAA-AAAAA", "recovered-pass")).Code);
+        Assert.True((await _client.RecoverPasswordAsync(_recoveryCode, "recovered-pass")).Ok);
+        Assert.Equal("AUTH_FAILED", (await _client.UpdateAuthAsync(Password, "changed-pass", false, true)).Code);
+        Assert.True((await _client.UpdateAuthAsync("recovered-pass", "changed-pass", false, true)).Ok);
+        Assert.Equal("AUTH_FAILED", (await _client.LoginAsync("recovered-pass")).Code);
+        Assert.True((await _client.LoginAsync("changed-pass")).SessionValid);
+    }
+
+    [Fact]
     public async Task SaveSettingsNeedsApprovalThenGetSettingsReturnsTheSchedule()
     {
         var unapproved = await _client.SendAsync(new RuntimeRequest { Command = "save-settings", Draft = new SettingsDraft() });
@@ -34,6 +45,31 @@ public sealed class RuntimeServerTests : PreviewHarness
         Assert.True(saveReply.Ok, saveReply.Error);
         var saved = (await _client.SendAsync(new RuntimeRequest { Command = "get-settings" })).Draft!;
         Assert.Equal("00:01", Assert.Single(saved.Schedules).StartTime);
+    }
+
+    [Fact]
+    public async Task SaveIsListedInTheChangeHistoryAndTheActivityLog()
+    {
+        var saved = (await SaveScheduleAsync()).Draft!;
+        var history = (await _client.SendAsync(new RuntimeRequest { Command = "get-history" })).History!;
+        Assert.Equal(saved.Revision, history[^1].Revision);
+        Assert.Contains((await _client.SendAsync(new RuntimeRequest { Command = "get-events" })).Events!, e => e.EventName == "draft.saved");
+    }
+
+    [Fact]
+    public async Task ADamagedSavedScheduleIsReportedAtStartAndAnApprovedRepairMendsIt()
+    {
+        Assert.Equal("POLICY_NOT_DAMAGED", (await ApprovedAsync(new RuntimeRequest { Command = "repair-policy" })).Code);
+        await SaveScheduleAsync();
+        Assert.True((await ApprovedAsync(new RuntimeRequest { Command = "stop-runtime" })).Ok);
+        Assert.Equal(0, await _run.WaitAsync(TimeSpan.FromSeconds(10)));
+        File.WriteAllText(Path.Combine(_root, "ui-draft.json.approved"), "{");
+
+        await StartAsync();
+        Assert.True((await _client.LoginAsync(Password)).Protection!.PolicyUnavailable);
+        Assert.True((await ApprovedAsync(new RuntimeRequest { Command = "repair-policy" })).Ok);
+        Assert.False((await _client.SendAsync(new RuntimeRequest { Command = "status" })).Protection!.PolicyUnavailable);
+        Assert.True((await SaveScheduleAsync()).Ok);
     }
 
     [Fact]
