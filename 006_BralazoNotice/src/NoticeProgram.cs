@@ -97,7 +97,7 @@ public static class NoticeProgram
 
     internal static string EmergencyText(RuntimeReply reply) => reply.EmergencyPause switch
     {
-        { State: "holding", HoldRemainingSeconds: var hold } => $"긴급 보류 중이에요.\n남은 시간: {hold / 60}분 {hold % 60}초",
+        { State: "holding", HoldRemainingSeconds: var hold } => "긴급 보류 중이에요." + NoticeWindow.Remaining(hold),
         { State: "service-required" } => "긴급 보류는 설치된 관리 서비스에서만 사용할 수 있어요.",
         { State: "boot-unknown" } => "이번 부팅을 확인하지 못해 긴급 보류를 사용할 수 없어요.",
         { State: "storage-unavailable" } => "종료 제어 기록을 확인할 수 없어 긴급 보류를 사용할 수 없어요.",
@@ -153,7 +153,9 @@ internal sealed class NoticeWindow : Window
         if (!come && !near && !holding) return null;
         var text = new StringBuilder(info.ControlMessage ?? info.Message);
         if (info.NextBlockedAtUtc is not null && !string.IsNullOrEmpty(info.NextBlockedLabel)) text.Append("\n종료 예정: ").Append(info.NextBlockedLabel);
-        if (info.HoldRemainingSeconds is > 0 and var hold) text.Append($"\n남은 시간: {hold / 60}분 {hold % 60}초");
+        if (info.HoldRemainingSeconds is > 0 and var hold) text.Append(Remaining(hold));
         return text.ToString();
     }
+
+    internal static string Remaining(long seconds) => $"\n남은 시간: {seconds / 60}분 {seconds % 60}초";
 }
