@@ -38,6 +38,28 @@ public class PlatformTests
     }
 
     [Fact]
+    public void UninstallRemovesAWrittenPackageWholeAndReportsAForeignFile()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var package = Path.Combine(root, "1.11.1-0123456789ABCDEF");
+        var foreignFile = Path.Combine(package, "runtimes", "win", "lib", "net10.0", "foreign.dll");
+        Bralazo.Runtime.InstalledPackageRemoval Install(bool foreign)
+        {
+            Directory.CreateDirectory(package);
+            Bralazo.Runtime.InstalledPackageFiles.Write(package, ServiceLayout.PackageFiles.ToDictionary(name => name, name => Array.Empty<byte>()));
+            if (foreign) File.WriteAllText(foreignFile, "x");
+            return Bralazo.Runtime.InstalledPackageFiles.Remove(root, package, file => { File.Delete(file); return false; }, _ => throw new IOException());
+        }
+
+        Assert.False(Install(false).RetainedUnknownFiles);
+        Assert.False(Directory.Exists(package));
+        Assert.True(Install(true).RetainedUnknownFiles);
+        Assert.True(File.Exists(foreignFile));
+        Assert.False(File.Exists(Path.Combine(package, "Bralazo.Runtime.exe")));
+        Directory.Delete(root, true);
+    }
+
+    [Fact]
     public void UpdateManifestIsRefusedWhenExpiredOrItsFilesDiffer()
     {
         var package = Directory.CreateTempSubdirectory().FullName;

@@ -290,12 +290,16 @@ internal static class InstallerWizard
             if (temporarySource is not null)
             {
                 ServiceLayout.RejectReparsePoints(temporarySource);
-                foreach (var name in new[] { "auth.json", "runtime.lock", "ui-draft.json" })
+                foreach (var name in new[] { "auth.json", "auth.json.approved", "auth.json.configured", "runtime.lock", "ui-draft.json" })
                 {
                     var file = Path.Combine(temporarySource, name);
                     ServiceLayout.RejectReparsePoints(file);
                     if (File.Exists(file)) File.Delete(file);
                 }
+                var logs = Path.Combine(temporarySource, "logs");
+                ServiceLayout.RejectReparsePoints(logs);
+                if (Directory.Exists(logs) && !Directory.EnumerateFileSystemEntries(logs).Any())
+                    Directory.Delete(logs);
                 if (!Directory.EnumerateFileSystemEntries(temporarySource).Any())
                     Directory.Delete(temporarySource);
             }
