@@ -111,20 +111,11 @@ public static class InstalledPackageFiles {
             }
             return removeFile(file);
         }
-        // Every other file the manifest records is owned too, with the
-        // folders it leaves empty (runtimes/win/lib/net10.0).
-        var directories = new HashSet<string>(runtimePlan.Item2, StringComparer.OrdinalIgnoreCase);
-        foreach (var file in runtimePlan.Item1.Concat((inventory?.Keys ?? Enumerable.Empty<string>()).Select(name =>
-            Path.GetFullPath(Path.Combine(package, name)))).Distinct(StringComparer.OrdinalIgnoreCase)) {
-            for (var parent = Directory.GetParent(file); parent != null &&
-                 parent.FullName.StartsWith(package + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-                 parent = parent.Parent)
-                directories.Add(parent.FullName);
-            if (!ScheduleFile(file)) continue;
+        foreach (var file in runtimePlan.Item1) if (ScheduleFile(file)) {
             scheduled.Add(file);
             nullRemoved = true;
         }
-        foreach (var runtime in directories.OrderByDescending(path => path.Length)) {
+        foreach (var runtime in runtimePlan.Item2) {
             ServiceLayout.RejectReparsePoints(runtime);
             if (!Directory.Exists(runtime)) continue;
             if (!Directory.EnumerateFileSystemEntries(runtime).Any()) {

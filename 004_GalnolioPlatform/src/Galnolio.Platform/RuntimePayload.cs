@@ -538,13 +538,12 @@ public static class RuntimePayload {
             if (recorded.Count > 4096) throw new IOException("설치 파일 목록이 너무 큽니다.");
             foreach (var relative in recorded.Keys) {
                 if (!IsSafeRelativeName(relative)) throw new IOException("설치 파일 경로가 올바르지 않습니다.");
-                if (relative.StartsWith("dotnet/", StringComparison.Ordinal)) {
-                    var current = Path.GetFullPath(Path.Combine(package,relative));
-                    ServiceLayout.RejectReparsePoints(current);
-                    files.Add(current);
-                    for (var parent = Directory.GetParent(current); parent != null && !parent.FullName.Equals(package,StringComparison.OrdinalIgnoreCase); parent = parent.Parent)
-                        directories.Add(parent.FullName);
-                }
+                // Every recorded file is owned, not only dotnet/ (runtimes/win/lib/net10.0 too).
+                var current = Path.GetFullPath(Path.Combine(package,relative));
+                ServiceLayout.RejectReparsePoints(current);
+                files.Add(current);
+                for (var parent = Directory.GetParent(current); parent != null && !parent.FullName.Equals(package,StringComparison.OrdinalIgnoreCase); parent = parent.Parent)
+                    directories.Add(parent.FullName);
             }
         }
         return (files.ToArray(), directories.OrderByDescending(path=>path.Length).ToArray());
