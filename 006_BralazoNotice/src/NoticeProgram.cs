@@ -64,7 +64,8 @@ public static class NoticeProgram
                     shortcut = reply.ShortcutKey;
                 }
             }
-            catch (Exception error) when (error is IOException or OperationCanceledException or UnauthorizedAccessException) { window.Present(null, DateTimeOffset.UtcNow); }
+            catch (Exception error) when (error is IOException or OperationCanceledException or UnauthorizedAccessException
+                or InvalidDataException or System.Text.Json.JsonException) { window.Present(null, DateTimeOffset.UtcNow); }
             finally { busy = false; }
         };
         timer.Start();

@@ -70,6 +70,7 @@ public partial class AuthWindow : Window
     }
     private async void OnSubmit(object sender, RoutedEventArgs args)
     {
+        if (_busy) return;
         ErrorText.Text = ""; _busy = true;
         Galnolio.Shared.RuntimeReply reply;
         try {

@@ -109,7 +109,11 @@ internal sealed class AgentApplicationContext : IDisposable
                 _application.Shutdown();
                 return 0;
             }
-            NoticeLauncher.Start(_client);
+            try { NoticeLauncher.Start(_client); }
+            catch (Exception error) when (error is IOException or System.ComponentModel.Win32Exception)
+            {
+                // As in the public-time path, the parent window opens without the notice client.
+            }
             var window = new MainWindow(_paths, _log, _client);
             _application.MainWindow = window;
             _application.ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -60,7 +60,8 @@ public partial class MainWindow
             if (!_closed && !_parentViewLocked && generation == _appliedQueryGeneration)
                 PresentAppliedTimeInfo(reply.Ok ? reply.ChildTimeInfo : null);
         }
-        catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException
+            or InvalidDataException or JsonException)
         {
             if (!_closed && !_parentViewLocked && generation == _appliedQueryGeneration)
                 PresentAppliedTimeInfo(null);

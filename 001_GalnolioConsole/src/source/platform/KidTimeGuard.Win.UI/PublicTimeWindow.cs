@@ -35,7 +35,8 @@ public partial class PublicTimeWindow : Window
             var reply = await _client.SendAsync(new RuntimeRequest { Command = "time-info" }, 1500);
             if (!_closed) Present(reply);
         }
-        catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException
+            or InvalidDataException or System.Text.Json.JsonException)
         { if (!_closed) Present(null); }
         finally { _busy = false; }
     }
