@@ -122,4 +122,38 @@ public class RuntimeLogicTests
         Assert.False(hybrid.Redeem(Hex('a'), 41));
         Assert.True(hybrid.WaitRedeemed(Hex('a'), TimeSpan.Zero));
     }
+
+    [Fact]
+    public void BootJournalReadDuringAStorageRetryKeepsTheSavedBypass()
+    {
+        var root = Root();
+        var clock = new ManualClock();
+        var marker = new BootMarker(Hex('b'), clock.GetUtcNow(), "cold");
+        var first = new BootSession(root, clock);
+        first.Update(marker, 15, clock.GetUtcNow());
+        first.SetBypass(true);
+        BootSession resumed;
+        using (new FileStream(Path.Combine(root, "boot-session.json.approved"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            resumed = BootSession.OpenForRuntime(root, clock);
+            Assert.True(resumed.StoragePending);
+            resumed.Update(marker, 15, clock.GetUtcNow());
+        }
+        Assert.True(resumed.TryResumeStorage());
+        resumed.Update(marker, 15, clock.GetUtcNow());
+        Assert.True(resumed.Snapshot.Bypassed);
+    }
+
+    [Fact]
+    public void AllowanceForecastWithoutCarryoverCountsTodaysUseAndOnlyContinuousUseAhead()
+    {
+        var now = new DateTimeOffset(2025, 3, 3, 9, 0, 0, TimeSpan.Zero);
+        var quota = new DailyAllowanceForecast(new UsageSnapshot(true, 60, 1800, 1800, null, "available"), now, TimeZoneInfo.Utc, "00:00", null);
+        Assert.Equal(now.AddMinutes(30), quota.ExhaustionAt(now, false));
+        Assert.Equal(now.AddMinutes(30), quota.ExhaustionAt(now.AddMinutes(10), true));
+        var idle = quota.SnapshotAt(now.AddMinutes(10), false);
+        Assert.Equal((1800L, 1800L), (idle.UsedSeconds, idle.RemainingSeconds));
+        var busy = quota.SnapshotAt(now.AddMinutes(10), true);
+        Assert.Equal((2400L, 1200L), (busy.UsedSeconds, busy.RemainingSeconds));
+    }
 }

@@ -149,6 +149,7 @@ public sealed class BootSession
         int minimumStartupSeconds, long? observedTimestamp = null)
     {
         if (RecoveryRequired) return false;
+        if (_reloadPending && !TryResumeStorage()) return false;
         if (marker is null) return false;
         if (marker.Id.Length != 64 ||
             graceSeconds is not (15 or 30 or 60 or 300) ||

@@ -35,7 +35,9 @@ public static partial class PackageRetention {
     ServiceLayout.RejectReparsePoints(manifestPath);
     if(File.Exists(manifestPath)){
       if(new FileInfo(manifestPath).Length>1024*1024)return false;
-      var manifest=JsonSerializer.Deserialize<Dictionary<string,string>>(File.ReadAllText(manifestPath));
+      Dictionary<string,string>? manifest;
+      try{manifest=JsonSerializer.Deserialize<Dictionary<string,string>>(File.ReadAllText(manifestPath));}
+      catch(JsonException){return false;}
       if(manifest is null||manifest.Count>4096)return false;
       foreach(var (name,hash) in manifest){
         if(!RuntimePayload.IsSafeRelativeName(name)||!Regex.IsMatch(hash??"","^[A-Fa-f0-9]{64}$")||

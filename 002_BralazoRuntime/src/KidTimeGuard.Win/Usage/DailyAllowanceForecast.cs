@@ -94,7 +94,7 @@ internal sealed class DailyAllowanceForecast
     {
         DailyAllowanceSelection selected = SelectionAt(start);
         if (!selected.Enabled) return null;
-        if (!CarryEnabled) return start.AddMinutes(selected.Minutes);
+        if (!CarryEnabled) return start.AddSeconds(RemainingAt(start, continuousUse));
         var budget = BudgetAt(start, continuousUse);
         return start.AddSeconds(Math.Max(0, selected.Minutes * 60L + budget.Opening - budget.Active));
     }
@@ -102,9 +102,9 @@ internal sealed class DailyAllowanceForecast
     public UsageSnapshot SnapshotAt(DateTimeOffset at, bool continuousUse)
     {
         DailyAllowanceSelection selected = SelectionAt(at);
-        var budget = CarryEnabled ? BudgetAt(at, continuousUse) : (Opening: 0d, Active: Math.Max(0, selected.Minutes * 60L - RemainingAt(at)));
+        var budget = CarryEnabled ? BudgetAt(at, continuousUse) : (Opening: 0d, Active: Math.Max(0, selected.Minutes * 60L - RemainingAt(at, continuousUse)));
         long carried = (long)Math.Floor(budget.Opening);
-        long remaining = CarryEnabled ? Math.Max(0, (long)Math.Ceiling(selected.Minutes * 60L + carried - budget.Active)) : RemainingAt(at);
+        long remaining = CarryEnabled ? Math.Max(0, (long)Math.Ceiling(selected.Minutes * 60L + carried - budget.Active)) : RemainingAt(at, continuousUse);
         DateTimeOffset? reset = _usage.CarryResetAtUtc;
         if (CarryEnabled)
         {
@@ -116,17 +116,17 @@ internal sealed class DailyAllowanceForecast
             RemainingSeconds = remaining, CarryResetAtUtc = reset };
     }
 
-    public long RemainingAt(DateTimeOffset at)
+    public long RemainingAt(DateTimeOffset at, bool continuousUse = true)
     {
         LogicalDayInterval target = Interval(at);
         DailyAllowanceSelection selected = SelectionAt(at);
         if (CarryEnabled)
         {
-            var budget = BudgetAt(at, continuousUse: true);
+            var budget = BudgetAt(at, continuousUse);
             return Math.Max(0, (long)Math.Ceiling(selected.Minutes * 60L + budget.Opening - budget.Active));
         }
-        double raw = target.Date <= LogicalDay ? CurrentRemaining(selected) - (at - _now).TotalSeconds
-            : selected.Minutes * 60 - (at - target.Start).TotalSeconds;
+        double raw = target.Date <= LogicalDay ? CurrentRemaining(selected) - (continuousUse ? (at - _now).TotalSeconds : 0)
+            : selected.Minutes * 60 - (continuousUse ? (at - target.Start).TotalSeconds : 0);
         return Math.Max(0, (long)Math.Ceiling(raw));
     }
 
