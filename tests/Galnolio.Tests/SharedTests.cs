@@ -51,4 +51,16 @@ public class SharedTests
         Assert.Equal("\"delivery_attempted_final\"", JsonSerializer.Serialize(ShutdownDeliveryState.Sent));
         Assert.Equal("\"Whitelist\"", JsonSerializer.Serialize(ScheduleMode.AllowOnly));
     }
+
+    [Fact]
+    public void HostVerificationWritesTheHostAndNamesNoWinFormsWhereNoneIsLoaded()
+    {
+        var output = Path.Combine(Directory.CreateTempSubdirectory("galnolio-").FullName, "host.json");
+        Assert.True(RuntimeDiagnostics.TryRun(["--verify-host", output], out var exit));
+        using var host = JsonDocument.Parse(File.ReadAllText(output));
+        Assert.Equal((0, "1.11.1"), (exit, host.RootElement.GetProperty("app").GetString()));
+        Assert.Equal(JsonValueKind.Null, host.RootElement.GetProperty("sharedWinForms").ValueKind);
+        Assert.True(RuntimeDiagnostics.TryRun(["--verify-host", output], out exit));
+        Assert.Equal(1, exit);
+    }
 }

@@ -37,7 +37,8 @@ public static class RuntimeDiagnostics
                 processPath = Environment.ProcessPath,
                 baseDirectory = AppContext.BaseDirectory,
                 dotnetWindowsDesktopRoot = desktop,
-                sharedWinForms = typeof(object).Assembly.Location,
+                sharedWinForms = AppDomain.CurrentDomain.GetAssemblies()
+                    .FirstOrDefault(a => a.GetName().Name == "System.Windows.Forms")?.Location,
                 nativeHost = process.Modules.Cast<ProcessModule>()
                     .Where(m => m.ModuleName is "coreclr.dll" or "hostfxr.dll"
                         or "hostpolicy.dll")
