@@ -21,7 +21,7 @@ public class PlatformTests
     {
         // The installer copies the package from the console's build folder (ServiceInstaller.ReadPackage).
         var test = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var console = Path.Combine(test.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "001_GalnolioConsole", "bin", test.Parent.Name, "net10.0-windows");
+        var console = Path.Combine(test.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "Galnolio.Console", "bin", test.Parent.Name, "net10.0-windows");
         using var deps = JsonDocument.Parse(File.ReadAllText(Path.Combine(console, "Bralazo.Runtime.deps.json")));
         foreach (var library in deps.RootElement.GetProperty("targets").EnumerateObject().Single().Value.EnumerateObject())
         {
