@@ -28,7 +28,7 @@ public static class FileProtection
             var rights = (int)rule.FileSystemRights;
             if (Trusted(sid))
             {
-                var complete = ((rights & 0x1F01FF) == 0x1F01FF || (rights & 0x10000000) != 0)
+                var complete = ((rights & (int)FileSystemRights.FullControl) == (int)FileSystemRights.FullControl || (rights & 0x10000000) != 0)
                     && (rule.PropagationFlags & PropagationFlags.InheritOnly) == 0
                     && (!inherit || (rule.InheritanceFlags & Inherited) == Inherited);
                 system |= complete && sid.IsWellKnown(WellKnownSidType.LocalSystemSid);

@@ -33,9 +33,9 @@ public static class PackageIntegrity
                 throw new IOException("설치 파일이 변경되었거나 손상되었습니다: " + file);
             }
         }
-        foreach (var (name, (_, major)) in RuntimePayload.BundledFiles)
+        foreach (var (name, (_, sha256)) in RuntimePayload.BundledFiles)
         {
-            if (expected[name] != major) throw new IOException("내장 .NET 버전이 배포본과 다릅니다.");
+            if (expected[name] != sha256) throw new IOException("내장 .NET 버전이 배포본과 다릅니다.");
         }
     }
 }

@@ -507,11 +507,11 @@ public static class RuntimePayload {
     public static bool IsSafeRelativeName(string name) => !string.IsNullOrEmpty(name) && name.Length<=240 && name.Split('/').All(part =>
         Regex.IsMatch(part, "^[a-zA-Z0-9_.-]+$") && part != "." && part != ".." && !part.EndsWith('.') && !Regex.IsMatch(part.Split('.')[0], "^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])$", RegexOptions.IgnoreCase));
 
-    private static (string Archive, string[] Names) ParseIndex(byte[] bytes) {
+    private static (string ArchiveSha256, string[] Names) ParseIndex(byte[] bytes) {
         if (bytes.Length > MaximumSize("runtime-index.json")) throw new IOException("내장 .NET 목록이 너무 큽니다.");
         using var json = JsonDocument.Parse(bytes);
-        var archive = json.RootElement.GetProperty("archiveSha256").GetString() ?? "";
-        if (!Regex.IsMatch(archive, "^[A-F0-9]{64}$")) throw new IOException("내장 .NET 목록 해시가 올바르지 않습니다.");
+        var archiveSha256 = json.RootElement.GetProperty("archiveSha256").GetString() ?? "";
+        if (!Regex.IsMatch(archiveSha256, "^[A-F0-9]{64}$")) throw new IOException("내장 .NET 목록 해시가 올바르지 않습니다.");
         var properties = json.RootElement.GetProperty("files").EnumerateObject().ToArray();
         if (properties.Length < 1 || properties.Length > 4096) throw new IOException("내장 .NET 목록 수가 올바르지 않습니다.");
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
@@ -523,7 +523,7 @@ public static class RuntimePayload {
             total += length;
         }
         if (total > 536870912) throw new IOException("내장 .NET 파일 크기가 너무 큽니다.");
-        return (archive, names.ToArray());
+        return (archiveSha256, names.ToArray());
     }
     public static (string[] Files, string[] Directories) CleanupPlan(string package) {
         package = Path.GetFullPath(package);
@@ -553,11 +553,11 @@ public static class RuntimePayload {
         ServiceLayout.RejectReparsePoints(index); ServiceLayout.RejectReparsePoints(root);
         if(!File.Exists(index)||!Directory.Exists(root)) return ([],[]);
         if (new FileInfo(index).Length>MaximumSize("runtime-index.json")) throw new IOException("내장 .NET 목록이 너무 큽니다.");
-        var (archive,names)=ParseIndex(File.ReadAllBytes(index));
+        var (archiveSha256,names)=ParseIndex(File.ReadAllBytes(index));
         var files=new List<string>(); var dirs=new HashSet<string>(StringComparer.OrdinalIgnoreCase){root};
         foreach(var directory in Directory.EnumerateDirectories(root).Take(256)) {
             var name=Path.GetFileName(directory);
-            if(!Regex.IsMatch(name,"^"+archive+"(?:-(?:repair|stage)-[A-F0-9]{32})?$")) continue;
+            if(!Regex.IsMatch(name,"^"+archiveSha256+"(?:-(?:repair|stage)-[A-F0-9]{32})?$")) continue;
             ServiceLayout.RejectReparsePoints(directory); dirs.Add(directory);
             foreach(var relative in names) { var file=Path.GetFullPath(Path.Combine(directory,relative)); ServiceLayout.RejectReparsePoints(file); files.Add(file); for(var parent=Directory.GetParent(file);parent!=null&&parent.FullName.StartsWith(directory+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);parent=parent.Parent)dirs.Add(parent.FullName); }
         }
