@@ -62,7 +62,7 @@ internal sealed class ConditionalPayload {
             connection.DeviceId + "|" + connection.DeviceToken);
 
     internal static string Hash(string value) =>
-        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(value))).
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).
             ToLowerInvariant();
 
     internal string? Known(string key) => key == _key ? _hash : null;
@@ -73,7 +73,7 @@ internal sealed class ConditionalPayload {
         hash is null || Known(key) != hash ? null : new Dictionary<string, string> {
             ["X-Galnolio-Policy-Known"] = hash,
             ["X-Galnolio-Policy-Content-Known"] = contentHash ?? "",
-            ["X-Galnolio-Policy-Revision"] = revision.ToString(System.Globalization.CultureInfo.InvariantCulture) };
+            ["X-Galnolio-Policy-Revision"] = revision.ToString(CultureInfo.InvariantCulture) };
 
     internal RemoteSchedule? Resolve(string key, RemoteSchedule? policy, string? hash, string? contentHash, string? revision, bool unchanged, bool profileUnchanged) {
         var payload = Resolve(key, policy is null ? null : JsonSerializer.Serialize(policy, WebSchedule.TransportJson), hash, unchanged || profileUnchanged);

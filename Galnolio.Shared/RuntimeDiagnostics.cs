@@ -26,13 +26,13 @@ public static class RuntimeDiagnostics
             using var process = Process.GetCurrentProcess();
             var result = new
             {
-                app = "1.11.1",
+                app = ProductInfo.Version,
                 requestedStorage = "app-private",
                 executableDirectory = Path.Combine(AppContext.BaseDirectory, "dotnet"),
                 runtimeVersion = Environment.Version.ToString(),
                 runtimeDirectory = System.Runtime.InteropServices.RuntimeEnvironment
                     .GetRuntimeDirectory(),
-                apartment = System.Threading.Thread.CurrentThread
+                apartment = Thread.CurrentThread
                     .GetApartmentState().ToString(),
                 processPath = Environment.ProcessPath,
                 baseDirectory = AppContext.BaseDirectory,

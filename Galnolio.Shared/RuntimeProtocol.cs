@@ -184,7 +184,7 @@ public sealed class RuntimeReply
     /// <summary>
     /// 실행부의 앱 버전입니다.
     /// </summary>
-    public string Version { get; set; } = "1.11.1";
+    public string Version { get; set; } = ProductInfo.Version;
 
     /// <summary>
     /// 실행부의 프로세스 ID입니다.

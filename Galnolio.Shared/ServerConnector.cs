@@ -167,7 +167,7 @@ public sealed class ServerConnector
         if (string.IsNullOrWhiteSpace(deviceName) || deviceName.Length > 80)
             throw new ArgumentException("PC 이름은 1~80자로 입력해 주세요.");
 
-        using var response = await PostAsync(address, "enroll", new { code, device_name = deviceName, agent_version = "1.11.1" }, null, cancellation);
+        using var response = await PostAsync(address, "enroll", new { code, device_name = deviceName, agent_version = ProductInfo.Version }, null, cancellation);
         try
         {
             var value = response.RootElement;
@@ -196,7 +196,7 @@ public sealed class ServerConnector
         using var response = await PostAsync(
             ValidateAddress(connection.ServerUrl),
             "check",
-            new { agent_version = "1.11.1" },
+            new { agent_version = ProductInfo.Version },
             connection.DeviceToken,
             cancellation);
         try
@@ -246,7 +246,7 @@ public sealed class ServerConnector
         {
             var key = ConditionalPayload.Key(connection);
             var hints = _policies.Hints(key, _profileHash, _profileContentHash, _profileRevision);
-            using var response = await PostAsync(ValidateAddress(connection.ServerUrl), "schedule-sync", new { agent_version = "1.11.1", state = snapshot.Report }, connection.DeviceToken, cancellation, hints).ConfigureAwait(false);
+            using var response = await PostAsync(ValidateAddress(connection.ServerUrl), "schedule-sync", new { agent_version = ProductInfo.Version, state = snapshot.Report }, connection.DeviceToken, cancellation, hints).ConfigureAwait(false);
             var root = response.RootElement;
             ReplyIdentity(root, connection);
             var result = root.Deserialize<ScheduleSyncResponse>(WebSchedule.Json)
@@ -278,7 +278,7 @@ public sealed class ServerConnector
             if (_updates.Known(key) is { } updateHash) hints["X-Galnolio-Update-Known"] = updateHash;
             using var response = await PostAsync(
                 ValidateAddress(connection.ServerUrl), "management-sync",
-                new { agent_version = "1.11.1", report = snapshot.Report }, connection.DeviceToken, cancellation, hints)
+                new { agent_version = ProductInfo.Version, report = snapshot.Report }, connection.DeviceToken, cancellation, hints)
                 .ConfigureAwait(false);
             var root = response.RootElement;
             ReplyIdentity(root, connection);
@@ -305,7 +305,7 @@ public sealed class ServerConnector
         using var response = await PostAsync(
             ValidateAddress(connection.ServerUrl),
             "command-sync",
-            new { agent_version = "1.11.1", report = snapshot.Report },
+            new { agent_version = ProductInfo.Version, report = snapshot.Report },
             connection.DeviceToken,
             cancellation);
         var value = response.RootElement.Deserialize<CommandSyncResponse>(WebSchedule.Json)

@@ -3,18 +3,19 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using KidTimeGuard.Win.Models;
 using KidTimeGuard.Win.Core.Scheduling;
 using KidTimeGuard.Win.Storage;
 namespace Galnolio.Shared;
-[System.Text.Json.Serialization.JsonUnmappedMemberHandling(System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record WebSchedule(int Format,bool UseSchedule,string DayBoundary,ScheduleRule[] Schedules,DateException[] DateExceptions)
 {
 public static readonly JsonSerializerOptions Json=new(){PropertyNamingPolicy=JsonNamingPolicy.CamelCase,MaxDepth=16};
-public static readonly JsonSerializerOptions TransportJson=new(Json){Encoder=System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping};
-[System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]public bool DailyLimitEnabled {get;init;}[System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]public int DailyLimitMinutes {get;init;}
-[System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]public DailyAllowanceRule[]? DailyLimits {get;init;}
-[System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]public WeeklyCarryoverOptions? WeeklyCarryover {get;init;}
+public static readonly JsonSerializerOptions TransportJson=new(Json){Encoder=JavaScriptEncoder.UnsafeRelaxedJsonEscaping};
+[JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingDefault)]public bool DailyLimitEnabled {get;init;}[JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingDefault)]public int DailyLimitMinutes {get;init;}
+[JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]public DailyAllowanceRule[]? DailyLimits {get;init;}
+[JsonIgnore(Condition=JsonIgnoreCondition.WhenWritingNull)]public WeeklyCarryoverOptions? WeeklyCarryover {get;init;}
 public static WebSchedule From(SettingsDraft draft)=>new(draft.WeeklyCarryover!=null?3:draft.DailyLimits==null?1:2,draft.UseSchedule,draft.DayBoundary,draft.Schedules.ToArray(),draft.DateExceptions.ToArray()){DailyLimitEnabled=draft.DailyLimitEnabled,DailyLimitMinutes=draft.DailyLimitEnabled?draft.DailyLimitMinutes:0,DailyLimits=draft.DailyLimits?.ToArray(),WeeklyCarryover=draft.WeeklyCarryover};
 public string Hash()=>Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(this,Json))).ToLowerInvariant();
 public SettingsDraft Apply(SettingsDraft current)

@@ -26,10 +26,8 @@ public sealed record ScheduleRule
     public static string FormatDays(ScheduleDays days)
     {
         if (days == ScheduleDays.EveryDay) return "매일";
-        if (days == (ScheduleDays.Monday | ScheduleDays.Tuesday |
-                     ScheduleDays.Wednesday | ScheduleDays.Thursday |
-                     ScheduleDays.Friday)) return "평일";
-        if (days == (ScheduleDays.Saturday | ScheduleDays.Sunday)) return "주말";
+        if (days == ScheduleDays.Weekdays) return "평일";
+        if (days == ScheduleDays.Weekend) return "주말";
         string[] names = ["월", "화", "수", "목", "금", "토", "일"];
         return string.Join(" · ", Enumerable.Range(0, 7)
             .Where(day => (days & (ScheduleDays)(1 << day)) != 0)

@@ -50,11 +50,11 @@ public sealed class LogManager
         if ((File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0) throw new IOException("연결된 로그 폴더는 정리하지 않습니다.");
         var cutoff = DateOnly.FromDateTime(now.UtcDateTime).AddDays(-29);
         var deleted = 0;
-        foreach (var modern in Directory.EnumerateFiles(root, "*.jsonl", SearchOption.TopDirectoryOnly).Take(4096))
+        foreach (var logFile in Directory.EnumerateFiles(root, "*.jsonl", SearchOption.TopDirectoryOnly).Take(4096))
         {
-            var fullPath = Path.GetFullPath(modern);
-            var name = Path.GetFileName(modern);
-            if (!string.Equals(Path.GetDirectoryName(fullPath), root, StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(name, @"^\d{4}-\d{2}-\d{2}(-runtime|-console)?\.jsonl$") || !Models.DateException.TryDate(name[..10], out var day) || day >= cutoff || (File.GetAttributes(fullPath) & FileAttributes.ReparsePoint) != 0) continue;
+            var fullPath = Path.GetFullPath(logFile);
+            var name = Path.GetFileName(logFile);
+            if (!string.Equals(Path.GetDirectoryName(fullPath), root, StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(name, @"^\d{4}-\d{2}-\d{2}(-runtime|-console)?\.jsonl$") || !DateException.TryDate(name[..10], out var day) || day >= cutoff || (File.GetAttributes(fullPath) & FileAttributes.ReparsePoint) != 0) continue;
             File.Delete(fullPath);
             deleted++;
         }

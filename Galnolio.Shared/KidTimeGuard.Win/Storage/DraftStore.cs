@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using KidTimeGuard.Win.Core.Scheduling;
 using KidTimeGuard.Win.Models;
 
 namespace KidTimeGuard.Win.Storage;
@@ -65,13 +66,13 @@ public sealed class DraftStore(
     private static SettingsDraft PrepareCandidate(SettingsDraft draft, SettingsDraft? previous, DateTimeOffset now, int minimumSchema)
     {
         var candidate = JsonSerializer.Deserialize<SettingsDraft>(JsonSerializer.Serialize(draft))!;
-        candidate.SchemaVersion = KidTimeGuard.Win.Core.Scheduling.SettingsFeaturePolicy.ForSave(candidate, minimumSchema);
-        var weeklyChanged = candidate.WeeklyCarryover is not null || previous?.WeeklyCarryover is not null
+        candidate.SchemaVersion = SettingsFeaturePolicy.ForSave(candidate, minimumSchema);
+        var needsAccountingEpoch = candidate.WeeklyCarryover is not null || previous?.WeeklyCarryover is not null
             || candidate.SchemaVersion >= 5;
-        candidate.AccountingEpoch = weeklyChanged
+        candidate.AccountingEpoch = needsAccountingEpoch
             ? previous?.AccountingEpoch is { } existing
-              && KidTimeGuard.Win.Core.Scheduling.DailyAllowancePolicy.AccountingSignature(previous)
-                 == KidTimeGuard.Win.Core.Scheduling.DailyAllowancePolicy.AccountingSignature(candidate)
+              && DailyAllowancePolicy.AccountingSignature(previous)
+                 == DailyAllowancePolicy.AccountingSignature(candidate)
                 ? existing
                 : Guid.NewGuid().ToString("D")
             : null;
@@ -151,19 +152,19 @@ public sealed class DraftStore(
         if (draft.SchemaVersion is not (3 or 4 or 5)) return "지원하지 않는 설정 버전입니다.";
         if (includeHistorySize && draft.SchemaVersion >= 5 && draft.AccountingEpoch is null)
             return "이월 시간 정책의 승인 기록이 없습니다. 검증된 설정을 다시 불러오거나 부모 승인으로 복구해 주세요.";
-        if (KidTimeGuard.Win.Core.Scheduling.WeeklyCarryoverPolicy.Validate(draft) is { } carryover)
+        if (WeeklyCarryoverPolicy.Validate(draft) is { } carryover)
             return carryover;
-        if (KidTimeGuard.Win.Core.Scheduling.DailyAllowancePolicy.Validate(draft) is { } dailyLimit)
+        if (DailyAllowancePolicy.Validate(draft) is { } dailyLimit)
             return dailyLimit;
         if (!(draft.WebAppliedVersion is >= 0 and <= 9_007_199_254_740_991
               && draft.WebAppliedConnection is null or { Length: 64 }
               && draft.WebAppliedHash is null or { Length: 64 }))
             return "웹 시간표 적용 정보가 올바르지 않습니다.";
         if (!ScheduleRule.TryTime(draft.DayBoundary, out _)) return "하루 시작 기준의 숫자 네 자리를 모두 채워 주세요. 범위: 00:00~23:59";
-        var overlap = KidTimeGuard.Win.Core.Scheduling.ScheduleValidator.Validate(draft.Schedules);
-        if (overlap is not null) return overlap;
-        var dateOverlap = DateException.Validate(draft.DateExceptions);
-        if (dateOverlap is not null) return dateOverlap;
+        var scheduleError = ScheduleValidator.Validate(draft.Schedules);
+        if (scheduleError is not null) return scheduleError;
+        var dateExceptionError = DateException.Validate(draft.DateExceptions);
+        if (dateExceptionError is not null) return dateExceptionError;
         if (draft.Revision < 0 || draft.ChangeHistory is null || draft.ChangeHistory.Count > 100 || draft.ChangeHistory.Any(item => item is null || item.Revision < 1 || string.IsNullOrEmpty(item.Summary) || item.Summary.Length > 240)) return "설정 변경 이력이 올바르지 않습니다.";
         if (string.IsNullOrWhiteSpace(draft.DeviceName) || draft.DeviceName.Length > 80) return "서버 연결 화면에서 PC 이름을 1~80자로 입력해 주세요.";
         if (draft.BootGraceSeconds is not (15 or 30 or 60 or 300)) return "부팅 후 유예 시간을 목록에서 선택해 주세요.";

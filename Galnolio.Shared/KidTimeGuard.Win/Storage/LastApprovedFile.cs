@@ -233,8 +233,8 @@ public static class LastApprovedFile
         const int SHARING_VIOLATION = unchecked((int)0x80070020);
         const int LOCK_VIOLATION = unchecked((int)0x80070021);
         var nativeRace = error is IOException && error.HResult is SHARING_VIOLATION or LOCK_VIOLATION;
-        var winRtDeleteRace = error is UnauthorizedAccessException && error.HResult == ACCESS_DENIED;
-        if (!nativeRace && !winRtDeleteRace) return false;
+        var accessDeniedRace = error is UnauthorizedAccessException && error.HResult == ACCESS_DENIED;
+        if (!nativeRace && !accessDeniedRace) return false;
         RejectLinks(path);
         return !Directory.Exists(path)
             && (!File.Exists(path) || (File.GetAttributes(path) & FileAttributes.ReadOnly) == 0);

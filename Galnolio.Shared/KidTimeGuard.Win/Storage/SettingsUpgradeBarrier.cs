@@ -34,9 +34,9 @@ public static partial class SettingsUpgradeBarrier
         // Applications and the service have different ACL-protected roots. Until
         // both share one safe upgrade control root, preserve their accepted
         // per-root paths and never use the writer lock to block another root.
-        var target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root))
+        var isServiceRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root))
             .Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(serviceRoot)), StringComparison.OrdinalIgnoreCase);
-        return target ? AcquireForStore(root,
+        return isServiceRoot ? AcquireForStore(root,
             Path.Combine(common, "auto-update.lock"),
             previousSchema,
             candidateSchema) : null;

@@ -29,8 +29,8 @@ public static class WeeklyCarryoverPolicy
         var monday = new DateTime(2024, 1, 1);
         var days = string.Join(",", Enumerable.Range(0, 7).Select(i =>
         {
-            var s = DailyAllowancePolicy.Resolve(draft, monday.AddDays(i));
-            return s.Enabled ? s.Minutes.ToString(CultureInfo.InvariantCulture) : "-";
+            var allowance = DailyAllowancePolicy.Resolve(draft, monday.AddDays(i));
+            return allowance.Enabled ? allowance.Minutes.ToString(CultureInfo.InvariantCulture) : "-";
         }));
         var payload = $"{draft.DayBoundary}|{IsEnabled(draft)}|{ResetWeekday(draft)}|{days}";
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(payload))).ToLowerInvariant();
