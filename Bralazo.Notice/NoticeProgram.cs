@@ -148,10 +148,10 @@ internal sealed class NoticeWindow : Window
     internal static string? Warning(ChildTimeInfo? info, DateTimeOffset now)
     {
         if (info is null) return null;
-        bool come = info.State == "blocked" || info.ControlState?.StartsWith("shutdown", StringComparison.Ordinal) == true;
+        bool blockedOrShutdown = info.State == "blocked" || info.ControlState?.StartsWith("shutdown", StringComparison.Ordinal) == true;
         bool near = info.NextBlockedAtUtc is { } end && end - now <= Near;
         bool holding = info.HoldRemainingSeconds > 0;
-        if (!come && !near && !holding) return null;
+        if (!blockedOrShutdown && !near && !holding) return null;
         var text = new StringBuilder(info.ControlMessage ?? info.Message);
         if (info.NextBlockedAtUtc is not null && !string.IsNullOrEmpty(info.NextBlockedLabel)) text.Append("\n종료 예정: ").Append(info.NextBlockedLabel);
         if (info.HoldRemainingSeconds is > 0 and var hold) text.Append(Remaining(hold));

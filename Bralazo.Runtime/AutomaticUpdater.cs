@@ -82,11 +82,11 @@ public sealed partial class AutomaticUpdater
                     return;
                 }
                 if (!engine.TryGetUpdateTime(out var now)) { AwaitReadiness(current); return; }
-                var manifest = PcUpdatePackage.Verify(envelope, now, "1.11.1", false);
+                var manifest = PcUpdatePackage.Verify(envelope, now, ProductInfo.Version, false);
                 var pending = UpdateAuxiliaryRecords.ReadJob(PreparationJobFile);
-                if (Version.Parse(manifest.Version) == Version.Parse("1.11.1"))
+                if (Version.Parse(manifest.Version) == Version.Parse(ProductInfo.Version))
                 {
-                    if (CurrentVersionReport(current, "1.11.1", now, pending is not null && pending.Phase is not ("completed" or "rolled-back")) is { } confirmed)
+                    if (CurrentVersionReport(current, ProductInfo.Version, now, pending is not null && pending.Phase is not ("completed" or "rolled-back")) is { } confirmed)
                         WritePreparationReport(confirmed);
                     return;
                 }
@@ -222,11 +222,11 @@ public sealed partial class AutomaticUpdater
         using CancellationTokenSource startupTimeout=new(TimeSpan.FromSeconds(8));
         RuntimeReply startup=await ServicePipe.Client().ReadStartupStatusAsync(startupTimeout.Token);
         if(!startup.Ok||!startup.StartupHealthy||!startup.ProtectedService
-            ||startup.Version!="1.11.1"
-            ||startup.ProcessId!=(long)installed.ProcessId
+            ||startup.Version!=ProductInfo.Version
+            ||startup.ProcessId!=installed.ProcessId
             ||startup.TimeContext is not {CalendarReady:true})return 5;
         UpdateExecutionClock executionClock=new(startup.TimeContext);
-        PcUpdateManifest manifest=PcUpdatePackage.Verify(job.Envelope,executionClock.GetUtcNow(),"1.11.1",true);
+        PcUpdateManifest manifest=PcUpdatePackage.Verify(job.Envelope,executionClock.GetUtcNow(),ProductInfo.Version,true);
         if(manifest.Version!=job.TargetVersion)return 5;
         PcUpdatePackage.ValidateFiles(job.Package,manifest);
         DraftStore store=new(new PathProvider(ServiceLayout.DataRoot));
@@ -288,20 +288,20 @@ public sealed partial class AutomaticUpdater
     internal static void CancelForMaintenance(
         string jobFile,string reportFile,Action<UpdateJob?>removeTasks)
     {UpdateJob?job=UpdateAuxiliaryRecords.InspectForMaintenance(jobFile,
-        UpdateAuxiliaryRecords.ReadJob,out bool jobQuarantined);
+        UpdateAuxiliaryRecords.ReadJob,out bool jobCorrupt);
     UpdateReport?report=UpdateAuxiliaryRecords.InspectForMaintenance(reportFile,
-        UpdateAuxiliaryRecords.ReadValidatedReport,out bool reportQuarantined);
+        UpdateAuxiliaryRecords.ReadValidatedReport,out bool reportCorrupt);
     string preservedAttempt=UpdateReportStore.PreviousAttemptPath(reportFile);
     UpdateAuxiliaryRecords.InspectForMaintenance(preservedAttempt,
-        UpdateAuxiliaryRecords.ReadReport,out bool attemptQuarantined);
+        UpdateAuxiliaryRecords.ReadReport,out bool attemptCorrupt);
     bool damagedWithoutJob=job is null && report?.State is "applying" or
         "downloading" or "waiting" or "failed" or "recovery-required";
-    if(job!=null||jobQuarantined||reportQuarantined||damagedWithoutJob)removeTasks(job);
-    if(jobQuarantined)UpdateAuxiliaryRecords.Quarantine(jobFile);
+    if(job!=null||jobCorrupt||reportCorrupt||damagedWithoutJob)removeTasks(job);
+    if(jobCorrupt)UpdateAuxiliaryRecords.Quarantine(jobFile);
     else if(job!=null) File.Delete(jobFile);
-    if(reportQuarantined) UpdateAuxiliaryRecords.Quarantine(reportFile);
-    if(attemptQuarantined) UpdateAuxiliaryRecords.Quarantine(preservedAttempt);
-    if(job!=null|jobQuarantined||reportQuarantined||attemptQuarantined
+    if(reportCorrupt) UpdateAuxiliaryRecords.Quarantine(reportFile);
+    if(attemptCorrupt) UpdateAuxiliaryRecords.Quarantine(preservedAttempt);
+    if(job!=null|jobCorrupt||reportCorrupt||attemptCorrupt
         ||damagedWithoutJob)
         UpdateReportStore.Write(reportFile,(report??new(
             "disabled",null,null,null,null,null,null,null))with{

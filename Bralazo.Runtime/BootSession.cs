@@ -164,7 +164,7 @@ public sealed class BootSession
         if (observedUtc is { } observed && observationAdded)
         {
             var startupGrace = observed.AddSeconds(Math.Max(graceSeconds, minimumStartupSeconds));
-            var updated = next with
+            next = next with
             {
                 FirstObservedUtc = observed,
                 StartupGraceUntilUtc = startupGrace,
@@ -174,7 +174,6 @@ public sealed class BootSession
                     ? next.GraceUntilUtc
                     : startupGrace
             };
-            next = updated;
         }
         if (changed || observationAdded)
             try

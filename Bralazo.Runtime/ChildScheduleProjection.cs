@@ -9,7 +9,7 @@ public static class ChildScheduleProjection
 {
     public static ChildTimeInfo Create(WeeklySchedulePlan plan, DateTimeOffset now,
         TimeZoneInfo zone, string dayBoundary, bool scheduleEnabled,
-        Galnolio.Shared.UsageSnapshot usage, bool controlling, bool waiting,
+        UsageSnapshot usage, bool controlling, bool waiting,
         string serverState, DateTimeOffset? serverCheckedAt, DateTimeOffset? scheduleUpdatedAt,
         DateTime? usageLogicalDay = null, SettingsDraft? policy = null)
     {
@@ -31,7 +31,7 @@ public static class ChildScheduleProjection
                     : value.ToString("M월 d일 HH:mm", CultureInfo.InvariantCulture))
                 : value.ToString("yyyy년 M월 d일 HH:mm", CultureInfo.InvariantCulture);
         }
-        bool blocksTime(DateTimeOffset instant)
+        bool scheduleAllows(DateTimeOffset instant)
         {
             ScheduleState state = plan.StateAt(instant, zone);
             return state == ScheduleState.Allowed || state == ScheduleState.Unlimited;
@@ -39,7 +39,7 @@ public static class ChildScheduleProjection
         bool allowsTime(DateTimeOffset instant, bool continuousUse)
         {
             if (usage.ExtraUntilUtc is { } extra && instant < extra) return true;
-            return quota.Allows(instant, continuousUse) && blocksTime(instant);
+            return quota.Allows(instant, continuousUse) && scheduleAllows(instant);
         }
         LogicalDayInterval current = LogicalDayInterval.Resolve(now, zone, boundaryMinutes);
         DateTimeOffset from = dayStart == current.Date
@@ -52,9 +52,9 @@ public static class ChildScheduleProjection
         DateTimeOffset? start = null;
         for (var instant = from; instant < through; instant = instant.AddMinutes(1))
         {
-            var blocked = blocksTime(instant);
-            if (blocked && start is null) start = instant;
-            if (!blocked && start is { } startedAt)
+            var scheduleAllowed = scheduleAllows(instant);
+            if (scheduleAllowed && start is null) start = instant;
+            if (!scheduleAllowed && start is { } startedAt)
             {
                 windows.Add(new(startedAt, instant, label(startedAt), label(instant)));
                 start = null;
@@ -65,39 +65,39 @@ public static class ChildScheduleProjection
         DateTimeOffset? nextEvent = null, nextConfirmation = null;
         long? nextEventInSeconds = null;
         var state = plan.StateAt(now, zone);
-        string limited, message;
+        string childState, message;
         if (waiting)
         {
-            limited = "waiting";
+            childState = "waiting";
             message = "사용 시간을 확인하고 있어요. 잠시 기다려 주세요.";
             windows.Clear();
         }
         else if (!controlling)
         {
-            limited = "unrestricted";
+            childState = "unrestricted";
             message = "지금은 PC 사용 제한이 해제되어 있어요.";
         }
         else if ((state == ScheduleState.Unconfigured || state == ScheduleState.Disabled)
             && !(usage.ExtraUntilUtc is { } planned && planned > now))
         {
-            limited = "needs-setup";
+            childState = "needs-setup";
             message = "부모님의 시간표 확인이 필요해요.";
             windows.Clear();
         }
         else
         {
             var allowedNow = allowsTime(now, false);
-            limited = allowedNow ? "allowed" : "blocked";
+            childState = allowedNow ? "allowed" : "blocked";
             message = allowedNow ? "지금 사용할 수 있어요."
                 : usage.Enabled && usage.RemainingSeconds <= 0 &&
                   !(usage.ExtraUntilUtc is { } earned && earned > now) ?
                 "오늘 사용 가능한 시간을 모두 썼어요." : "지금은 PC를 쉬는 시간이에요.";
             var candidates = new SortedSet<DateTimeOffset>();
-            var quarter = new DateTimeOffset(
+            var minuteStart = new DateTimeOffset(
                 now.UtcTicks - now.UtcTicks % TimeSpan.TicksPerMinute,
                 TimeSpan.Zero);
-            for (var third = quarter.AddMinutes(1); third <= now.AddDays(8);
-                 third = third.AddMinutes(1)) candidates.Add(third);
+            for (var minute = minuteStart.AddMinutes(1); minute <= now.AddDays(8);
+                 minute = minute.AddMinutes(1)) candidates.Add(minute);
             var cursor = localNow;
             for (var guard = 0; guard < 512; guard++)
             {
@@ -163,7 +163,7 @@ public static class ChildScheduleProjection
                 break;
             }
         }
-        return new(now, limited,
+        return new(now, childState,
             message, dayStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), dayBoundary, scheduleEnabled,
             usage.Enabled, usage.LimitMinutes, usage.UsedSeconds, usage.RemainingSeconds,
             nextEventInSeconds, nextConfirmation, nextEvent,

@@ -1,4 +1,3 @@
-global using AncillaryRecoveryRead = Bralazo.Runtime.ControlRecoveryRead;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;

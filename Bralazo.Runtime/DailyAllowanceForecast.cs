@@ -25,7 +25,7 @@ internal sealed class DailyAllowanceForecast
         if (policy != null)
             _selections = Enumerable.Range(0, 7)
                 .Select(i => DailyAllowancePolicy.Resolve(policy, new DateTime(2024, 1, 1).AddDays(i))).ToArray();
-        System.TimeOnly parsedBoundary = default;
+        TimeOnly parsedBoundary = default;
         ScheduleRule.TryTime(boundary, out parsedBoundary);
         _boundaryMinutes = parsedBoundary.Hour * 60 + parsedBoundary.Minute;
         DateTime current = Day(now);
@@ -82,7 +82,7 @@ internal sealed class DailyAllowanceForecast
                 {
                     double consumed = day == LogicalDay ? _usage.UsedSeconds : 0;
                     if (continuousUse) consumed += Math.Max(0, (end - (day == LogicalDay ? _now : boundary)).TotalSeconds);
-                    opening = Math.Clamp(opening + selected.Minutes * 60L - consumed, 0, 518400d);
+                    opening = Math.Clamp(opening + selected.Minutes * 60L - consumed, 0, UsageController.MaximumCarriedSeconds);
                 }
             }
         }

@@ -96,7 +96,7 @@ public static class InstalledPackageFiles {
         // Missing versioned runtime folders are normal for older installs. A
         // non-empty unowned folder is retained and only its parent may close.
         var scheduled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var nullRemoved = false;
+        var pendingRestart = false;
         bool ScheduleFile(string file) {
             ServiceLayout.RejectReparsePoints(file);
             if (!File.Exists(file)) return false;
@@ -111,21 +111,21 @@ public static class InstalledPackageFiles {
             }
             return removeFile(file);
         }
-        foreach (var file in runtimePlan.Item1) if (ScheduleFile(file)) {
+        foreach (var file in runtimePlan.Files) if (ScheduleFile(file)) {
             scheduled.Add(file);
-            nullRemoved = true;
+            pendingRestart = true;
         }
-        foreach (var runtime in runtimePlan.Item2) {
-            ServiceLayout.RejectReparsePoints(runtime);
-            if (!Directory.Exists(runtime)) continue;
-            if (!Directory.EnumerateFileSystemEntries(runtime).Any()) {
-                Directory.Delete(runtime);
+        foreach (var directory in runtimePlan.Directories) {
+            ServiceLayout.RejectReparsePoints(directory);
+            if (!Directory.Exists(directory)) continue;
+            if (!Directory.EnumerateFileSystemEntries(directory).Any()) {
+                Directory.Delete(directory);
                 continue;
             }
-            if (!Directory.EnumerateFileSystemEntries(runtime).All(scheduled.Contains)) continue;
-            scheduleDirectory(runtime);
-            scheduled.Add(runtime);
-            nullRemoved = true;
+            if (!Directory.EnumerateFileSystemEntries(directory).All(scheduled.Contains)) continue;
+            scheduleDirectory(directory);
+            scheduled.Add(directory);
+            pendingRestart = true;
         }
 
         foreach (var legacy in ServiceLayout.LegacyPackageFiles) {
@@ -133,7 +133,7 @@ public static class InstalledPackageFiles {
             ServiceLayout.RejectReparsePoints(file);
             if (!ScheduleFile(file)) continue;
             scheduled.Add(file);
-            nullRemoved = true;
+            pendingRestart = true;
         }
 
         var manifestOnly = Directory.EnumerateFileSystemEntries(package)
@@ -141,16 +141,16 @@ public static class InstalledPackageFiles {
                          scheduled.Contains(path));
         if (manifestOnly && removeFile(manifest)) {
             scheduled.Add(manifest);
-            nullRemoved = true;
+            pendingRestart = true;
         }
         if (!Directory.EnumerateFileSystemEntries(package).Any()) {
             Directory.Delete(package);
-            return new InstalledPackageRemoval(nullRemoved, false);
+            return new InstalledPackageRemoval(pendingRestart, false);
         }
         if (Directory.EnumerateFileSystemEntries(package).All(scheduled.Contains)) {
             scheduleDirectory(package);
             return new InstalledPackageRemoval(true, false);
         }
-        return new InstalledPackageRemoval(nullRemoved, true);
+        return new InstalledPackageRemoval(pendingRestart, true);
     }
 }

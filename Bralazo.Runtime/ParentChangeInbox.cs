@@ -15,13 +15,13 @@ public sealed class ParentChangeInbox {
   readonly string _file; readonly TimeProvider _clock;
   ParentChangeState _state=new();
   internal bool RecoveryRequired {get;private set;}
-  internal IEnumerable<string> RecoveryFiles=>AncillaryRecoveryRead.ApprovedFiles(_file);
+  internal IEnumerable<string> RecoveryFiles=>ControlRecoveryRead.ApprovedFiles(_file);
   public ParentChangeInbox(string root,TimeProvider clock):this(root,clock,false){}
   internal static ParentChangeInbox OpenForRuntime(string root,TimeProvider clock)=>new(root,clock,true);
   ParentChangeInbox(string root,TimeProvider clock,bool isolate){
     _file=Path.Combine(root,"parent-change.json"); _clock=clock;
     try{_state=LastApprovedFile.Read<ParentChangeState>(_file,16384,Valid,out _)??new();}
-    catch(Exception ex)when(isolate&&AncillaryRecoveryRead.StorageError(ex)){RecoveryRequired=true;_state=new();}
+    catch(Exception ex)when(isolate&&ControlRecoveryRead.StorageError(ex)){RecoveryRequired=true;_state=new();}
   }
   static bool Valid(ParentChangeState state)=>(state.Connection is null||state.Connection.Length==64)&&
     (state.Receipt is null||state.Connection is not null&&Guid.TryParseExact(state.Receipt.Id,"D",out _)&&

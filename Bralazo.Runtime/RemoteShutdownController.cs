@@ -111,7 +111,7 @@ public sealed partial class RemoteShutdownController
         _automaticWrite = isolate;
         try { Load(); }
         catch (AutomaticStorageDeferredException) { }
-        catch (Exception ex) when (isolate && AncillaryRecoveryRead.StorageError(ex))
+        catch (Exception ex) when (isolate && ControlRecoveryRead.StorageError(ex))
         {
             RecoveryRequired = true;
             _state = new RemoteShutdownJournal(1, null, null, null, null, null, null, false, 0);
@@ -174,7 +174,7 @@ public sealed partial class RemoteShutdownController
             _time = previousTime; _newBootNeedsTime = previousNewBoot;
             return false;
         }
-        catch (Exception ex) when (AncillaryRecoveryRead.StorageError(ex))
+        catch (Exception ex) when (ControlRecoveryRead.StorageError(ex))
         {
             _time = previousTime; _newBootNeedsTime = previousNewBoot;
             _pendingAutomaticState = null; _pendingAutomaticClock = null;
@@ -200,7 +200,7 @@ public sealed partial class RemoteShutdownController
             return null;
         var emergency = _emergencyDeadline is null
         ? _emergencyDefers?.Invoke(bootId, Receipt.Id) == true
-            ? scheduled.AddSeconds(120) : null
+            ? scheduled.AddSeconds(EmergencyPauseController.HoldSeconds) : null
         : _emergencyDeadline(bootId, Receipt.Id, now);
         return emergency is { } emergencyNotBefore && emergencyNotBefore > scheduled
             ? emergencyNotBefore > scheduled.AddSeconds(122)
@@ -473,7 +473,7 @@ public sealed partial class RemoteShutdownController
         };
         try { RecoverableControlJournal.Write(_file, value, writeLastGood: true);
             _state = value; _authorizationCancellationPending = false; }
-        catch (Exception ex) when (_automaticWrite && AncillaryRecoveryRead.StorageError(ex))
+        catch (Exception ex) when (_automaticWrite && ControlRecoveryRead.StorageError(ex))
         {
             if (ControlStorageRetry.IsRetryable(ex, RecoveryFiles))
             {

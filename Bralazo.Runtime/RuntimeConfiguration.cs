@@ -38,7 +38,7 @@ public sealed class SimulationState
             RecoveredFromUncleanExit = !_state.CleanExit;
             Save(_state with { CleanExit = false });
         }
-        catch (Exception exception) when (isolate && AncillaryRecoveryRead.StorageError(exception))
+        catch (Exception exception) when (isolate && ControlRecoveryRead.StorageError(exception))
         {
             RecoveryRequired = true;
             _state = new();

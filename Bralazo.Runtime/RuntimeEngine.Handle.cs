@@ -166,15 +166,15 @@ public sealed partial class RuntimeEngine
 
     private RuntimeReply Login(RuntimeRequest request, string caller)
     {
-        bool action = request.Command == "authorize-action";
-        if (action && (request.Action is null || !ParentActions.RequiresApproval(request.Action)))
+        bool authorizeAction = request.Command == "authorize-action";
+        if (authorizeAction && (request.Action is null || !ParentActions.RequiresApproval(request.Action)))
             return Failure("INVALID_ACTION", "승인할 수 없는 작업입니다.");
-        if (VerifyPassword(request.Password, action ? "auth.action-denied" : "auth.failed") is { } refused) return refused;
+        if (VerifyPassword(request.Password, authorizeAction ? "auth.action-denied" : "auth.failed") is { } refused) return refused;
         var now = _clock.GetUtcNow();
         var token = IssueSession(caller);
         var reply = Status(token, caller);
         reply.Token = token;
-        if (action)
+        if (authorizeAction)
         {
             foreach (var expired in _approvals.Where(pair => pair.Value.Expires <= now).Select(pair => pair.Key).ToArray()) _approvals.Remove(expired);
             var approval = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));

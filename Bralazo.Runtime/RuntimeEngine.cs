@@ -7,7 +7,6 @@ using KidTimeGuard.Win.Models;
 using KidTimeGuard.Win.Services;
 using KidTimeGuard.Win.Storage;
 using Galnolio.Shared;
-using SchedulingLogicalDayInterval = KidTimeGuard.Win.Core.Scheduling.LogicalDayInterval;
 
 namespace Bralazo.Runtime;
 
@@ -114,14 +113,14 @@ public sealed partial class RuntimeEngine
         bool controlling = _shutdown.Enabled && _boot?.Snapshot.Bypassed != true;
         var usage = _usage.Snapshot;
         string serverState = !_draft.WebScheduleEnabled ? "PC에 저장된 시간표"
-            : _syncResult is "conflict" or "rejected" or "auth-required" ? "새 시간표 적용 확인이 필요해요"
+            : SyncResult is "conflict" or "rejected" or "auth-required" ? "새 시간표 적용 확인이 필요해요"
             : _draft.WebAppliedVersion > 0 && WebSchedule.From(_draft).Hash() != _draft.WebAppliedHash ? "PC에서 바꾼 시간표를 사용 중이에요"
             : _draft.WebAppliedVersion > 0 ? "웹 시간표가 반영되어 있어요" : "웹 시간표를 기다리고 있어요";
         DateTimeOffset? changedAt = _draft.ChangeHistory.Count == 0 ? null
             : _draft.ChangeHistory.Max(row => row.OccurredAt);
         string key = string.Join('|', _planKey, now.ToUnixTimeSeconds() / 60,
             waiting, controlling, UsageForecastCacheKey(usage, now, !waiting && controlling),
-            _usage.LogicalDay, _syncSuccess, _syncResult, _clock.LocalTimeZone.ToSerializedString());
+            _usage.LogicalDay, _syncSuccess, SyncResult, _clock.LocalTimeZone.ToSerializedString());
         ChildTimeInfo Build()
         {
             DateTime? controlDate = waiting || !DateOnly.TryParseExact(_usage.LogicalDay, "yyyy-MM-dd",
@@ -169,8 +168,8 @@ public sealed partial class RuntimeEngine
         var firstDeadline = deadlines.FirstDeadline;
         if (delivery is ShutdownDeliveryState.RequestedMachineStateUnknown or ShutdownDeliveryState.ConfirmedShutdownMayBeSuspended)
         {
-            var state = Galnolio.Shared.ShutdownDeliveryPresentation.ControlState(delivery);
-            var message = Galnolio.Shared.ShutdownDeliveryPresentation.Message(delivery);
+            var state = ShutdownDeliveryPresentation.ControlState(delivery);
+            var message = ShutdownDeliveryPresentation.Message(delivery);
             return ChildHoldingControlState(info, now, state, message);
         }
         if (ShutdownHistoryUncertain)
@@ -180,8 +179,8 @@ public sealed partial class RuntimeEngine
         }
         if (delivery == ShutdownDeliveryState.RequestedNotConfirmedByConsole)
         {
-            var state = Galnolio.Shared.ShutdownDeliveryPresentation.ControlState(delivery);
-            var message = Galnolio.Shared.ShutdownDeliveryPresentation.Message(delivery);
+            var state = ShutdownDeliveryPresentation.ControlState(delivery);
+            var message = ShutdownDeliveryPresentation.Message(delivery);
             return ChildHoldingControlState(info, now, state, message);
         }
         long emergencyRemaining = _emergency.RemainingSeconds(_boot?.Id);
@@ -702,7 +701,7 @@ public sealed partial class RuntimeEngine
         else if (canPreserve && boot is null)
             message = "현재 Windows 부팅 정보를 확인하지 못해 제어 기록 복구를 보류했습니다. 관리 서비스와 Windows 부팅 상태를 확인한 뒤 현재 PC 상태를 다시 읽어 주세요. 새 자동 종료 요청과 원격 제어는 보류 중입니다.";
         if (NativeDeliveryPresentation != ShutdownDeliveryState.None)
-            message += " " + Galnolio.Shared.ShutdownDeliveryPresentation.ParentMessage(NativeDeliveryPresentation);
+            message += " " + ShutdownDeliveryPresentation.ParentMessage(NativeDeliveryPresentation);
         else if (ShutdownHistoryUncertain)
             message += " 이 부팅의 이전 종료 전달 여부를 확인할 수 없으니 문서를 저장해 주세요.";
         if (_usage.RecoveryRequired)
@@ -1114,7 +1113,7 @@ public sealed partial class RuntimeEngine
     {
         _emergency.RemainingSeconds(ControlBootId);
         TryReadServerConnection(out var connection);
-        var reply = new RuntimeReply
+        return new RuntimeReply
         {
             ChildTimeInfo = SessionValid(token, callerId) ? StatusChildTimeInfo() : null,
             TimeContext = TimeContext(),
@@ -1155,7 +1154,6 @@ public sealed partial class RuntimeEngine
                     _service && _shutdown.Available,
                     NativeRequestIssued)
         };
-        return reply;
     }
 
     private RuntimeReply Failure(string code, string message)
@@ -1173,7 +1171,7 @@ public sealed partial class RuntimeEngine
     private bool EmergencyHolding => _emergency.RemainingSeconds(_boot?.Id) > 0;
     private string? ControlBootId => ControlRecoveryRequired ? RecoveryBoot()?.Id : _boot?.Id;
     private ShutdownDeliveryState NativeDeliveryPresentation =>
-        Galnolio.Shared.ShutdownDeliveryPresentation.Classify(
+        ShutdownDeliveryPresentation.Classify(
             _shutdown.NativeDeliveryIntentForBoot(ControlBootId) ||
             _remoteShutdown.NativeRequestIssuedForBoot(ControlBootId) ||
             _emergency.NativeRequestIssuedForBoot(ControlBootId),
@@ -1196,7 +1194,7 @@ public sealed partial class RuntimeEngine
                 EmergencyPause = new("storage-unavailable",
                     ControlBootId is not null, true, 0, NativeRequestIssued)
             };
-        var remoteReservation = _remoteShutdown.ReservationCoveredByEmergency(_boot?.Id, 120);
+        var remoteReservation = _remoteShutdown.ReservationCoveredByEmergency(_boot?.Id, EmergencyPauseController.HoldSeconds);
         var snapshot = _emergency.TryStart(_boot?.Id, _service && _shutdown.Available, NativeRequestIssued, remoteReservation);
         if (snapshot.HoldRemainingSeconds > 0)
             DeferRemoteReservationForEmergency();
@@ -1205,8 +1203,8 @@ public sealed partial class RuntimeEngine
     private void DeferRemoteReservationForEmergency()
     {
         int remaining = _emergency.RemainingSeconds(_boot?.Id);
-        if (_remoteShutdown.ReservationCoveredByEmergency(_boot?.Id, remaining) is { } reservationBootId)
-            _emergency.DeferReservation(_boot?.Id, reservationBootId);
+        if (_remoteShutdown.ReservationCoveredByEmergency(_boot?.Id, remaining) is { } reservationId)
+            _emergency.DeferReservation(_boot?.Id, reservationId);
     }
 
     private bool InitialPolicyHolding =>
@@ -1302,12 +1300,12 @@ public sealed partial class RuntimeEngine
             RefreshUpdateReport();
             if (!TryReadServerConnection(out var connection)) return null;
             if (!_service || StopRequested || connection is null) return null;
-            _manualUpdates.Refresh(connection, _auth.WebCredential(connection.DeviceId)?.CredentialId, _draft.AutoUpdateEnabled, _updateReport, "1.11.1");
+            _manualUpdates.Refresh(connection, _auth.WebCredential(connection.DeviceId)?.CredentialId, _draft.AutoUpdateEnabled, _updateReport, ProductInfo.Version);
             return new(connection, new(_service, _draft.PeriodicSync ? "periodic" : "events",
                 _draft.AutoUpdateEnabled, _draft.UploadLogs,
                 _parentInbox.RecoveryRequired ? null : _parentInbox.PublicKey,
                 _parentInbox.RecoveryRequired ? null : _parentInbox.KeyId,
-                _parentInbox.Receipt, UpdateAuxiliaryRecords.ForUpload(_updateReport, "1.11.1"),
+                _parentInbox.Receipt, UpdateAuxiliaryRecords.ForUpload(_updateReport, ProductInfo.Version),
                 _outbox.Count,
                 _draft.UploadLogs ? _outbox.Batch() : [],
                 _manualUpdates.Receipt, _usage.Snapshot,
@@ -1420,7 +1418,7 @@ public sealed partial class RuntimeEngine
         else if (nativeRequestIssued)
         {
             code = "SHUTDOWN_ALREADY_REQUESTED";
-            message = Galnolio.Shared.ShutdownDeliveryPresentation.ParentMessage(delivery) +
+            message = ShutdownDeliveryPresentation.ParentMessage(delivery) +
                 " 이 부팅에서 종료를 이미 시도하여 추가 시간 허용·취소를 보류합니다. 추가 시간으로 앞선 종료 요청을 되돌릴 수 없습니다.";
         }
         var usageConfirmationReadiness = UsageConfirmationReadiness();
@@ -1557,7 +1555,7 @@ public sealed partial class RuntimeEngine
     }
 
     private DailyAllowanceSelection CurrentDailyAllowance() =>
-        DailyAllowancePolicy.Resolve(_draft, SchedulingLogicalDayInterval.Resolve(
+        DailyAllowancePolicy.Resolve(_draft, LogicalDayInterval.Resolve(
             _clock.GetUtcNow(), _clock.LocalTimeZone, _draft.DayBoundary).Date);
 
     private DateTimeOffset? EditingDeadline() =>
@@ -1682,7 +1680,7 @@ public sealed partial class RuntimeEngine
     {
         string? bootId = _observedStorageBoot ?? _boot?.Id;
         if (_shutdown.PendingUsageClock(bootId) is { } pending)
-            _usage.ObservePendingControl(_draft, bootId, _hasUserSession(), pending.Item1, pending.Item2);
+            _usage.ObservePendingControl(_draft, bootId, _hasUserSession(), pending.Clock, pending.Zone);
         else
             _usage.ObserveUnavailableCalendar(_draft, bootId, _hasUserSession());
         _usageUnavailable = false;
@@ -1717,7 +1715,7 @@ public sealed partial class RuntimeEngine
         var plan = ControlPlan();
         var evaluation = plan.Evaluate(TimeZoneInfo.ConvertTime(now, zone).DateTime);
         var state = plan.StateAt(now, zone);
-        var scheduleDate = SchedulingLogicalDayInterval.Resolve(now, zone, _draft.DayBoundary).Date;
+        var scheduleDate = LogicalDayInterval.Resolve(now, zone, _draft.DayBoundary).Date;
         if (DailyAllowancePolicy.HasConfiguredLimit(_draft) && !ControlRecoveryRequired &&
             !_shutdown.ClockNeedsConfirmation && !CalendarReconciliationPending && !_usageUnavailable)
         {
@@ -1755,7 +1753,7 @@ public sealed partial class RuntimeEngine
         bool? allowedAfterChange = null;
         if (evaluation.NextChange is { } localChange)
         {
-            var changeInstant = SchedulingLogicalDayInterval.ToInstant(localChange, zone);
+            var changeInstant = LogicalDayInterval.ToInstant(localChange, zone);
             var nextState = plan.StateAt(changeInstant, zone);
             if (changeInstant > now && nextState is ScheduleState.Allowed or ScheduleState.ShutdownDue &&
                 nextState != state)
@@ -1815,7 +1813,7 @@ public sealed partial class RuntimeEngine
         if (_usageUnavailable) warnings.Add("usage-unavailable");
         if (_boot is not null && !_boot.Snapshot.Known) warnings.Add("boot-unavailable");
         if (_shutdown.Snapshot.Phase is "failed" or "uncertain") warnings.Add("shutdown-failed");
-        if (_shutdown.RetryAttempts >= 3) warnings.Add("shutdown-still-running");
+        if (_shutdown.RetryAttempts >= ShutdownController.MaximumAttempts) warnings.Add("shutdown-still-running");
         return new(_shutdown.TimeIntegrityWarning, _settingsRecovered, _loadError is not null, warnings.ToArray());
     }
 
@@ -1909,7 +1907,7 @@ public sealed partial class RuntimeEngine
                 _draft.Revision, schedule.Hash(), _draft.WebScheduleEnabled ? schedule : null,
                 matchingConnection ? _draft.WebAppliedVersion : 0,
                 matchingConnection ? _draft.WebAppliedHash : null,
-                _syncResultVersion, _syncResult, _clock.LocalTimeZone.Id,
+                SyncResultVersion, SyncResult, _clock.LocalTimeZone.Id,
                 _shutdown.Enabled, _boot?.Snapshot.Bypassed == true,
                 _auth.WebCredential(connection.DeviceId),
                 _auth.RotationAuthorization(connection.DeviceId),
@@ -1934,59 +1932,59 @@ public sealed partial class RuntimeEngine
             if (TryReconcileAuthenticationCalendar())
                 _auth.AcknowledgeCredential(currentConnection.DeviceId, received.CredentialAcceptedId);
             if (!_draft.WebScheduleEnabled || !sent.Report.Enabled) { _syncState = "웹 시간표 동기화 꺼짐"; return; }
-            var sentSchedule = received.Policy;
-            if (sentSchedule is null)
+            var remoteSchedule = received.Policy;
+            if (remoteSchedule is null)
             {
                 _settingsUpgradeDeferred = false;
                 _syncState = "연결됨 · 웹 시간표 등록 대기"; return;
             }
-            if (_scheduleApplication.IsObsolete(sentSchedule.Version))
+            if (_scheduleApplication.IsObsolete(remoteSchedule.Version))
                 return;
             var currentConnectionKey = WebSchedule.ConnectionKey(currentConnection);
             long appliedVersion = currentConnectionKey == _draft.WebAppliedConnection ? _draft.WebAppliedVersion : 0;
-            if (sentSchedule.Version <= appliedVersion)
+            if (remoteSchedule.Version <= appliedVersion)
             {
                 _settingsUpgradeDeferred = false;
-                var previousResultVersion = _syncResultVersion;
-                var previousResult = _syncResult;
+                var previousResultVersion = SyncResultVersion;
+                var previousResult = SyncResult;
                 if (_scheduleApplication.ReconcileCommitted(appliedVersion))
                 {
                     if (_scheduleApplication.RefreshPending)
                         RefreshAppliedSchedule();
                     else
                         DescribeAppliedSchedule();
-                    if (previousResultVersion != _syncResultVersion || previousResult != _syncResult)
+                    if (previousResultVersion != SyncResultVersion || previousResult != SyncResult)
                         RequestSynchronization();
                 }
                 return;
             }
-            var publishedResultVersion = _syncResultVersion;
-            var publishedResult = _syncResult;
+            var publishedResultVersion = SyncResultVersion;
+            var publishedResult = SyncResult;
             void ReportOutcome()
             {
-                if (publishedResultVersion != _syncResultVersion || publishedResult != _syncResult)
+                if (publishedResultVersion != SyncResultVersion || publishedResult != SyncResult)
                     RequestSynchronization();
             }
 
             _settingsUpgradeDeferred = false;
-            if (sentSchedule.ParentCredentialId is null || sentSchedule.ParentCredentialId != _auth.WebCredential(currentConnection.DeviceId)?.CredentialId)
+            if (remoteSchedule.ParentCredentialId is null || remoteSchedule.ParentCredentialId != _auth.WebCredential(currentConnection.DeviceId)?.CredentialId)
             {
-                _scheduleApplication.Record(sentSchedule.Version, "auth-required");
+                _scheduleApplication.Record(remoteSchedule.Version, "auth-required");
                 _syncState = "부모 비밀번호 확인 필요 · 웹에서 현재 PC 부모 비밀번호로 다시 저장해 주세요.";
                 ReportOutcome();
                 return;
             }
-            if (sentSchedule.BaseRevision != _draft.Revision || sentSchedule.BaseHash != WebSchedule.From(_draft).Hash())
+            if (remoteSchedule.BaseRevision != _draft.Revision || remoteSchedule.BaseHash != WebSchedule.From(_draft).Hash())
             {
-                _scheduleApplication.Record(sentSchedule.Version, "conflict");
+                _scheduleApplication.Record(remoteSchedule.Version, "conflict");
                 _syncState = "변경 충돌 · 웹에서 현재 PC 시간표를 확인한 뒤 다시 저장해 주세요.";
                 ReportOutcome();
                 return;
             }
             if (_draft.WeeklyCarryover is not null &&
-                sentSchedule.Profile is { Format: < 3 })
+                remoteSchedule.Profile is { Format: < 3 })
             {
-                _scheduleApplication.Record(sentSchedule.Version, "rejected");
+                _scheduleApplication.Record(remoteSchedule.Version, "rejected");
                 _syncState = "이월 설정 확인 필요 · 웹 화면을 새로 연 뒤 현재 설정으로 다시 저장해 주세요.";
                 ReportOutcome();
                 return;
@@ -1995,11 +1993,11 @@ public sealed partial class RuntimeEngine
             WeeklySchedulePlan upgradedPlan;
             try
             {
-                if (sentSchedule.Version is < 1 or > 9007199254740991 || sentSchedule.Profile is null)
+                if (remoteSchedule.Version is < 1 or > 9007199254740991 || remoteSchedule.Profile is null)
                     throw new InvalidDataException("지원하지 않는 웹 시간표입니다.");
-                upgraded = sentSchedule.Profile.Apply(_draft); upgraded.WebAppliedConnection = currentConnectionKey;
-                upgraded.WebAppliedVersion = sentSchedule.Version;
-                upgraded.WebAppliedHash = sentSchedule.Profile.Hash();
+                upgraded = remoteSchedule.Profile.Apply(_draft); upgraded.WebAppliedConnection = currentConnectionKey;
+                upgraded.WebAppliedVersion = remoteSchedule.Version;
+                upgraded.WebAppliedHash = remoteSchedule.Profile.Hash();
                 upgradedPlan = WeeklySchedulePlan.Create(upgraded);
                 _store.Save(upgraded);
             }
@@ -2013,7 +2011,7 @@ public sealed partial class RuntimeEngine
             }
             catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException)
             {
-                _scheduleApplication.Record(sentSchedule.Version, "rejected");
+                _scheduleApplication.Record(remoteSchedule.Version, "rejected");
                 _syncState = "웹 시간표 적용 실패 · 마지막 저장 일정을 확인해 주세요.";
                 Record("server", "server.schedule-rejected");
                 ReportOutcome();
@@ -2021,7 +2019,7 @@ public sealed partial class RuntimeEngine
             }
             _draft = upgraded; _plan = upgradedPlan;
             _planKey = SimulationState.Key(JsonSerializer.Serialize(_draft));
-            _scheduleApplication.Record(sentSchedule.Version, "applied");
+            _scheduleApplication.Record(remoteSchedule.Version, "applied");
             RefreshAppliedSchedule(recordApplied: true);
             RequestSynchronization();
         }
@@ -2080,8 +2078,8 @@ public sealed partial class RuntimeEngine
     private DateTimeOffset? _syncSuccess;
     private bool _settingsUpgradeDeferred;
     private MonotonicCadence? _settingsUpgradeRetry;
-    private long _syncResultVersion => _scheduleApplication.Version;
-    private string _syncResult => _scheduleApplication.Result;
+    private long SyncResultVersion => _scheduleApplication.Version;
+    private string SyncResult => _scheduleApplication.Result;
 
     private string BlockLabel(DateTimeOffset at, DateTimeOffset now)
     {
@@ -2097,7 +2095,7 @@ public sealed partial class RuntimeEngine
         DateTimeOffset? deadline = null, long? hold = null, bool keepAllowance = false)
     {
         if (deadline is not null && deadline.Value < now) deadline = now;
-        var projected = info with
+        return info with
         {
             State = state,
             Message = message,
@@ -2111,7 +2109,6 @@ public sealed partial class RuntimeEngine
             NextAllowedAtUtc = keepAllowance ? info.NextAllowedAtUtc : null,
             NextAllowedLabel = keepAllowance ? info.NextAllowedLabel : null
         };
-        return projected;
     }
 
     private ChildTimeInfo? ChildUnavailableControlState(ChildTimeInfo info, DateTimeOffset now, ShutdownDeliveryState delivery)
@@ -2119,7 +2116,7 @@ public sealed partial class RuntimeEngine
         if (ControlRecoveryRequired)
             return ChildHoldingControlState(info, now, "control-recovery",
                 delivery != ShutdownDeliveryState.None
-                    ? "부팅·종료 제어 기록 확인이 필요해요. " + Galnolio.Shared.ShutdownDeliveryPresentation.Message(delivery)
+                    ? "부팅·종료 제어 기록 확인이 필요해요. " + ShutdownDeliveryPresentation.Message(delivery)
                     : "부팅·종료 제어 기록 확인이 필요해요. 사용 가능한 시간을 확인할 수 없으니 부모님이 PC의 제어 기록을 복구해 주세요.") with
                 {
                     TodayWindows = [], NextDayBoundaryAtUtc = null, NextDayBoundaryLabel = null
@@ -2127,7 +2124,7 @@ public sealed partial class RuntimeEngine
         if (BootControlPending)
             return ChildHoldingControlState(info, now, "needs-setup",
                     "PC 제어 기록을 확인하고 있어요. 잠시 후 자동으로 다시 시도해요. 계속 기다려도 바뀌지 않으면 부모님께 저장 공간과 파일 잠금 상태를 확인해 달라고 해 주세요." +
-                        (delivery == ShutdownDeliveryState.None ? "" : " " + Galnolio.Shared.ShutdownDeliveryPresentation.Message(delivery))) with
+                        (delivery == ShutdownDeliveryState.None ? "" : " " + ShutdownDeliveryPresentation.Message(delivery))) with
                 {
                     TodayWindows = [], NextDayBoundaryAtUtc = null, NextDayBoundaryLabel = null
                 };

@@ -91,22 +91,21 @@ public static class RuntimeServer
             AutomaticUpdater? updater = service ? new AutomaticUpdater(engine, lifetime.Token) : null;
             stage = RuntimeFailureStage.Startup;
             RuntimeFailureStage syncStage = RuntimeFailureStage.Synchronization;
-            Task startup = RuntimeFailureLoops.SyncAsync(async () =>
+            Task synchronization = RuntimeFailureLoops.SyncAsync(async () =>
             {
                 ServerConnector connector = new();
                 RuntimeSynchronizationSchedule schedule = new(TimeProvider.System);
                 while (!lifetime.IsCancellationRequested)
                 {
                     syncStage = RuntimeFailureStage.Synchronization;
-                    RuntimeSynchronizationCycle startupCycle = schedule.BeginCycle(engine);
-                    bool initial = startupCycle.Initial;
-                    bool requested = startupCycle.Requested;
-                    if (startupCycle.ShouldAttempt)
+                    RuntimeSynchronizationCycle cycle = schedule.BeginCycle(engine);
+                    bool initial = cycle.Initial;
+                    bool requested = cycle.Requested;
+                    if (cycle.ShouldAttempt)
                     {
                         syncStage = RuntimeFailureStage.Policy;
                         bool success = true;
                         bool networkAttempted = false;
-                        ServerConnector startupConnector = connector;
                         syncStage = RuntimeFailureStage.Synchronization;
                         async Task PolicyAsync()
                         {
@@ -118,7 +117,7 @@ public static class RuntimeServer
                                 if (snapshot is not null)
                                 {
                                     networkAttempted = true;
-                                    ScheduleSyncResponse response = await startupConnector.SyncAsync(snapshot, cancellation);
+                                    ScheduleSyncResponse response = await connector.SyncAsync(snapshot, cancellation);
                                     engine.CompleteSynchronization(snapshot, response);
                                 }
                                 schedule.PolicyAttempted();
@@ -142,7 +141,7 @@ public static class RuntimeServer
                                 if (snapshot is not null)
                                 {
                                     networkAttempted = true;
-                                    engine.CompleteCommands(snapshot, await startupConnector.SyncCommandsAsync(snapshot, lifetime.Token));
+                                    engine.CompleteCommands(snapshot, await connector.SyncCommandsAsync(snapshot, lifetime.Token));
                                 }
                             }
                             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
@@ -157,7 +156,7 @@ public static class RuntimeServer
                                 if (snapshot is not null)
                                 {
                                     networkAttempted = true;
-                                    ManagementResponse response = await startupConnector.SyncManagementAsync(snapshot, lifetime.Token);
+                                    ManagementResponse response = await connector.SyncManagementAsync(snapshot, lifetime.Token);
                                     if (engine.CompleteManagement(snapshot, response)) updater?.Offer(snapshot, response.UpdateEnvelope);
                                 }
                                 schedule.ManagementAttempted();
@@ -176,7 +175,7 @@ public static class RuntimeServer
             }, () => syncStage, lifetime, failure);
             using PeriodicTimer timer = new(TimeSpan.FromSeconds(1));
             Task clock = RuntimeFailureLoops.ClockAsync(TimeZoneInfo.ClearCachedData, () => engine.Tick(true), timer.WaitForNextTickAsync, lifetime, failure);
-            await Task.WhenAll(serving, clock, startup);
+            await Task.WhenAll(serving, clock, synchronization);
             stage = RuntimeFailureStage.Update;
             if (updater is not null) await updater.Finish();
             if (failure.HasFailure) return 1;

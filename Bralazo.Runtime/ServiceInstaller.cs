@@ -99,8 +99,8 @@ public static class ServiceInstaller
             if (previous.Installed)
                 await ServiceControl.StopAsync(cancellation);
             step("저장된 시간표 확인");
-            var draft = new DraftStore(new PathProvider(ServiceLayout.DataRoot));
-            _ = draft.Load();
+            var store = new DraftStore(new PathProvider(ServiceLayout.DataRoot));
+            _ = store.Load();
             step("새 서비스 실행 경로 등록");
             if (previous.Installed)
             {

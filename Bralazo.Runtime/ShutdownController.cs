@@ -453,9 +453,8 @@ public sealed partial class ShutdownController
         var result = _action.Request();
         try
         {
-            var accepted = _state with { Outcome = result.Accepted ? "accepted" : result.ErrorCode == 258 ? "requesting" : "failed", ErrorCode = result.ErrorCode,
-                LastObservedUtc = _time.Now };
-            Save(accepted);
+            Save(_state with { Outcome = result.Accepted ? "accepted" : result.ErrorCode == 258 ? "requesting" : "failed", ErrorCode = result.ErrorCode,
+                LastObservedUtc = _time.Now });
         }
         catch (AutomaticStorageDeferred) { }
         return result;
@@ -551,7 +550,7 @@ public sealed partial class ShutdownController
     private ShutdownConsent? ReadConsent() => LastApprovedFile.Read<ShutdownConsent>(_file + ".consent", 32 * 1024, ValidConsent, out _);
     private static bool ValidConsent(ShutdownConsent consent)
     {
-        if (consent.Version != 1 || consent.State is { } stateless && stateless.Enabled != consent.Enabled) return false;
+        if (consent.Version != 1 || consent.State is { } consentedState && consentedState.Enabled != consent.Enabled) return false;
         if (consent.State is not null) try { Validate(consent.State); } catch (InvalidDataException) { return false; }
         return true;
     }

@@ -17,9 +17,9 @@ internal static partial class UpdateAuxiliaryRecords
     {
         var report = JsonJournal.Read<UpdateReport>(file, maximumBytes: 8192);
         if (report is null) return null;
-        bool state = report.State is "disabled" or "applying" or "idle" or "downloading" or
+        bool knownState = report.State is "disabled" or "applying" or "idle" or "downloading" or
             "rolled-back" or "waiting" or "up-to-date" or "failed" or "completed" or "recovery-required";
-        if (!state || new[] { report.TargetVersion, report.SuccessfulVersion, report.RequestId, report.WaitReason }
+        if (!knownState || new[] { report.TargetVersion, report.SuccessfulVersion, report.RequestId, report.WaitReason }
             .Any(v => v?.Length > 512) || report.Error?.Length > 2048)
             throw new InvalidDataException("업데이트 상태 기록의 내용을 확인할 수 없습니다.");
         return report;

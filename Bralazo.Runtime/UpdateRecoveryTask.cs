@@ -125,10 +125,10 @@ internal static class UpdateRecoveryTask
         finally{if(running is not null)Marshal.FinalReleaseComObject(running);}
     }
     static OwnedTask ReadTask(dynamic task)
-    {dynamic? def=null,actions=null,principal=null,argumentAction=null;try{string name=(string)task.Name;def=task.Definition;actions=def.Actions;int count=(int)actions.Count;principal=def.Principal;string path="",arguments="",working="";int kind=-1;
-        if(count==1){argumentAction=actions[1];kind=(int)argumentAction.Type;if(kind==0){path=(string)argumentAction.Path;arguments=(string)argumentAction.Arguments;working=(string)argumentAction.WorkingDirectory;}}
-        return new OwnedTask(name,path,arguments,working,(string)principal.UserId,(int)principal.LogonType,(int)principal.RunLevel,count,kind,(string)task.GetSecurityDescriptor(5),(bool)task.Enabled);
-    }finally{foreach(var value in new object?[]{principal,argumentAction,actions,def})if(value is not null)Marshal.FinalReleaseComObject(value);}}
+    {dynamic? definition=null,actions=null,principal=null,argumentAction=null;try{string name=(string)task.Name;definition=task.Definition;actions=definition.Actions;int count=(int)actions.Count;principal=definition.Principal;string path="",arguments="",working="";int actionType=-1;
+        if(count==1){argumentAction=actions[1];actionType=(int)argumentAction.Type;if(actionType==0){path=(string)argumentAction.Path;arguments=(string)argumentAction.Arguments;working=(string)argumentAction.WorkingDirectory;}}
+        return new OwnedTask(name,path,arguments,working,(string)principal.UserId,(int)principal.LogonType,(int)principal.RunLevel,count,actionType,(string)task.GetSecurityDescriptor(5),(bool)task.Enabled);
+    }finally{foreach(var value in new object?[]{principal,argumentAction,actions,definition})if(value is not null)Marshal.FinalReleaseComObject(value);}}
     public static void Register(UpdateJob job)
     {
         dynamic scheduler=Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")??throw new IOException("업데이트 복구 예약을 만들 수 없습니다."))!;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Galnolio.Shared;
-using Bralazo.Runtime;
 
 namespace Bralazo.Runtime;
 
@@ -33,7 +32,7 @@ public static class UpdateTransaction
         pending.Connection == expected.Connection &&
         pending.TargetVersion == expected.TargetVersion &&
         pending.ManualRequest == expected.ManualRequest &&
-        configuredRuntime.Equals(expected.PreviousRuntime, System.StringComparison.OrdinalIgnoreCase);
+        configuredRuntime.Equals(expected.PreviousRuntime, StringComparison.OrdinalIgnoreCase);
 
     public static async Task Apply(
         UpdateJob job,
@@ -61,7 +60,7 @@ public static class UpdateTransaction
                 if (stopped) await service.Stop(rollback.Token);
                 service.Configure(job.PreviousRuntime, job.Automatic);
                 await service.Start(rollback.Token);
-                await service.Verify("1.11.1", rollback.Token);
+                await service.Verify(ProductInfo.Version, rollback.Token);
                 service.Register(Path.GetDirectoryName(job.PreviousRuntime), job.Automatic);
                 checkpoint("rolled-back");
             }

@@ -10,7 +10,7 @@ namespace Bralazo.Runtime;
 
 public sealed partial class UsageController
 {
-    private const long MaximumCarriedSeconds = 518400L;
+    internal const long MaximumCarriedSeconds = 518400L;
     private CarryoverCorrectionPolicy? _carryCorrectionPolicy;
     private readonly string _file;
     private readonly Func<long> _counter;
@@ -308,8 +308,8 @@ public sealed partial class UsageController
         {
             if (_recoveryFence.RecoveryRequired || _recoveryFence.ResetPending)
                 throw new InvalidDataException("Usage recovery generation is unavailable or pending.");
-            _state = Storage.LastApprovedFile.Read<UsageJournal>(_file, 16 * 1024, static s => UsageController.ValidCheckpoint(s) && s.Distribution?.Slot is null or >= 0 and <= 1, out var recovered, out _,
-                (value, length) => length <= UsageController.MaximumJournalBytes(value.Version)) ?? new(1, "", 0, null, null, 0, 0, false, null, 0);
+            _state = Storage.LastApprovedFile.Read<UsageJournal>(_file, 16 * 1024, static s => ValidCheckpoint(s) && s.Distribution?.Slot is null or >= 0 and <= 1, out var recovered, out _,
+                (value, length) => length <= MaximumJournalBytes(value.Version)) ?? new(1, "", 0, null, null, 0, 0, false, null, 0);
             Recovered = recovered;
         }
         catch (Exception error) when (protectedRuntime && ControlRecoveryRead.StorageError(error))
@@ -340,7 +340,7 @@ public sealed partial class UsageController
         _recoveryFence.CompleteReset();
         RecoveryRequired = false;
     }
-    internal static int MaximumJournalBytes(int version) => version < 2 ? MaximumExactSpans : 16 * 1024;
+    internal static int MaximumJournalBytes(int version) => version < 2 ? 8 * 1024 : 16 * 1024;
 
     internal static bool ValidCheckpoint(UsageJournal s)
     {
@@ -555,12 +555,12 @@ public sealed partial class UsageController
         RememberCarryoverPolicy(draft);
         var extra = _state.ExtraUntilUtc > now ? _state.ExtraUntilUtc : null;
 
-        var weeklyPolicy = zone is null ? DateOnly.TryParseExact(_state.Day, "yyyy-MM-dd", out var savedDay) && savedDay.Year < 9999 ? DailyAllowancePolicy.Resolve(draft, savedDay.ToDateTime(TimeOnly.MinValue)) : DailyAllowancePolicy.ResolveUnknown(draft)
+        var allowance = zone is null ? DateOnly.TryParseExact(_state.Day, "yyyy-MM-dd", out var savedDay) && savedDay.Year < 9999 ? DailyAllowancePolicy.Resolve(draft, savedDay.ToDateTime(TimeOnly.MinValue)) : DailyAllowancePolicy.ResolveUnknown(draft)
             : DailyAllowancePolicy.Resolve(draft, LogicalDayInterval.Resolve(now, zone, draft.DayBoundary).Date);
         var (dailyCredit, dailyCreditUntil, dailyCreditState) = CarryProjection(draft, now, zone);
         if (calendarPending && WeeklyCarryoverPolicy.IsEnabled(draft) && dailyCreditState != "recovery-check") (dailyCredit, dailyCreditUntil, dailyCreditState) = (0, null, "pending");
-        var weeklyLimit = weeklyPolicy.Minutes * 60L + (dailyCredit ?? 0);
-        Snapshot = new(weeklyPolicy.Enabled, weeklyPolicy.Minutes, (long)Math.Floor(_state.UsedSeconds), Math.Max(0, (long)Math.Ceiling(weeklyLimit - _state.UsedSeconds)), extra, extra is not null ? "extra" : !weeklyPolicy.Enabled ? "disabled" : _state.UsedSeconds >= weeklyLimit ? "exhausted" : "available", dailyCredit, dailyCreditUntil, dailyCreditState);
+        var limitSeconds = allowance.Minutes * 60L + (dailyCredit ?? 0);
+        Snapshot = new(allowance.Enabled, allowance.Minutes, (long)Math.Floor(_state.UsedSeconds), Math.Max(0, (long)Math.Ceiling(limitSeconds - _state.UsedSeconds)), extra, extra is not null ? "extra" : !allowance.Enabled ? "disabled" : _state.UsedSeconds >= limitSeconds ? "exhausted" : "available", dailyCredit, dailyCreditUntil, dailyCreditState);
     }
 
 
@@ -760,8 +760,8 @@ public sealed partial class UsageController
     private void AppendExact(DateTimeOffset now, double elapsed, bool continuing)
     {
         if (elapsed <= 0 || RequiresConfirmation) return;
-        var obs = new ObservedUsageSpan(now.AddSeconds(-elapsed), now, elapsed);
-        if (continuing && _exactSpans.Length > 0 && Math.Abs((obs.Start - _exactSpans[^1].End).TotalSeconds) <= MaximumSampleSkewSeconds)
+        var span = new ObservedUsageSpan(now.AddSeconds(-elapsed), now, elapsed);
+        if (continuing && _exactSpans.Length > 0 && Math.Abs((span.Start - _exactSpans[^1].End).TotalSeconds) <= MaximumSampleSkewSeconds)
         {
             var last = _exactSpans[^1]; var seconds = last.Seconds + elapsed; var end = last.Start.AddSeconds(seconds);
             if (Math.Abs((end - now).TotalSeconds) > MaximumSampleSkewSeconds) _state = _state with { AccountingFault = NewFault("distribution-overlap") };
@@ -769,8 +769,8 @@ public sealed partial class UsageController
             return;
         }
         if (_exactSpans.Length == MaximumExactSpans) { _state = _state with { AccountingFault = NewFault("distribution-cap") }; return; }
-        if (_exactSpans.Length > 0 && obs.Start < _exactSpans[^1].End) { _state = _state with { AccountingFault = NewFault("distribution-overlap") }; return; }
-        _exactSpans = [.. _exactSpans, obs];
+        if (_exactSpans.Length > 0 && span.Start < _exactSpans[^1].End) { _state = _state with { AccountingFault = NewFault("distribution-overlap") }; return; }
+        _exactSpans = [.. _exactSpans, span];
     }
     public string? ConfirmAccounting(string faultId, long? seconds, long? observedTicks, DateTimeOffset now, TimeZoneInfo zone, string dayBoundary, CalendarCorrection? pending)
     {
@@ -825,8 +825,7 @@ public sealed partial class UsageController
                 : _state.RemoteExtra is { OwnerId: not null } activeRemote && activeRemote.Connection == connection && activeRemote.OwnerId == command.TargetId &&
                   activeRemote.Receipt.ActiveGrantId == command.TargetId && activeRemote.Receipt.ExtraUntilUtc == _state.ExtraUntilUtc ? "cancelled" : "superseded") : "rejected";
         var deadline = state is "applied" ? AdditionalDeadline(command.Minutes, now) : state is "cancelled" ? null : _state.ExtraUntilUtc;
-        var known0 = _state.RemoteExtra;
-        var owner = known0 is not null && known0.Connection == connection ? known0.OwnerId : null;
+        var owner = known is not null && known.Connection == connection ? known.OwnerId : null;
         var nextOwner = state == "applied" ? command.Id : state is "cancelled" || deadline <= now ? null : owner;
         var receipt = new RemoteExtraReceipt(command.Revision, command.Id, state, deadline > now ? deadline : null, nextOwner);
         var remote = new RemoteExtraJournal(connection, receipt, nextOwner);

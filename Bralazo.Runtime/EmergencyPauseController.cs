@@ -52,8 +52,8 @@ public sealed class EmergencyPauseController {
   int remaining=RemainingSeconds(bootId);
   bool bootKnown=bootId!=null&&bootId.Length==64,used=bootKnown&&_state.BootId==bootId&&_state.Used;
   bool issued=nativeIssued||bootKnown&&_state.BootId==bootId&&_state.NativeRequestIssued;
-  string s=!service?"service-required":!bootKnown?"boot-unknown":_unavailable?"storage-unavailable":issued?"already-requested":remaining>0?"holding":used?"used":"available";
-  return new(s,bootKnown,used,remaining,issued);
+  string state=!service?"service-required":!bootKnown?"boot-unknown":_unavailable?"storage-unavailable":issued?"already-requested":remaining>0?"holding":used?"used":"available";
+  return new(state,bootKnown,used,remaining,issued);
  }
  public EmergencyPauseSnapshot TryStart(string? bootId,bool service,bool nativeIssued)=>TryStart(bootId,service,nativeIssued,null);
  internal EmergencyPauseSnapshot TryStart(string? bootId,bool service,bool nativeIssued,string? deferredReservationId) {
@@ -71,7 +71,7 @@ public sealed class EmergencyPauseController {
  }
  internal void DeferReservation(string? bootId,string? reservationId) {
   if(!ValidReservationId(reservationId)||DefersReservation(bootId,reservationId)||RemainingSeconds(bootId)<=0)return;
-  var next=_state with{DeferredReservationId=reservationId};TryCommit(next);
+  TryCommit(_state with{DeferredReservationId=reservationId});
  }
  internal void MarkNativeRequestIssued(string? bootId) {
   if(_unavailable||bootId==null||bootId.Length!=64)return;
@@ -80,7 +80,7 @@ public sealed class EmergencyPauseController {
   if(next==_state)return;
   TryCommit(next);
  }
- void End() {var next=_state with{Ended=true};TryCommit(next);}
+ void End() {TryCommit(_state with{Ended=true});}
  static bool StorageError(Exception error)=>error is IOException or UnauthorizedAccessException or JsonException or InvalidDataException;
  static bool ValidReservationId(string? id)=>Guid.TryParseExact(id,"D",out var value)&&value!=Guid.Empty;
  static bool Valid(EmergencyPauseJournal state) {

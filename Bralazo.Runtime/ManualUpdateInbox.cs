@@ -8,7 +8,7 @@ public sealed class ManualUpdateInbox {
   readonly string _file; readonly TimeProvider _clock;
   readonly AncillaryReplayFence _fence;
   internal bool RecoveryRequired {get;private set;}
-  internal IEnumerable<string> RecoveryFiles=>AncillaryRecoveryRead.ApprovedFiles(_file).Concat(_fence.Files);
+  internal IEnumerable<string> RecoveryFiles=>ControlRecoveryRead.ApprovedFiles(_file).Concat(_fence.Files);
   internal string RecoveryGeneration=>_fence.Generation;
   public ManualUpdateInbox(string root,TimeProvider clock):this(root,clock,false){}
   internal static ManualUpdateInbox OpenForRuntime(string root,TimeProvider clock)=>new(root,clock,true);
@@ -19,7 +19,7 @@ public sealed class ManualUpdateInbox {
     try{if(_fence.RecoveryRequired||_fence.ResetPending)throw new InvalidDataException(
         "Manual update recovery fence is unavailable or pending.");
       _state=LastApprovedFile.Read<ManualUpdateState>(_file,8192,Valid,out _)??new(null,null,null,false);
-    }catch(Exception ex)when(isolate&&AncillaryRecoveryRead.StorageError(ex)){
+    }catch(Exception ex)when(isolate&&ControlRecoveryRead.StorageError(ex)){
       RecoveryRequired=true;_state=new(null,null,null,false);}
   }
   static void Validate(ManualUpdateState state) {

@@ -28,7 +28,7 @@ public sealed class EventOutbox {
         _file = Path.Combine(root, "event-outbox.json");
         _clock = clock;
         try { Load(); }
-        catch (Exception error) when (isolate && AncillaryRecoveryRead.StorageError(error)) {
+        catch (Exception error) when (isolate && ControlRecoveryRead.StorageError(error)) {
             // Held or fail-closed ownership must not create an authenticated
             // process path.  The request snapshot independently enters
             // recovery if this root still exists.
