@@ -88,7 +88,7 @@ internal sealed class AgentApplicationContext : IDisposable
         {
             try { _client = RuntimeConnection.Connect(_paths, _options.DataDirectory is not null); }
             catch (RuntimeVersionMismatchException mismatch) when (
-                Galnolio.Shared.PreviewRuntimeHandoff.CanSwitch(
+                PreviewRuntimeHandoff.CanSwitch(
                     mismatch.Client, mismatch.Status, StartupOptions.CurrentVersion))
             {
                 var handoff = new RuntimeUpgradeWindow(mismatch.Client, mismatch.Status, theme);

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using KidTimeGuard.Win.Core;
 using Galnolio.Platform;
 using Bralazo.Runtime;
 
@@ -84,9 +85,9 @@ internal static class InstallerWizard
     public static int Run(string? sourceDataDirectory = null)
     {
         ServiceInstaller.RequireAdministrator();
-        using var sequence = new Mutex(false, "Global\\Galnolio.AuthenticatedSetup");
+        using var setupMutex = new Mutex(false, "Global\\Galnolio.AuthenticatedSetup");
         bool acquired;
-        try { acquired = sequence.WaitOne(0); }
+        try { acquired = setupMutex.WaitOne(0); }
         catch (AbandonedMutexException) { acquired = true; }
         if (!acquired)
             throw new IOException("다른 설치 작업이 진행 중입니다. 해당 작업을 마친 뒤 다시 실행해 주세요.");
@@ -149,11 +150,11 @@ internal static class InstallerWizard
                             var launch = InstalledSettingsLauncher.Prepare(snapshot);
                             if (!snapshot.Running)
                                 throw new IOException("설치된 서비스가 중지되어 있습니다. 유지 관리에서 서비스 상태를 확인해 주세요.");
-                            using var deliveryCancellation = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                            var delivery = await ServicePipe.Client()
-                                .ReadStartupStatusAsync(deliveryCancellation.Token);
-                            if (!delivery.Ok || !delivery.ProtectedService || !delivery.StartupHealthy ||
-                                delivery.Version != "1.11.1")
+                            using var startupTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                            var startupStatus = await ServicePipe.Client()
+                                .ReadStartupStatusAsync(startupTimeout.Token);
+                            if (!startupStatus.Ok || !startupStatus.ProtectedService || !startupStatus.StartupHealthy ||
+                                startupStatus.Version != StartupOptions.CurrentVersion)
                                 throw new IOException("설치된 서비스의 준비 상태를 확인하지 못했습니다. 유지 관리에서 복구를 진행해 주세요.");
                             using var started = System.Diagnostics.Process.Start(launch)
                                 ?? throw new IOException("설정 화면을 열지 못했습니다.");
@@ -286,7 +287,7 @@ internal static class InstallerWizard
         }
         finally
         {
-            sequence.ReleaseMutex();
+            setupMutex.ReleaseMutex();
             if (temporarySource is not null)
             {
                 ServiceLayout.RejectReparsePoints(temporarySource);

@@ -1,5 +1,6 @@
 using System.IO;
 using KidTimeGuard.Win.Storage;
+using KidTimeGuard.Win.Core;
 using Bralazo.Runtime;
 using Galnolio.Platform;
 using Galnolio.Shared;
@@ -32,7 +33,7 @@ internal static class RuntimeConnection
                 try
                 {
                     var status = serviceClient.ReadStartupStatusAsync().GetAwaiter().GetResult();
-                    if (status.Version != "1.11.1")
+                    if (status.Version != StartupOptions.CurrentVersion)
                     {
                         throw new RuntimeVersionMismatchException(serviceClient, status);
                     }
@@ -81,7 +82,7 @@ internal static class RuntimeConnection
         try
         {
             var status = client.SendAsync(new RuntimeRequest(), 700).GetAwaiter().GetResult();
-            if (status.Version != "1.11.1")
+            if (status.Version != StartupOptions.CurrentVersion)
             {
                 throw new RuntimeVersionMismatchException(client, status);
             }

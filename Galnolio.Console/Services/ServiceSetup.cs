@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using KidTimeGuard.Win.Core;
 using KidTimeGuard.Win.UI;
 using KidTimeGuard.Win.Storage;
 using Bralazo.Runtime;
@@ -44,7 +45,7 @@ internal static class ServiceSetup
             var start = InstalledSettingsLauncher.Prepare(service);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var status = ServicePipe.Client().ReadStartupStatusAsync(timeout.Token).GetAwaiter().GetResult();
-            if (!status.Ok || !status.ProtectedService || !status.StartupHealthy || status.Version != "1.11.1")
+            if (!status.Ok || !status.ProtectedService || !status.StartupHealthy || status.Version != StartupOptions.CurrentVersion)
                 throw new IOException("설치는 완료됐지만 서비스 준비 상태를 확인하지 못했습니다. 시작 메뉴의 Windows Galnolio에서 복구를 확인해 주세요.");
             using var settings = Process.Start(start)
                 ?? throw new IOException("설치는 완료됐지만 설정 화면을 열지 못했습니다. 시작 메뉴의 Windows Galnolio에서 다시 열어 주세요.");
@@ -137,7 +138,7 @@ internal static class ServiceSetup
                             "설치된 구버전에는 서비스 재연결 문제가 있습니다. 현재 버전으로 업데이트한 뒤 설정을 엽니다. 부모 암호와 Windows 관리자 승인이 필요하며 일정·비밀번호는 보존됩니다. 기존 실제 종료 설정을 유지합니다.",
                             "업데이트하고 열기"))
                         return;
-                    if (!await LaunchAsync("install", new PathProvider((string?)null).Root))
+                    if (!await LaunchAsync("install", new PathProvider(null).Root))
                     {
                         RefreshStatus();
                         return;
@@ -150,7 +151,7 @@ internal static class ServiceSetup
                 {
                     message.Text = "서비스 연결을 확인하고 있습니다…";
                     var status = await ServicePipe.Client().ReadStartupStatusAsync();
-                    if (!status.Ok || status.Version != "1.11.1")
+                    if (!status.Ok || status.Version != StartupOptions.CurrentVersion)
                         throw new IOException("서비스가 준비되지 않았습니다. 설치·업데이트·복구를 진행한 뒤 다시 열어 주세요.");
                 }
                 using var settings = Process.Start(start) ?? throw new IOException("설정 화면을 열지 못했습니다.");
@@ -201,7 +202,7 @@ internal static class ServiceSetup
                     openSettings.IsEnabled = false;
                     try
                     {
-                        await LaunchAsync(action, new PathProvider((string?)null).Root);
+                        await LaunchAsync(action, new PathProvider(null).Root);
                         RefreshStatus();
                     }
                     catch (Exception exception) when (exception is IOException or Win32Exception)

@@ -92,6 +92,6 @@ public partial class AuthWindow : Window
         DialogResult = true;
     }
     private void OnDone(object sender, RoutedEventArgs args) => DialogResult = true;
-    private void OnClosing(object sender, System.ComponentModel.CancelEventArgs args)
+    private void OnClosing(object sender, CancelEventArgs args)
     { if (_busy) { args.Cancel = true; return; } CurrentPassword.Clear(); NewPassword.Clear(); Confirmation.Clear(); RecoveryInput.Clear(); IssuedCode.Clear(); }
 }

@@ -133,7 +133,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         _observedAllowances = Draft.DailyLimits;
         if (_observedAllowances is not null) _observedAllowances.CollectionChanged += AllowancesChanged;
     }
-    void AllowancesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args)
+    void AllowancesChanged(object? sender, NotifyCollectionChangedEventArgs args)
     {
         MarkDraftChanged();
     }
@@ -161,7 +161,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
             list.Add(changed);
         }
         candidate.DailyLimitEnabled = false;
-        candidate.DailyLimits = new System.Collections.ObjectModel.ObservableCollection<DailyAllowanceRule>(list);
+        candidate.DailyLimits = new ObservableCollection<DailyAllowanceRule>(list);
         candidate.SchemaVersion = Math.Max(candidate.SchemaVersion, SettingsFeaturePolicy.RequiredSchema(candidate));
         var validation = DraftStore.Validate(candidate);
         if (validation is not null) return AllowanceError(validation);
@@ -484,7 +484,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         foreach (var rule in value.Schedules) Draft.Schedules.Add(rule);
         Draft.DateExceptions.Clear();
         foreach (var exception in value.DateExceptions) Draft.DateExceptions.Add(exception);
-        Draft.DailyLimits = value.DailyLimits is null ? null : new System.Collections.ObjectModel.ObservableCollection<DailyAllowanceRule>(value.DailyLimits);
+        Draft.DailyLimits = value.DailyLimits is null ? null : new ObservableCollection<DailyAllowanceRule>(value.DailyLimits);
         AttachAllowanceCollection();
         RememberSavedSettings(value);
         _dirty = false;
@@ -652,9 +652,9 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         if (validation is not null) { Editor.Message = validation; Status = validation; return false; }
         if (Editor.EditingId is { } id)
         {
-            var index = Draft.Schedules.FirstOrDefault(item => item.Id == id);
-            if (index is null) { Editor.Message = "수정할 일정이 없습니다. 입력을 취소하고 다시 등록해 주세요."; return false; }
-            Draft.Schedules[Draft.Schedules.IndexOf(index)] = rule;
+            var existing = Draft.Schedules.FirstOrDefault(item => item.Id == id);
+            if (existing is null) { Editor.Message = "수정할 일정이 없습니다. 입력을 취소하고 다시 등록해 주세요."; return false; }
+            Draft.Schedules[Draft.Schedules.IndexOf(existing)] = rule;
         }
         else Draft.Schedules.Add(rule);
         CancelScheduleEditor();
@@ -706,7 +706,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         Draft.ShortcutKey = value.ShortcutKey;
         Draft.DailyLimitEnabled = value.DailyLimitEnabled;
         Draft.DailyLimitMinutes = value.DailyLimitMinutes;
-        Draft.DailyLimits = value.DailyLimits is null ? null : new System.Collections.ObjectModel.ObservableCollection<DailyAllowanceRule>(value.DailyLimits);
+        Draft.DailyLimits = value.DailyLimits is null ? null : new ObservableCollection<DailyAllowanceRule>(value.DailyLimits);
         Draft.SchemaVersion = value.SchemaVersion;
         AttachAllowanceCollection();
         Draft.WeeklyCarryover = value.WeeklyCarryover;
@@ -899,7 +899,7 @@ internal sealed class MainViewModel : INotifyPropertyChanged
     void Changed(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     bool IsSelectedResetWeekday(Choice<int> choice) => choice.Value == WeeklyCarryoverResetWeekday;
     string CurrentScheduleDateText() => ScheduleDateAt(DateTime.Now, Draft.DayBoundary).ToString("yyyy-MM-dd");
-    void DraftPropertyChanged(object e, PropertyChangedEventArgs args)
+    void DraftPropertyChanged(object sender, PropertyChangedEventArgs args)
     {
         if (args.PropertyName == nameof(SettingsDraft.DailyLimitMinutes))
             _dailyLimitMinutesInput = Draft.DailyLimitMinutes.ToString(CultureInfo.InvariantCulture);
@@ -907,8 +907,8 @@ internal sealed class MainViewModel : INotifyPropertyChanged
         AllowanceEditor.DayBoundary = Draft.DayBoundary;
         MarkDraftChanged();
     }
-    void SchedulesChanged(object e, NotifyCollectionChangedEventArgs p) => MarkDraftChanged();
-    void DateExceptionsChanged(object e, NotifyCollectionChangedEventArgs p) => MarkDraftChanged();
-    void ScheduleEditorChanged(object e, PropertyChangedEventArgs p) => OnEditorChanged();
-    void ExceptionEditorChanged(object e, PropertyChangedEventArgs p) => OnEditorChanged();
+    void SchedulesChanged(object sender, NotifyCollectionChangedEventArgs args) => MarkDraftChanged();
+    void DateExceptionsChanged(object sender, NotifyCollectionChangedEventArgs args) => MarkDraftChanged();
+    void ScheduleEditorChanged(object sender, PropertyChangedEventArgs args) => OnEditorChanged();
+    void ExceptionEditorChanged(object sender, PropertyChangedEventArgs args) => OnEditorChanged();
 }

@@ -422,9 +422,9 @@ public partial class MainWindow
     private void CaptureRecoveryRestrictions(RuntimeReply status)
     {
         if (!status.SessionValid) return;
-        var was = _shutdownHistoryUncertain;
+        var wasUncertain = _shutdownHistoryUncertain;
         _shutdownHistoryUncertain = status.ShutdownHistoryUncertain;
-        if (_shutdownHistoryUncertain || was != _shutdownHistoryUncertain) _appliedQueryGeneration++;
+        if (_shutdownHistoryUncertain || wasUncertain != _shutdownHistoryUncertain) _appliedQueryGeneration++;
     }
 
     private void PresentRecoveryRestrictions(RuntimeReply? status)
@@ -556,8 +556,8 @@ public partial class MainWindow
             HomeSyncText.Text = "외부에서 관리하려면 부모 설정의 웹 연결 설정에서 PC를 연결하세요.";
         }
         else if (_lastRuntimeStatus?.WebSync?.LastSuccess is null)
-            HomeServerLastCheckText.Text = "서버 마지막 확인: " + (_serverConnection?.LastCheckedAt is { } lastCheck2
-                ? ServiceTimePresentation.Format(lastCheck2, _lastRuntimeStatus?.TimeContext, "MM.dd HH:mm:ss")
+            HomeServerLastCheckText.Text = "서버 마지막 확인: " + (_serverConnection?.LastCheckedAt is { } homeLastCheck
+                ? ServiceTimePresentation.Format(homeLastCheck, _lastRuntimeStatus?.TimeContext, "MM.dd HH:mm:ss")
                 : "아직 확인하지 않음");
         RefreshWebManagementState();
     }
@@ -625,12 +625,12 @@ public partial class MainWindow
         var requestToken = _client.Token;
         try
         {
-            var checked1 = await new ServerConnector().CheckAsync(_serverConnection);
+            var checkedConnection = await new ServerConnector().CheckAsync(_serverConnection);
             if (!CanPresentConnectionRequest(requestToken)) return;
             var reply = _client.Require(new RuntimeRequest
-            { Command = "save-server-connection", ServerConnection = checked1 });
+            { Command = "save-server-connection", ServerConnection = checkedConnection });
             if (ApplyConnectionReply(reply, requestToken))
-                ServerMessageText.Text = "연결 확인 성공 · 서버 " + checked1.ServerVersion;
+                ServerMessageText.Text = "연결 확인 성공 · 서버 " + checkedConnection.ServerVersion;
         }
         catch (Exception exception) when (exception is IOException or
             System.Net.Http.HttpRequestException or OperationCanceledException or ArgumentException or UnauthorizedAccessException)
@@ -843,7 +843,7 @@ public partial class MainWindow
         }
     }
 
-    private void OnUsageConfirmationInputChanged(object sender, System.Windows.Controls.TextChangedEventArgs args)
+    private void OnUsageConfirmationInputChanged(object sender, TextChangedEventArgs args)
     {
         if (_updatingUsageInput || _usageConfirmationId is null) return;
         UsageConfirmationInput.TryParse(UsageConfirmMinutesInput.Text, UsageConfirmSecondsInput.Text,
@@ -1613,12 +1613,12 @@ public partial class MainWindow
         if (dialog.ShowDialog(this) != true) return;
         try
         {
-            var json = _client.Require(new RuntimeRequest { Command = "get-settings" })
+            var savedDraft = _client.Require(new RuntimeRequest { Command = "get-settings" })
                 .Draft ?? throw new IOException("저장된 설정을 읽지 못했습니다.");
             var temporary = dialog.FileName + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                File.WriteAllText(temporary, ScheduleProfile.Export(json));
+                File.WriteAllText(temporary, ScheduleProfile.Export(savedDraft));
                 File.Move(temporary, dialog.FileName, true);
             }
             finally
@@ -1872,7 +1872,7 @@ public partial class MainWindow
 
     private void OnNavigate(object sender, RoutedEventArgs args)
     {
-        if (sender is not System.Windows.Controls.RadioButton { Tag: string page }) return;
+        if (sender is not RadioButton { Tag: string page }) return;
         HomePage.Visibility = page == "home" ? Visibility.Visible : Visibility.Collapsed;
         WebPage.Visibility = page == "web" ? Visibility.Visible : Visibility.Collapsed;
         SchedulePage.Visibility = page == "schedule" ? Visibility.Visible : Visibility.Collapsed;
@@ -1908,7 +1908,7 @@ public partial class MainWindow
     private static string UpdateStateLabel(string state) => UpdatePresentation.StateLabel(state);
     private void OnExit(object sender, RoutedEventArgs args) => Close();
 
-    private void OnThemeSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs args)
+    private void OnThemeSelected(object sender, SelectionChangedEventArgs args)
     {
         if (_themeReady && ThemePicker.SelectedValue is string selection && !_theme.Select(selection))
             ThemedDialog.ShowInfo(this, _theme,
@@ -1928,7 +1928,7 @@ public partial class MainWindow
         }
     }
 
-    private void OnClosing(object? sender, System.ComponentModel.CancelEventArgs args)
+    private void OnClosing(object? sender, CancelEventArgs args)
     {
         if (_serviceSetupBusy && !_closingAfterStop)
         {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using System.Windows;
+using KidTimeGuard.Win.Core;
 using Galnolio.Shared;
 
 namespace KidTimeGuard.Win.UI;
@@ -22,7 +23,7 @@ public partial class RuntimeUpgradeWindow : Window
         InitializeComponent();
         WindowViewport.Attach(this);
         VersionText.Text = $"실행 중 {running.Version}  →  새 버전 1.11.1";
-        ContinueButton.IsEnabled = PreviewRuntimeHandoff.CanSwitch(client, running, "1.11.1");
+        ContinueButton.IsEnabled = PreviewRuntimeHandoff.CanSwitch(client, running, StartupOptions.CurrentVersion);
         SourceInitialized += (_, _) => theme.UpdateFrame(this);
     }
 
@@ -35,16 +36,16 @@ public partial class RuntimeUpgradeWindow : Window
         {
             var status = await _client.SendAsync(new RuntimeRequest { Command = "status" }, 6000);
             if (status.Version != _running.Version || status.ProcessId != _running.ProcessId) throw new IOException("실행 중인 버전이 바뀌었습니다. 창을 닫고 앱을 다시 열어 주세요.");
-            AuthWindow axis = new(_client, status, _theme, this, false);
-            if (Version.TryParse(status.Version, out Version old) && old >= new Version(1, 1, 6)) axis.RequestActionAuthentication("stop-runtime");
-            if (axis.ShowDialog() != true)
+            AuthWindow auth = new(_client, status, _theme, this, false);
+            if (Version.TryParse(status.Version, out Version old) && old >= new Version(1, 1, 6)) auth.RequestActionAuthentication("stop-runtime");
+            if (auth.ShowDialog() != true)
             {
                 StatusText.Text = "인증을 취소했습니다. 이전 관리 서비스가 계속 작동합니다.";
                 return;
             }
             StatusText.Text = "이전 관리 서비스를 정상 종료하고 있습니다…";
             Progress.Visibility = Visibility.Visible;
-            await PreviewRuntimeHandoff.StopAndWaitAsync(_client, _running, "1.11.1", CancellationToken.None);
+            await PreviewRuntimeHandoff.StopAndWaitAsync(_client, _running, StartupOptions.CurrentVersion, CancellationToken.None);
             _busy = false;
             DialogResult = true;
         }

@@ -81,10 +81,10 @@ internal sealed class ThemeController : IDisposable
         {
             Source = new Uri("/Galnolio.Console;component/UI/Palette." + (dark ? "Dark" : "Light") + ".xaml", UriKind.Relative)
         };
-        var index = dictionaries.FirstOrDefault(dictionary =>
+        var currentPalette = dictionaries.FirstOrDefault(dictionary =>
             dictionary.Source?.OriginalString.Contains("UI/Palette.", StringComparison.Ordinal) == true);
-        if (index is null) dictionaries.Insert(0, next);
-        else dictionaries[dictionaries.IndexOf(index)] = next;
+        if (currentPalette is null) dictionaries.Insert(0, next);
+        else dictionaries[dictionaries.IndexOf(currentPalette)] = next;
         _dark = dark;
         if (_window is not null) UpdateFrame(_window);
     }

@@ -31,9 +31,9 @@ public static class TimeInputMask
     {
         display = Empty(seconds);
         if (string.IsNullOrEmpty(value)) return true;
-        if (seconds && value.Length == 5 && TryFormat(value, false, out var base5))
+        if (seconds && value.Length == 5 && TryFormat(value, false, out var withoutSeconds))
         {
-            display = base5 + ":00";
+            display = withoutSeconds + ":00";
             return true;
         }
         if (value.Length == display.Length && !value.Where((ch, index) =>

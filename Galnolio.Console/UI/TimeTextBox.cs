@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WpfClipboard = System.Windows.Clipboard;
 
 namespace KidTimeGuard.Win.UI;
 
@@ -191,7 +190,7 @@ public sealed class TimeTextBox : TextBox {
             return;
         }
         try {
-            WpfClipboard.SetText(SelectedText);
+            Clipboard.SetText(SelectedText);
         }
         catch (System.Runtime.InteropServices.ExternalException) {
             return;
